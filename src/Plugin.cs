@@ -11,6 +11,7 @@ using RoR2;
 using RoR2.Items;
 using RoR2.ExpansionManagement;
 using R2API;
+using R2API.Networking;
 using SolreFen.Content;
 
 namespace SolreFen
@@ -66,8 +67,8 @@ namespace SolreFen
             Modules.Config.myConfig = Config;
 
             // This must run before Config.Init, which loads the settings icon from
-            // ZalriTec.mainAssetBundle.
-            Modules.ZalriTec.PopulateAssets();
+            // RobAssets.mainAssetBundle.
+            Modules.RobAssets.PopulateAssets();
             // This needs myConfig, assigned above, because every BindAndOptions call binds through
             // it.
             Modules.Config.Init();

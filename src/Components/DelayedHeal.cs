@@ -2,7 +2,6 @@ using R2API.Networking.Interfaces;
 using SolreFen.Content;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Networking;
 
 namespace SolreFen.Components

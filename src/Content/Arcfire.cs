@@ -51,9 +51,9 @@ namespace SolreFen.Content
         /// This property is expression-bodied, so every read calls LoadAsset again rather than
         /// returning a cached object. ItemIcon below works the same way.
         /// </summary>
-        public override GameObject ItemModel => ZalriTec.mainAssetBundle.LoadAsset<GameObject>("mdlArcfire");
+        public override GameObject ItemModel => RobAssets.mainAssetBundle.LoadAsset<GameObject>("mdlArcfire");
 
-        public override Sprite ItemIcon => ZalriTec.mainAssetBundle.LoadAsset<Sprite>("texArcfireIcon");
+        public override Sprite ItemIcon => RobAssets.mainAssetBundle.LoadAsset<Sprite>("texArcfireIcon");
         /// <summary>
         /// Display prefab that CreateItemDisplayRules fills in. Every rule there uses it as
         /// followerPrefab.
@@ -159,7 +159,7 @@ namespace SolreFen.Content
         /// </summary>
         public override R2API.ItemDisplayRuleDict CreateItemDisplayRules()
         {
-            ItemBodyModelPrefab = ZalriTec.mainAssetBundle.LoadAsset<GameObject>("DisplayArcfire");
+            ItemBodyModelPrefab = RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayArcfire");
 
             var model = ItemBodyModelPrefab.AddComponent<ItemDisplay>();
             model.rendererInfos = Utils.ItemDisplaySetup(ItemBodyModelPrefab);

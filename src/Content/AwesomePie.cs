@@ -18,7 +18,6 @@ using BepInEx.Configuration;
 using UnityEngine.Networking;
 using RoR2.Orbs;
 using UnityEngine.Rendering.PostProcessing;
-using EntityStates.Merc;
 
 namespace SolreFen.Content
 {
@@ -64,9 +63,9 @@ namespace SolreFen.Content
         /// Expression-bodied, so every read of ItemModel calls LoadAsset again rather than
         /// returning a cached object.
         /// </summary>
-        public override GameObject ItemModel => ZalriTec.mainAssetBundle.LoadAsset<GameObject>("mdlPie");
+        public override GameObject ItemModel => RobAssets.mainAssetBundle.LoadAsset<GameObject>("mdlPie");
 
-        public override Sprite ItemIcon => ZalriTec.mainAssetBundle.LoadAsset<Sprite>("texPieIcon");
+        public override Sprite ItemIcon => RobAssets.mainAssetBundle.LoadAsset<Sprite>("texPieIcon");
 
         /// <summary>
         /// The order matters: CreateItem must produce ItemDef before Hooks installs a handler that
@@ -165,10 +164,10 @@ namespace SolreFen.Content
 
             // The ghost is the visual that follows the projectile. ProjectileGhostController lets
             // the projectile drive its transform, and EnableOneRandomChild is added alongside it.
-            GameObject pieProjectileGhost = PrefabAPI.InstantiateClone(ZalriTec.mainAssetBundle.LoadAsset<GameObject>("PieGhost"), "RobPieGhost", false);
+            GameObject pieProjectileGhost = PrefabAPI.InstantiateClone(RobAssets.mainAssetBundle.LoadAsset<GameObject>("PieGhost"), "RobPieGhost", false);
             pieProjectileGhost.AddComponent<ProjectileGhostController>();
             pieProjectileGhost.AddComponent<EnableOneRandomChild>();
-            ZalriTec.ConvertAllRenderersToHopooShader(pieProjectileGhost);
+            RobAssets.ConvertAllRenderersToHopooShader(pieProjectileGhost);
 
             // Hands the ghost to the mod's helper together with the projectile's controller, which
             // is how the projectile gets its visual.
@@ -180,7 +179,7 @@ namespace SolreFen.Content
             // The throw sound is attached as the lifetime-expired sound, played 0.1 seconds into
             // the explosion's timer. It is created as a network sound event so all clients hear
             // it.
-            pie.lifetimeExpiredSound = ZalriTec.CreateNetworkSoundEventDef("sfx_rob_pie_throw");
+            pie.lifetimeExpiredSound = RobAssets.CreateNetworkSoundEventDef("sfx_rob_pie_throw");
             pie.offsetForLifetimeExpiredSound = 0.1f;
             // The projectile is not destroyed outright on contact with an enemy or the world, so
             // the impact must go through the explosion timer.
@@ -236,7 +235,7 @@ namespace SolreFen.Content
         {
             // Loads the display prefab and adds an ItemDisplay whose renderer infos come from the
             // mod's Utils helper, so the base game can render the attached model.
-            ItemBodyModelPrefab = ZalriTec.mainAssetBundle.LoadAsset<GameObject>("DisplayPie");
+            ItemBodyModelPrefab = RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayPie");
             ItemDisplay itemDisplay = ItemBodyModelPrefab.AddComponent<ItemDisplay>();
             itemDisplay.rendererInfos = Utils.ItemDisplaySetup(ItemBodyModelPrefab);
 

@@ -684,4 +684,30 @@ namespace SolreFen.Content
             }
         }
     }
+    /// <summary>
+    /// The bident's return flight: the twin of TridentOrb, with the bident's effect and ready buff.
+    /// </summary>
+    public class BidentOrb : Orb
+    {
+        public override void Begin()
+        {
+            duration = distanceToTarget / 30f;
+            if (duration <= 0.5f) duration = 0.5f;
+            EffectData effectData = new EffectData
+            {
+                origin = origin,
+                genericFloat = duration
+            };
+            effectData.SetHurtBoxReference(target);
+            EffectManager.SpawnEffect(Bident.orbEffect, effectData, true);
+        }
+
+        public override void OnArrival()
+        {
+            if (target && target.healthComponent && target.healthComponent.body)
+            {
+                target.healthComponent.body.AddBuff(Bident.bidentReadyBuff);
+            }
+        }
+    }
 }

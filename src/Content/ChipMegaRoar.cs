@@ -8,7 +8,6 @@
 using EntityStates;
 using EntityStates.BeetleMonster;
 using RoR2;
-using RoR2.Skills;
 using UnityEngine;
 using SolreFen.Modules;
 

@@ -7,14 +7,11 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using static RoR2.BuffCatalog;
-using SolreFen.Modules.Components;
 using System;
 using SolreFen.Components;
 using BepInEx.Configuration;
 using SolreFen.Modules;
 using System.Runtime.CompilerServices;
-using static SolreFen.Modules.ItemUnlockables;
-using SolreFen.Achievements;
 
 namespace SolreFen.Content 
 {

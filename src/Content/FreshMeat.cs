@@ -13,7 +13,6 @@ using RoR2;
 using System;
 using UnityEngine;
 using UnityEngine.Networking;
-using static RoR2.MasterSpawnSlotController;
 using SolreFen.Modules;
 using SolreFen.Content;
 using BepInEx.Configuration;

@@ -8,8 +8,6 @@ using UnityEngine.Rendering.PostProcessing;
 using SolreFen.Modules;
 using RoR2.Orbs;
 using UnityEngine.Networking;
-using RoR2.Networking;
-using static RoR2.Networking.GameNetworkManager;
 
 namespace SolreFen.Content
 {

@@ -8,7 +8,6 @@
  * CreateItemDisplayRules places the apple model on each supported character.
  */
 using BepInEx.Configuration;
-using EntityStates.NullifierMonster;
 using R2API;
 using R2API.Networking;
 using R2API.Networking.Interfaces;

@@ -13,7 +13,6 @@ using UnityEngine.Networking;
 using RoR2;
 using SolreFen.Modules;
 using R2API;
-using static RoR2.CameraTargetParams;
 using RoR2.Projectile;
 using BepInEx.Configuration;
 using R2API.Utils;

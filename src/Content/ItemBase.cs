@@ -23,6 +23,11 @@ namespace SolreFen.Content
     {
         public static T instance { get; private set; }
 
+        /// <summary>
+        /// Whether ValidateItem found the item enabled; false before that and for disabled items.
+        /// </summary>
+        public static bool enabled => instance != null && Plugin.ItemStatusDictionary.TryGetValue(instance, out bool status) && status;
+
         public ItemBase()
         {
             // A second construction of the same T throws, so `instance` always refers to the first
@@ -64,6 +69,8 @@ namespace SolreFen.Content
         public abstract ItemDisplayRuleDict CreateItemDisplayRules();
 
         public abstract void Hooks();
+
+        public virtual void AddBehavior(ref CharacterBody body, int stack) { }
 
         /// <summary>
         /// These token strings must match the ones CreateItem assigns to the ItemDef, including the
@@ -182,6 +189,24 @@ namespace SolreFen.Content
                     }
                 });
             }
+        }
+
+        /// <summary>
+        /// Hooked on ContagiousItemManager.Init. Each enabled item whose CorruptsItem names another
+        /// enabled item's ItemLangTokenName becomes the void form of that item.
+        /// </summary>
+        public static void RegisterVoidPairings(On.RoR2.Items.ContagiousItemManager.orig_Init orig)
+        {
+            foreach (ItemBase item in Plugin.instance.Items)
+            {
+                if (string.IsNullOrEmpty(item.CorruptsItem)) continue;
+                ItemBase corrupted = Plugin.instance.Items.FirstOrDefault(x => x.ItemLangTokenName == item.CorruptsItem);
+                if (corrupted == null) continue;
+                ItemDef.Pair pair = new ItemDef.Pair { itemDef1 = corrupted.ItemDef, itemDef2 = item.ItemDef };
+                ItemCatalog.itemRelationships.TryGetValue(DLC1Content.ItemRelationshipTypes.ContagiousItem, out ItemDef.Pair[] pairs);
+                ItemCatalog.itemRelationships[DLC1Content.ItemRelationshipTypes.ContagiousItem] = (pairs ?? new ItemDef.Pair[0]).Append(pair).ToArray();
+            }
+            orig();
         }
 
         /// <summary>

@@ -7,7 +7,6 @@
 using RoR2;
 using UnityEngine;
 using EntityStates;
-using HG;
 using R2API.Utils;
 
 namespace SolreFen.Content

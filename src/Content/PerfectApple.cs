@@ -8,7 +8,6 @@
  * prefab, because the pickup copies a reference to that effect.
  */
 using BepInEx.Configuration;
-using HG;
 using R2API;
 using R2API.Networking;
 using R2API.Networking.Interfaces;

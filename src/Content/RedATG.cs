@@ -9,7 +9,6 @@
  */
 using BepInEx.Configuration;
 using HarmonyLib;
-using On.RoR2.Orbs;
 using RoR2;
 using RoR2.Orbs;
 using RoR2.Items;
@@ -19,10 +18,8 @@ using SolreFen.Modules;
 using static R2API.RecalculateStatsAPI;
 using RoR2.ExpansionManagement;
 using RoR2.ContentManagement;
-using RoR2.CharacterSpeech;
 using UnityEngine.Networking;
 using UnityEngine.AddressableAssets;
-using static RoR2.DLC1Content.Elites;
 
 namespace SolreFen.Content
 {
@@ -63,7 +60,7 @@ namespace SolreFen.Content
         /// LoadAsset looks the sprite up by name in the shared bundle and returns null if no asset
         /// has that name.
         /// </summary>
-        public override Sprite ItemIcon => ZalriTec.mainAssetBundle.LoadAsset<Sprite>("texRedATGIcon");
+        public override Sprite ItemIcon => RobAssets.mainAssetBundle.LoadAsset<Sprite>("texRedATGIcon");
 
         /// <summary>
         /// Hooks runs last, after CreateItem. The damage hook reads instance.ItemDef, so the item

@@ -26,8 +26,8 @@ namespace SolreFen.Content
 
         public override string CorruptsItem => "";
 
-        public override GameObject ItemModel => SolreFen.Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("mdlTimeGear");
-        public override Sprite ItemIcon => SolreFen.Modules.ZalriTec.mainAssetBundle.LoadAsset<Sprite>("texTimeGearIcon");
+        public override GameObject ItemModel => SolreFen.Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("mdlTimeGear");
+        public override Sprite ItemIcon => SolreFen.Modules.RobAssets.mainAssetBundle.LoadAsset<Sprite>("texTimeGearIcon");
 
         public static GameObject ItemBodyModelPrefab;
 
@@ -52,11 +52,11 @@ namespace SolreFen.Content
             timeGearMat2 = UnityEngine.GameObject.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/EliteIce/matEliteIcePickup.mat").WaitForCompletion());
 
             //Effect Assets
-            activationEffect = SolreFen.Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("TimeGearActivation");
+            activationEffect = SolreFen.Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("TimeGearActivation");
 
             // Runs before the gear materials are assigned below, so those assignments are the
             // materials the gear meshes end up with.
-            SolreFen.Modules.ZalriTec.ConvertAllRenderersToHopooShader(activationEffect, 0f);
+            SolreFen.Modules.RobAssets.ConvertAllRenderersToHopooShader(activationEffect, 0f);
             activationEffect.AddComponent<TimeGearEffect>();
 
             activationEffect.transform.Find("Model/meshTimeGear").GetComponent<MeshRenderer>().material = timeGearMat1;
@@ -92,7 +92,7 @@ namespace SolreFen.Content
 
 
             //Freeze Wave
-            radiusEffect = SolreFen.Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("TimeGearRadius");
+            radiusEffect = SolreFen.Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("TimeGearRadius");
 
             //Area Indicator Particle
             Material particles2Mat = UnityEngine.GameObject.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/RadarTower/matRadarTowerAreaIndicator.mat").WaitForCompletion());
@@ -172,7 +172,7 @@ namespace SolreFen.Content
         {
             // The same two materials are applied to the pickup model and to the body display
             // prefab, so both match the activation effect.
-            ItemBodyModelPrefab = SolreFen.Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("DisplayTimeGear");
+            ItemBodyModelPrefab = SolreFen.Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayTimeGear");
             ItemModel.transform.Find("meshTimeGear").GetComponent<MeshRenderer>().material = timeGearMat1;
             ItemModel.transform.Find("meshTimeGear/ meshTimeGear.001").GetComponent<MeshRenderer>().material = timeGearMat2;
             ItemBodyModelPrefab.transform.Find("meshTimeGear").GetComponent<MeshRenderer>().material = timeGearMat1;

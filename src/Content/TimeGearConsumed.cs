@@ -8,7 +8,6 @@
  */
 using RoR2;
 using UnityEngine;
-using HG;
 using UnityEngine.AddressableAssets;
 using R2API;
 using BepInEx.Configuration;

@@ -10,9 +10,7 @@ using UnityEngine;
 using R2API.Networking.Interfaces;
 using R2API.Networking;
 using UnityEngine.Networking;
-using RoR2.Networking;
 using RoR2.UI;
-using RoR2.HudOverlay;
 using EntityStates;
 using UnityEngine.AddressableAssets;
 

@@ -1,9 +1,7 @@
 using BepInEx.Configuration;
-using HG;
 using SolreFen.Components;
 using SolreFen.Modules;
 using R2API;
-using SolreFen.Items;
 using RoR2;
 using RoR2.Orbs;
 using RoR2.Projectile;
@@ -33,9 +31,9 @@ namespace SolreFen.Content
 
         public override string CorruptsItem => "";
 
-        public override GameObject ItemModel => ZalriTec.mainAssetBundle.LoadAsset<GameObject>("mdlTrident");
+        public override GameObject ItemModel => RobAssets.mainAssetBundle.LoadAsset<GameObject>("mdlTrident");
 
-        public override Sprite ItemIcon => ZalriTec.mainAssetBundle.LoadAsset<Sprite>("texTridentIcon");
+        public override Sprite ItemIcon => RobAssets.mainAssetBundle.LoadAsset<Sprite>("texTridentIcon");
 
         public static GameObject ItemBodyModelPrefab;
         public static GameObject tridentProjectile;
@@ -112,7 +110,7 @@ namespace SolreFen.Content
             itemModelObject.transform.localPosition = new Vector3(0f, 0f,-1.5f);
             itemModelObject.transform.localRotation = Quaternion.Euler(new Vector3(0f, 0f, 90f));
             itemModelObject.transform.localScale = Vector3.one * 4;
-            ZalriTec.AddNewEffectDef(orbEffect);
+            RobAssets.AddNewEffectDef(orbEffect);
         }
 
         private void CreateBuffs()
@@ -146,7 +144,7 @@ namespace SolreFen.Content
                 tridentProjectileImpactEffect.AddComponent<PlaySoundOnAwake>().soundString = "Play_env_meridian_lunarStorm_bolt_strike";
                 // The configured sound string is passed when registering the effect; the
                 // description says a blank value plays no impact sound.
-                ZalriTec.AddNewEffectDef(tridentProjectileImpactEffect, impactSoundString.Value);
+                RobAssets.AddNewEffectDef(tridentProjectileImpactEffect, impactSoundString.Value);
             }
             else
             {
@@ -154,7 +152,7 @@ namespace SolreFen.Content
                 tridentProjectileImpactEffect.AddComponent<PlaySoundOnAwake>().soundString = "sfx_rob_trident_impact";
                 // With the lightning effect off, the impact sound is fixed and the configured
                 // string is not used.
-                ZalriTec.AddNewEffectDef(tridentProjectileImpactEffect, "sfx_rob_trident_impact");
+                RobAssets.AddNewEffectDef(tridentProjectileImpactEffect, "sfx_rob_trident_impact");
             }
 
 
@@ -165,7 +163,7 @@ namespace SolreFen.Content
             tridentReturnEffect.transform.Find("Visual, Consumed/PulseEffect, Ring (1)").gameObject.GetComponent<ParticleSystemRenderer>().material = mat;
             tridentReturnEffect.transform.Find("Visual, Consumed/PulseEffect, Backdrop").gameObject.SetActive(false);
             tridentReturnEffect.transform.Find("Visual, Consumed/PulseEffect, Slash").gameObject.SetActive(false);
-            ZalriTec.AddNewEffectDef(tridentReturnEffect);
+            RobAssets.AddNewEffectDef(tridentReturnEffect);
 
 
             // Cloned from a grenade so it keeps the grenade's impact-explosion and timing
@@ -179,10 +177,10 @@ namespace SolreFen.Content
             ProjectileSimple projectileSimple = tridentProjectile.GetComponent<ProjectileSimple>();
             ProjectileImpactExplosion impactExplosion = tridentProjectile.GetComponent<ProjectileImpactExplosion>();
             impactExplosion.blastRadius = 2f;
-            GameObject ghostPrefab = PrefabAPI.InstantiateClone(ZalriTec.mainAssetBundle.LoadAsset<GameObject>("TridentGhost"), "RobTridentGhost", false);
+            GameObject ghostPrefab = PrefabAPI.InstantiateClone(RobAssets.mainAssetBundle.LoadAsset<GameObject>("TridentGhost"), "RobTridentGhost", false);
             ghostPrefab.AddComponent<ProjectileGhostController>();
             ghostPrefab.AddComponent<PlaySoundOnAwake>().soundString = "sfx_rob_trident_throw";
-            ZalriTec.ConvertAllRenderersToHopooShader(ghostPrefab);
+            RobAssets.ConvertAllRenderersToHopooShader(ghostPrefab);
             Helpers.SetGhostPrefab(projectileController, ghostPrefab);
             Material golden = Addressables.LoadAssetAsync<Material>("RoR2/DLC1/GoldOnHurt/matGoldOrbTrail.mat").WaitForCompletion();
             foreach (TrailRenderer _trail in ghostPrefab.GetComponentsInChildren<TrailRenderer>())
@@ -235,7 +233,7 @@ namespace SolreFen.Content
         {
             // ItemBodyModelPrefab is first assigned here and is also used by CreateVisuals for the
             // orb model.
-            ItemBodyModelPrefab = ZalriTec.mainAssetBundle.LoadAsset<GameObject>("DisplayTrident");
+            ItemBodyModelPrefab = RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayTrident");
             ItemDisplay itemDisplay = ItemBodyModelPrefab.AddComponent<ItemDisplay>();
             itemDisplay.rendererInfos = Modules.Utils.ItemDisplaySetup(ItemBodyModelPrefab);
             // Every display rule below shares this one prefab, so components added here show on

@@ -10,7 +10,7 @@ namespace SolreFen.Modules
         /// This creates, fills and registers a BuffDef through ContentAddition. The def is returned
         /// so callers keep the only reference.
         /// </summary>
-        internal static BuffDef AddNewBuff(string buffName, Sprite buffIcon, Color buffColor, bool canStack, bool isDebuff, bool isHidden = false)
+        internal static BuffDef AddNewBuff(string buffName, Sprite buffIcon, Color buffColor, bool canStack, bool isDebuff, bool isHidden = false, bool isCooldown = false)
         {
             BuffDef buffDef = ScriptableObject.CreateInstance<BuffDef>();
 
@@ -21,6 +21,7 @@ namespace SolreFen.Modules
             buffDef.eliteDef = null;
             buffDef.iconSprite = buffIcon;
             buffDef.isHidden = isHidden;
+            buffDef.isCooldown = isCooldown;
 
             ContentAddition.AddBuffDef(buffDef);
             return buffDef;

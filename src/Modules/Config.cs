@@ -5,7 +5,6 @@ using RiskOfOptions.Options;
 using RiskOfOptions.OptionConfigs;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using static UnityEngine.Events.UnityEvent;
 
 namespace SolreFen.Modules
 {
@@ -22,9 +21,9 @@ namespace SolreFen.Modules
         public static BepInEx.Configuration.ConfigFile myConfig;
         public static void Init()
         {
-            // The icon is loaded from ZalriTec.mainAssetBundle, so ZalriTec.PopulateAssets must have
+            // The icon is loaded from RobAssets.mainAssetBundle, so RobAssets.PopulateAssets must have
             // run first.
-            InitROO(ZalriTec.mainAssetBundle.LoadAsset<Sprite>("texChipIcon"), "sup.");
+            InitROO(RobAssets.mainAssetBundle.LoadAsset<Sprite>("texChipIcon"), "sup.");
             //General
             enableAncientWispCompat = BindAndOptions("01 - General", "Enable Ancient Wisp Compat", true, "If true, Legendary Spark will be boss tier and drop from Moffein's Ancient Wisp if that mod is installed. Otherwise it will be a standard red item.", true);
             enableStageOneAncientWispCompat = BindAndOptions("01 - General", "Enable Stage One Ancient Wisp Compat", true, "If true, Legendary Spark will be nerfed to drop only two bolts if StageOneAncientWisp is installed.", true);

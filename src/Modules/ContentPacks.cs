@@ -29,7 +29,7 @@ namespace SolreFen.Modules
             this.contentPack.identifier = this.identifier;
             // This takes a snapshot of the recipe list at load time. Recipes added after this are
             // not in the pack.
-            contentPack.craftableDefs.Add(ZalriTec.craftableDefs.ToArray());
+            contentPack.craftableDefs.Add(RobAssets.craftableDefs.ToArray());
             args.ReportProgress(1f);
             yield break;
         }
