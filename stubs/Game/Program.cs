@@ -93,6 +93,9 @@ namespace Game
                 Console.WriteLine($"  {Language.GetString(item.nameToken)} [{item.name}] tier {item.tier}" + (item.tags.Length > 0 ? " tags " + string.Join(",", item.tags) : ""));
         }
 
+        /// <summary>The language text of a token, else the given name.</summary>
+        static string Name(string token, string name) => Language.english.ContainsKey(token ?? "") ? Language.GetString(token) : name;
+
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         static CharacterBody Body(string name) =>
@@ -208,7 +211,7 @@ namespace Game
                         {
                             terminal.GenerateNewPickupServer(false);
                             var def = PickupCatalog.GetPickupDef(terminal.pickupIndex);
-                            string key = def == null ? "nothing" : Language.GetString(def.nameToken);
+                            string key = def == null ? "nothing" : Name(def.nameToken, ItemCatalog.GetItemDef(def.itemIndex)?.name);
                             counts[key] = counts.GetValueOrDefault(key) + 1;
                         }
                         UnityEngine.Object.Destroy(terminal.gameObject);

@@ -10,6 +10,12 @@ namespace RiskOfOptions
 {
     public static class ModSettingsManager
     {
+        /// <summary>Without the plug-in installed its assembly is missing, so the first use fails.</summary>
+        static ModSettingsManager()
+        {
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
+                throw new System.IO.FileNotFoundException("Could not load the options plug-in: it is not installed");
+        }
         public static readonly List<BaseOption> options = new();
         public static Sprite icon;
         public static string description;

@@ -44,7 +44,7 @@ namespace RoR2
             SetPickupIndex(chosen, newHidden);
         }
 
-        static PickupIndex PickFrom(List<PickupIndex> list) => list.Count == 0 ? PickupIndex.none : list[UnityEngine.Random.Range(0, list.Count)];
+        PickupIndex PickFrom(List<PickupIndex> list) => list.Count == 0 ? PickupIndex.none : list[UnityEngine.Random.Range(0, list.Count)];
 
         public void SetPickupIndex(PickupIndex newPickupIndex, bool newHidden = false)
         {
