@@ -88,6 +88,6 @@ namespace MonoMod.Cil
         }
 
         static bool Same(ParameterInfo[] ps, MethodReference m) =>
-            ps.Length == m.Parameters.Count && ps.Zip(m.Parameters).All(z => z.First.ParameterType.Name == z.Second.ParameterType.Name.Split('`')[0] + (z.Second.ParameterType.Name.Contains('`') ? "`" + z.Second.ParameterType.Name.Split('`')[1] : ""));
+            ps.Length == m.Parameters.Count && ps.Zip(m.Parameters).All(z => z.Second.ParameterType.ContainsGenericParameter || z.First.ParameterType == Resolve(z.Second.ParameterType));
     }
 }
