@@ -98,8 +98,11 @@ namespace Game
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+        /// <summary>A body spawned under that name, else a live body the game named so (an ally it summoned).</summary>
         static CharacterBody Body(string name) =>
-            bodies.TryGetValue(name, out var b) && b ? b : throw new KeyNotFoundException($"no body named {name}");
+            bodies.TryGetValue(name, out var b) && b ? b
+            : UnityEngine.Object.FindObjectsOfType<CharacterBody>().FirstOrDefault(x => x.GetDisplayName().Equals(name, StringComparison.OrdinalIgnoreCase))
+            ?? throw new KeyNotFoundException($"no body named {name}");
 
         static ItemDef Item(string name) =>
             ItemCatalog.allItemDefs.FirstOrDefault(d => d.name.Equals(name, StringComparison.OrdinalIgnoreCase) || Language.GetString(d.nameToken).Replace(" ", "").Equals(name, StringComparison.OrdinalIgnoreCase))
@@ -122,9 +125,9 @@ namespace Game
                         var team = Enum.Parse<TeamIndex>(a[3], true);
                         var pos = a.Length >= 7 ? new Vector3(F(a[4]), F(a[5]), F(a[6])) : Vector3.zero;
                         var masterObject = new GameObject(a[1] + "Master");
-                        var master = masterObject.AddComponent<CharacterMaster>();
                         masterObject.AddComponent<Inventory>();
-                        if (team == TeamIndex.Player) masterObject.AddComponent<PlayerCharacterMasterController>();
+                        var master = masterObject.AddComponent<CharacterMaster>();
+                        if (team == TeamIndex.Player) { masterObject.AddComponent<PlayerCharacterMasterController>(); master.destroyOnBodyDeath = false; }
                         master.teamIndex = team;
                         master.bodyPrefab = Addressables.LoadAssetAsync<GameObject>(address).WaitForCompletion();
                         var body = master.SpawnBody(pos, Quaternion.identity);
@@ -256,6 +259,10 @@ namespace Game
             Console.WriteLine("  buffs: " + string.Join(", ", b.ActiveBuffs().Select(x => $"{BuffCatalog.GetBuffDef(x).name} x{b.GetBuffCount(x)}")));
             Console.WriteLine("  items: " + (b.inventory ? string.Join(", ", b.inventory.Items().Select(x => $"{Language.GetString(x.def.nameToken)} x{x.count}")) : ""));
             Console.WriteLine("  behaviours: " + string.Join(", ", b.GetComponents<MonoBehaviour>().Where(m => m.GetType().Namespace?.StartsWith("SolreFen") == true).Select(m => m.GetType().Name)));
+            var model = b.modelLocator ? b.modelLocator.modelTransform : null;
+            if (!model) return;
+            var displays = model.GetComponentsInChildren<ItemDisplay>(true).Select(d => d.name + string.Concat(d.transform.Cast<Transform>().Select(c => $" [{c.name} {(c.gameObject.activeSelf ? "shown" : "hidden")}]")));
+            Console.WriteLine($"  model {model.name}, scale {model.localScale}, displays: {string.Join(", ", displays)}");
         }
 
         const string Help = @"commands:

@@ -37,6 +37,25 @@ namespace R2API
     public static class ItemAPI
     {
         public static readonly List<CustomItem> items = new();
+        static ItemAPI() => ContentManager.onContentPacksAssigned += _ => AddDisplayRules();
+
+        /// <summary>Each body's model gets the items' rules listed under its model's or its body's name.</summary>
+        static void AddDisplayRules()
+        {
+            foreach (var bodyPrefab in BodyCatalog.bodyPrefabs)
+            {
+                var modelTransform = bodyPrefab.GetComponent<ModelLocator>()?.modelTransform;
+                var model = modelTransform ? modelTransform.GetComponent<CharacterModel>() : null;
+                if (!model) continue;
+                foreach (var item in items)
+                {
+                    var rules = item.ItemDisplayRules?.Dictionary.GetValueOrDefault(model.name) ?? item.ItemDisplayRules?.Dictionary.GetValueOrDefault(bodyPrefab.name);
+                    if (rules == null || rules.Length == 0) continue;
+                    if (!model.itemDisplayRuleSet) model.itemDisplayRuleSet = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
+                    model.itemDisplayRuleSet.keyAssetRuleGroups.Add((item.ItemDef, rules));
+                }
+            }
+        }
         public static bool Add(CustomItem item)
         {
             ContentAddition.pack.itemDefs.Add(new[] { item.ItemDef });

@@ -299,7 +299,13 @@ namespace RoR2
 
         public void OnInventoryChanged()
         {
-            On.RoR2.CharacterBody.orig_OnInventoryChanged orig = s => { Items.BaseItemBodyBehavior.UpdateBodyItemBehaviorStacks(s); s.RecalculateStats(); };
+            On.RoR2.CharacterBody.orig_OnInventoryChanged orig = s =>
+            {
+                Items.BaseItemBodyBehavior.UpdateBodyItemBehaviorStacks(s);
+                s.RecalculateStats();
+                var model = s.modelLocator && s.modelLocator.modelTransform ? s.modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
+                if (model) model.UpdateItemDisplay(s.inventory);
+            };
             foreach (var h in On.RoR2.CharacterBody.onInventoryChanged) { var inner = orig; orig = s => h(inner, s); }
             orig(this);
         }
@@ -377,6 +383,7 @@ namespace RoR2
         internal void OnDeath()
         {
             var esm = EntityStateMachine.FindByCustomName(gameObject, "Body");
+            if (master && master.destroyOnBodyDeath) Destroy(master.gameObject);
             Destroy(gameObject);
         }
 
@@ -442,6 +449,7 @@ namespace RoR2
     {
         public GameObject bodyPrefab;
         public TeamIndex teamIndex;
+        public bool destroyOnBodyDeath = true;
         GameObject bodyInstance;
         public Inventory inventory => GetComponent<Inventory>();
         public GameObject bodyInstanceObject => bodyInstance;
@@ -535,9 +543,46 @@ namespace RoR2
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public int invisibilityCount;
+        Dictionary<ItemIndex, List<GameObject>> itemDisplays = new();
+        void Awake() => itemDisplays = new();
+
+        /// <summary>Puts on the model, by its rule set, the displays of the items the inventory
+        /// holds (each parented prefab under its named child) and takes off those it no longer holds.</summary>
+        public void UpdateItemDisplay(Inventory inventory)
+        {
+            foreach (var (item, displays) in itemDisplays.ToList())
+                if (!inventory || inventory.GetItemCount(ItemCatalog.GetItemDef(item)) <= 0)
+                {
+                    foreach (var d in displays) Destroy(d);
+                    itemDisplays.Remove(item);
+                }
+            if (!inventory || !itemDisplayRuleSet) return;
+            var childLocator = GetComponent<ChildLocator>();
+            foreach (var (def, _) in inventory.Items())
+            {
+                if (itemDisplays.ContainsKey(def.itemIndex)) continue;
+                var displays = itemDisplays[def.itemIndex] = new List<GameObject>();
+                foreach (var rule in itemDisplayRuleSet.GetItemDisplayRuleGroup(def.itemIndex))
+                {
+                    var parent = childLocator ? childLocator.FindChild(rule.childName) : null;
+                    if (rule.ruleType != ItemDisplayRuleType.ParentedPrefab || !rule.followerPrefab || !parent) continue;
+                    var d = Instantiate(rule.followerPrefab, parent);
+                    d.transform.localPosition = rule.localPos;
+                    d.transform.localRotation = Quaternion.Euler(rule.localAngles);
+                    d.transform.localScale = rule.localScale;
+                    displays.Add(d);
+                }
+            }
+        }
     }
 
-    public class ItemDisplayRuleSet : ScriptableObject { }
+    /// <summary>A model's display rules, one group of rules per item.</summary>
+    public class ItemDisplayRuleSet : ScriptableObject
+    {
+        public readonly List<(ItemDef keyAsset, ItemDisplayRule[] rules)> keyAssetRuleGroups = new();
+        public ItemDisplayRule[] GetItemDisplayRuleGroup(ItemIndex item) =>
+            keyAssetRuleGroups.Where(g => g.keyAsset && g.keyAsset.itemIndex == item).SelectMany(g => g.rules).ToArray();
+    }
 
     public class ItemDisplay : MonoBehaviour
     {

@@ -279,6 +279,7 @@ namespace RoR2.ContentManagement
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
         public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
         public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+        public static event Action<ReadOnlyContentPack[]> onContentPacksAssigned;
 
         public static ReadOnlyContentPack[] allLoadedContentPacks { get; private set; } = Array.Empty<ReadOnlyContentPack>();
 
@@ -312,6 +313,7 @@ namespace RoR2.ContentManagement
             MasterCatalog.masterPrefabs = packs.SelectMany(p => p.masterPrefabs).Distinct().ToArray();
             EntityStateCatalog.stateTypes = packs.SelectMany(p => p.entityStateTypes).Distinct().ToArray();
             PickupCatalog.Build();
+            onContentPacksAssigned?.Invoke(allLoadedContentPacks);
             Items.ContagiousItemManager.Init();
         }
     }

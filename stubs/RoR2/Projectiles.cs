@@ -266,9 +266,33 @@ namespace RoR2.Orbs
         }
     }
 
+    /// <summary>Flies from the effect data's origin to its hurt box over its duration (the
+    /// generic float), then plays its end effect there and goes away.</summary>
     public class OrbEffect : MonoBehaviour
     {
         public GameObject endEffect;
         public float endEffectScale = 1f;
+        Vector3 start;
+        Transform target;
+        float duration, age;
+
+        void Start()
+        {
+            var data = GetComponent<EffectComponent>()?.effectData;
+            if (data == null) return;
+            start = data.origin;
+            duration = data.genericFloat;
+            target = data.hurtBoxReference ? data.hurtBoxReference.transform : null;
+        }
+
+        void FixedUpdate()
+        {
+            age += Time.fixedDeltaTime;
+            var end = target ? target.position : start;
+            transform.position = Vector3.Lerp(start, end, duration > 0f ? Mathf.Clamp01(age / duration) : 1f);
+            if (age < duration - 1e-4f) return;
+            if (endEffect) EffectManager.SpawnEffect(endEffect, new EffectData { origin = end, scale = endEffectScale }, false);
+            Destroy(gameObject);
+        }
     }
 }

@@ -27,6 +27,7 @@ namespace UnityEngine
             _parent?.children.Remove(this);
             _parent = p;
             p?.children.Add(this);
+            if (p != null) World.RemoveRoot(gameObject); else if (gameObject.inWorld) World.Add(gameObject);
             if (p != null && p.gameObject.inWorld && !gameObject.inWorld) World.Adopt(gameObject);
             if (worldPositionStays) { position = pos; rotation = rot; }
         }

@@ -26,6 +26,7 @@ namespace UnityEngine
         public static IEnumerable<GameObject> Roots => roots.Where(g => g);
 
         internal static void Add(GameObject g) { if (!roots.Contains(g)) roots.Add(g); }
+        internal static void RemoveRoot(GameObject g) => roots.Remove(g);
 
         /// <summary>Empties the scene and resets the clock, for a fresh start.</summary>
         public static void Reset()
@@ -104,14 +105,17 @@ namespace UnityEngine
             if (!obj) return;
             if (obj is GameObject g)
             {
-                foreach (var x in g.SelfAndDescendants(true).Reverse().ToList())
-                {
+                // Every behaviour is disabled, then every one destroyed, and only then do the
+                // objects test false: in OnDisable/OnDestroy the others are still there.
+                var all = g.SelfAndDescendants(true).Reverse().ToList();
+                foreach (var x in all)
                     foreach (var b in x.components.OfType<MonoBehaviour>().ToArray())
-                    {
                         if (x.inWorld && b.awoken && b.enabled && x.activeInHierarchy) Call(b, "OnDisable");
+                foreach (var x in all)
+                    foreach (var b in x.components.OfType<MonoBehaviour>().ToArray())
                         if (x.inWorld && b.awoken) Call(b, "OnDestroy");
-                        b.destroyed = true;
-                    }
+                foreach (var x in all)
+                {
                     foreach (var c in x.components) c.destroyed = true;
                     x.destroyed = true;
                 }
