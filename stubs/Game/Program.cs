@@ -281,7 +281,7 @@ namespace Game
   roll TERMINALNAME TIER N                 roll a shop terminal (a Duplicator when its name says so)
   recipes / options / expansion / items
   seed N                                   the random seed
-  show NAME / objects
+  show NAME / objects                      a body (a summoned ally by its name, e.g. Chip) / the world's objects
   quit";
     }
 }
