@@ -237,7 +237,12 @@ namespace Game
                     Show(Body(a[1]));
                     break;
                 case "objects":
-                    foreach (var g in World.Roots) Console.WriteLine($"  {g.name} at {g.transform.position}{(g.activeSelf ? "" : " (inactive)")}");
+                    foreach (var g in World.Roots)
+                    {
+                        Console.WriteLine($"  {g.name} at {g.transform.position}{(g.activeSelf ? "" : " (inactive)")}");
+                        foreach (var t in g.GetComponentsInChildren<Transform>(true).Skip(1).Where(t => t.name.EndsWith("(Clone)")))
+                            Console.WriteLine($"    {t.name} in {g.name} at {t.position}");
+                    }
                     break;
                 default:
                     throw new ArgumentException($"unknown command {a[0]}");
@@ -271,7 +276,7 @@ namespace Game
   roll TERMINALNAME TIER N                 roll a shop terminal (a Duplicator when its name says so)
   recipes / options / expansion / items
   seed N                                   the random seed
-  show NAME / objects
+  show NAME / objects                      a body / the objects in the world (copies placed inside one under it)
   quit";
     }
 }
