@@ -119,8 +119,8 @@ namespace Game
                         var team = Enum.Parse<TeamIndex>(a[3], true);
                         var pos = a.Length >= 7 ? new Vector3(F(a[4]), F(a[5]), F(a[6])) : Vector3.zero;
                         var masterObject = new GameObject(a[1] + "Master");
-                        var master = masterObject.AddComponent<CharacterMaster>();
                         masterObject.AddComponent<Inventory>();
+                        var master = masterObject.AddComponent<CharacterMaster>();
                         if (team == TeamIndex.Player) masterObject.AddComponent<PlayerCharacterMasterController>();
                         master.teamIndex = team;
                         master.bodyPrefab = Addressables.LoadAssetAsync<GameObject>(address).WaitForCompletion();
@@ -177,8 +177,10 @@ namespace Game
                     break;
                 case "fly":
                     Body(a[1]).characterMotor.isGrounded = false;
+                    Body(a[1]).characterMotor.isFlying = true;
                     break;
                 case "land":
+                    Body(a[1]).characterMotor.isFlying = false;
                     Body(a[1]).characterMotor.isGrounded = true;
                     break;
                 case "footstep":
@@ -265,7 +267,7 @@ namespace Game
   step SECONDS                             run the world
   stage                                    start a stage
   primary NAME                             activate the primary skill
-  fly NAME / land NAME / footstep NAME
+  fly NAME / land NAME / footstep NAME     take off and fly / land on the ground / a footstep
   charge PERCENT                           the teleporter's charge
   dotzone OWNER TARGET                     a damage-over-time zone owned by OWNER at TARGET
   roll TERMINALNAME TIER N                 roll a shop terminal (a Duplicator when its name says so)

@@ -362,7 +362,8 @@ namespace RoR2
     {
         public MusicTrackDef track;
         public int priority;
-        void OnEnable() => World.log($"music overridden by {track?.name}");
+        // The music controller picks up active overrides on its next update, after the fields are set.
+        void Start() => World.log($"music overridden by {track?.name} (priority {priority})");
         void OnDisable() => World.log("music override ends");
     }
 
