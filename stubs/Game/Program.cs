@@ -23,6 +23,7 @@ namespace Game
         {
             ["Commando"] = "RoR2/Base/Commando/CommandoBody.prefab",
             ["Beetle"] = "RoR2/Base/Beetle/BeetleBody.prefab",
+            ["AncientWisp"] = "RoR2/Junk/AncientWisp/AncientWispBody.prefab",
         };
         static readonly Dictionary<string, CharacterBody> bodies = new(StringComparer.OrdinalIgnoreCase);
         static BaseUnityPlugin plugin;
@@ -251,12 +252,13 @@ namespace Game
             var esm = EntityStateMachine.FindByCustomName(b.gameObject, "Body");
             if (esm) Console.WriteLine($"  state {esm.state}");
             Console.WriteLine("  buffs: " + string.Join(", ", b.ActiveBuffs().Select(x => $"{BuffCatalog.GetBuffDef(x).name} x{b.GetBuffCount(x)}")));
-            Console.WriteLine("  items: " + (b.inventory ? string.Join(", ", b.inventory.Items().Select(x => $"{Language.GetString(x.def.nameToken)} x{x.count}")) : ""));
+            // Counts as the game reads them, through the inventory's hookable GetItemCount.
+            Console.WriteLine("  items: " + (b.inventory ? string.Join(", ", ItemCatalog.allItemDefs.Select(d => (d, count: b.inventory.GetItemCount(d))).Where(x => x.count > 0).Select(x => $"{Language.GetString(x.d.nameToken)} x{x.count}")) : ""));
             Console.WriteLine("  behaviours: " + string.Join(", ", b.GetComponents<MonoBehaviour>().Where(m => m.GetType().Namespace?.StartsWith("SolreFen") == true).Select(m => m.GetType().Name)));
         }
 
         const string Help = @"commands:
-  spawn NAME Commando|Beetle TEAM [X Y Z]   a body on a team (Player bodies are player-controlled)
+  spawn NAME Commando|Beetle|AncientWisp TEAM [X Y Z]   a body on a team (Player bodies are player-controlled)
   move NAME X Y Z                          put a body somewhere
   give NAME ITEM [COUNT] / remove NAME ITEM [COUNT]
   damage FROM TO AMOUNT [CRIT] [PROC] [TYPE,TYPE|-] [SOURCE]   e.g. damage p e 100 false 1 - Primary

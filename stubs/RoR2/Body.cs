@@ -162,6 +162,7 @@ namespace RoR2
                 killed = true;
                 World.log($"{body.name} dies");
                 GlobalEventManager.instance.OnCharacterDeath(report);
+                if (GetComponent<DeathRewards>()) GetComponent<DeathRewards>().OnKilledServer(report);
                 body.OnDeath();
             }
         }
@@ -582,6 +583,14 @@ namespace RoR2
     {
         public PickupDropTable bossDropTable;
         public Transform bossPickupDisplayTransform;
+
+        /// <summary>A boss body drops a pickup from its boss drop table when it is killed.</summary>
+        public void OnKilledServer(DamageReport report)
+        {
+            if (!bossDropTable) return;
+            var drop = bossDropTable.GenerateDrop(RoR2Application.rng);
+            if (drop.isValid) World.log($"{name} drops {Language.GetString(drop.pickupDef.nameToken)} (boss drop)");
+        }
     }
 }
 

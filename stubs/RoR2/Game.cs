@@ -366,12 +366,24 @@ namespace RoR2
         void OnDisable() => World.log("music override ends");
     }
 
-    public abstract class PickupDropTable : ScriptableObject { }
+    public abstract class PickupDropTable : ScriptableObject { public virtual PickupIndex GenerateDrop(Xoroshiro128Plus rng) => PickupIndex.none; }
     public class ExplicitPickupDropTable : PickupDropTable
     {
         [Serializable] public struct PickupDefEntry { public UnityEngine.Object pickupDef; public float pickupWeight; }
         public PickupDefEntry[] pickupEntries = new PickupDefEntry[0];
         public bool canDropBeReplaced;
+
+        /// <summary>One entry, picked by weight.</summary>
+        public override PickupIndex GenerateDrop(Xoroshiro128Plus rng)
+        {
+            float roll = rng.nextNormalizedFloat * pickupEntries.Sum(e => e.pickupWeight);
+            foreach (var e in pickupEntries)
+            {
+                if ((roll -= e.pickupWeight) > 0f) continue;
+                return e.pickupDef is ItemDef item ? PickupCatalog.FindPickupIndex(item.itemIndex) : e.pickupDef is EquipmentDef equipment ? PickupCatalog.FindPickupIndex(equipment.equipmentIndex) : PickupIndex.none;
+            }
+            return PickupIndex.none;
+        }
     }
 
     public class DestroyOnTimer : MonoBehaviour

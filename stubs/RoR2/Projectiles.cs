@@ -1,6 +1,8 @@
 // Stand-in for the game's projectiles and orbs: a fired projectile carries its owner, team,
 // damage and crit, flies, explodes on impact (blast, impact effect, child projectiles) and goes
-// away; its ghost follows it; orbs arrive after their duration.
+// away; its ghost follows it; a falling one comes to rest on the ground (height 0); missiles home in
+// on their target and hit it; overlap attacks hit what stands in their hit boxes; orbs arrive after
+// their duration.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -68,6 +70,8 @@ namespace RoR2.Projectile
             }
             var pd = p.GetComponent<ProjectileDamage>();
             if (pd) { pd.damage = info.damage; pd.crit = info.crit; pd.force = info.force; pd.damageColorIndex = info.damageColorIndex; if (info.damageTypeOverride.HasValue) pd.damageType = info.damageTypeOverride.Value; }
+            var ptc = p.GetComponent<ProjectileTargetComponent>();
+            if (ptc && info.target) ptc.target = info.target.transform;
             var ps = p.GetComponent<ProjectileSimple>();
             if (ps && info.useSpeedOverride) ps.desiredForwardSpeed = info._speedOverride;
             var pie = p.GetComponent<ProjectileImpactExplosion>();
@@ -133,6 +137,8 @@ namespace RoR2.Projectile
                 if (age == 0f) rb.velocity = transform.forward * desiredForwardSpeed;
                 if (rb.useGravity) rb.velocity += Physics.gravity * Time.fixedDeltaTime;
                 transform.position += rb.velocity * Time.fixedDeltaTime;
+                // The ground is at height 0: a falling projectile comes to rest on it.
+                if (transform.position.y < 0f) { transform.position = new Vector3(transform.position.x, 0f, transform.position.z); rb.velocity = Vector3.zero; }
             }
             else transform.position += transform.forward * desiredForwardSpeed * Time.fixedDeltaTime;
             age += Time.fixedDeltaTime;
@@ -224,7 +230,69 @@ namespace RoR2.Projectile
         }
     }
 
-    public class ProjectileOverlapAttack : MonoBehaviour { public float damageCoefficient = 1f; }
+    /// <summary>Every reset interval hits each body of another team whose core is inside one of its
+    /// hit boxes (boxes of the hit box's scale around it).</summary>
+    public class ProjectileOverlapAttack : MonoBehaviour
+    {
+        public float damageCoefficient = 1f, overlapProcCoefficient = 1f, resetInterval = -1f;
+        float resetTimer;
+        bool fired;
+        void FixedUpdate()
+        {
+            resetTimer -= Time.fixedDeltaTime;
+            if (fired && (resetInterval < 0f || resetTimer > 0f)) return;
+            fired = true; resetTimer = resetInterval;
+            var pc = GetComponent<ProjectileController>();
+            var pd = GetComponent<ProjectileDamage>();
+            var boxes = GetComponent<HitBoxGroup>() ? GetComponent<HitBoxGroup>().hitBoxes : new HitBox[0];
+            var team = TeamComponent.GetObjectTeam(pc ? pc.owner : null);
+            foreach (var h in FindObjectsOfType<HealthComponent>().Where(h => h.alive && h.body && h.body.teamComponent.teamIndex != team && boxes.Any(b => Inside(b.transform, h.body.corePosition))).ToList())
+                h.TakeDamage(new DamageInfo { attacker = pc ? pc.owner : null, inflictor = gameObject, damage = (pd ? pd.damage : 0f) * damageCoefficient, crit = pd && pd.crit, position = h.body.corePosition, procCoefficient = (pc ? pc.procCoefficient : 1f) * overlapProcCoefficient, damageType = pd ? pd.damageType : default, damageColorIndex = pd ? pd.damageColorIndex : default, procChainMask = pc ? pc.procChainMask : default });
+        }
+        static bool Inside(Transform box, Vector3 point)
+        {
+            var local = box.InverseTransformPoint(point); var half = box.lossyScale * 0.5f;
+            return Mathf.Abs(local.x) <= half.x && Mathf.Abs(local.y) <= half.y && Mathf.Abs(local.z) <= half.z;
+        }
+    }
+
+    public class ProjectileTargetComponent : MonoBehaviour { public Transform target; }
+
+    /// <summary>Flies at its speed, turning towards its target, until it dies.</summary>
+    public class MissileController : MonoBehaviour
+    {
+        public float maxVelocity = 25f, deathTimer = 10f;
+        float age;
+        void FixedUpdate()
+        {
+            var target = GetComponent<ProjectileTargetComponent>() ? GetComponent<ProjectileTargetComponent>().target : null;
+            if (target) transform.LookAt(target.GetComponent<CharacterBody>() ? target.GetComponent<CharacterBody>().corePosition : target.position);
+            transform.position += transform.forward * maxVelocity * Time.fixedDeltaTime;
+            age += Time.fixedDeltaTime;
+            if (age >= deathTimer) Destroy(gameObject);
+        }
+    }
+
+    /// <summary>Hits the first body of another team it touches once, with the projectile's damage, then goes
+    /// away; on the ground it just goes away.</summary>
+    public class ProjectileSingleTargetImpact : MonoBehaviour
+    {
+        public GameObject impactEffect;
+        bool done;
+        void FixedUpdate()
+        {
+            if (done) return;
+            var pc = GetComponent<ProjectileController>();
+            var pd = GetComponent<ProjectileDamage>();
+            var team = TeamComponent.GetObjectTeam(pc ? pc.owner : null);
+            var h = FindObjectsOfType<HealthComponent>().FirstOrDefault(h => h.alive && h.body && h.body.teamComponent.teamIndex != team && Vector3.Distance(h.body.corePosition, transform.position) <= 1.5f);
+            if (!h && transform.position.y > 0f) return;
+            done = true;
+            if (impactEffect) EffectManager.SpawnEffect(impactEffect, new EffectData { origin = transform.position }, true);
+            if (h && pd) h.TakeDamage(new DamageInfo { attacker = pc ? pc.owner : null, inflictor = gameObject, damage = pd.damage, crit = pd.crit, position = transform.position, procCoefficient = pc ? pc.procCoefficient : 1f, damageType = pd.damageType, damageColorIndex = pd.damageColorIndex, procChainMask = pc ? pc.procChainMask : default });
+            Destroy(gameObject);
+        }
+    }
     public class ProjectileProximityBeamController : MonoBehaviour { }
 }
 
