@@ -103,7 +103,7 @@ namespace SolreFen.Content
         /// </summary>
         private void ValidateAncientWispCompat()
         {
-            GameObject body = BodyCatalog.FindBodyPrefab("AncientWispBody");
+            GameObject body = BodyCatalog.FindBodyPrefab("ExampleAncientWispBody");
             if (body)
             {
                 DeathRewards comp = body.GetComponent<DeathRewards>();
