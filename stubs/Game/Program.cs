@@ -119,8 +119,8 @@ namespace Game
                         var team = Enum.Parse<TeamIndex>(a[3], true);
                         var pos = a.Length >= 7 ? new Vector3(F(a[4]), F(a[5]), F(a[6])) : Vector3.zero;
                         var masterObject = new GameObject(a[1] + "Master");
-                        var master = masterObject.AddComponent<CharacterMaster>();
                         masterObject.AddComponent<Inventory>();
+                        var master = masterObject.AddComponent<CharacterMaster>();
                         if (team == TeamIndex.Player) masterObject.AddComponent<PlayerCharacterMasterController>();
                         master.teamIndex = team;
                         master.bodyPrefab = Addressables.LoadAssetAsync<GameObject>(address).WaitForCompletion();

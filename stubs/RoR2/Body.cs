@@ -154,6 +154,7 @@ namespace RoR2
                 var ssoh = GetComponent<SetStateOnHurt>();
                 if (ssoh) ssoh.SetStun(1f);
             }
+            if ((damageInfo.damageType.damageType & DamageType.SlowOnHit) != 0) body.AddTimedBuff(RoR2Content.Buffs.Slow60, 1f);
             var report = new DamageReport(damageInfo, this, damage, before);
             UpdateLastHitTime(damage, damageInfo.position, (damageInfo.damageType.damageType & DamageType.Silent) != 0, damageInfo.attacker, false, false);
             GlobalEventManager.instance.OnHitEnemy(damageInfo, gameObject);

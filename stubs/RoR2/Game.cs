@@ -132,6 +132,7 @@ namespace RoR2
         {
             public static BuffDef HiddenInvincibility => Load<BuffDef>("RoR2/Base/Common/bdHiddenInvincibility.asset");
             public static BuffDef Immune => Load<BuffDef>("RoR2/Base/Common/bdImmune.asset");
+            public static BuffDef Slow60 => Load<BuffDef>("RoR2/Base/Common/bdSlow60.asset");
         }
     }
 

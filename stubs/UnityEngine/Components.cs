@@ -222,6 +222,26 @@ namespace UnityEngine
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(ray, out hit, maxDistance, layerMask, q);
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
+
+        /// <summary>Once a fixed step: each trigger sphere tells the behaviours on its object of
+        /// every solid collider of another object that overlaps it (OnTriggerStay).</summary>
+        internal static void Triggers()
+        {
+            var all = Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToArray();
+            foreach (var trigger in all.OfType<SphereCollider>().Where(c => c.isTrigger))
+            {
+                var s = trigger.transform.lossyScale;
+                float reach = trigger.radius * Mathf.Max(s.x, Mathf.Max(s.y, s.z));
+                foreach (var other in all)
+                {
+                    if (other.isTrigger || other.gameObject == trigger.gameObject || !trigger || !other) continue;
+                    float otherReach = other is CapsuleCollider cc ? cc.radius : other is SphereCollider sc ? sc.radius : 0f;
+                    if (Vector3.Distance(trigger.transform.position, other.transform.position) > reach + otherReach) continue;
+                    foreach (var b in trigger.gameObject.GetComponents<MonoBehaviour>())
+                        if (b && b.enabled) World.Call(b, "OnTriggerStay", other);
+                }
+            }
+        }
     }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 

@@ -22,8 +22,8 @@ namespace UnityEngine
         /// <summary>Anything the world wants the person at the console to see.</summary>
         public static Action<string> log = s => Console.WriteLine(s);
 
-        public static IEnumerable<GameObject> Objects => roots.ToArray().Where(g => g).SelectMany(g => g.SelfAndDescendants(true));
-        public static IEnumerable<GameObject> Roots => roots.Where(g => g);
+        public static IEnumerable<GameObject> Objects => roots.ToArray().Where(g => g && g.transform.parent == null).SelectMany(g => g.SelfAndDescendants(true));
+        public static IEnumerable<GameObject> Roots => roots.Where(g => g && g.transform.parent == null);
 
         internal static void Add(GameObject g) { if (!roots.Contains(g)) roots.Add(g); }
 
@@ -153,6 +153,7 @@ namespace UnityEngine
             var live = Objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>().ToList();
             foreach (var b in live) if (Live(b) && b.enabled && !b.started) { b.started = true; Call(b, "Start"); }
             foreach (var b in live) if (Live(b) && b.enabled && b.started) Call(b, "FixedUpdate");
+            Physics.Triggers();
             onFixedStep?.Invoke();
             Time.time += Time.fixedDeltaTime;
             Time.fixedTime = Time.time;
