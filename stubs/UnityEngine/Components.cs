@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's built-in components and assets (renderers, materials, particles,
-// lights, animators, colliders, rigidbodies): plain holders of the values the plug-in sets.
+// lights, animators, colliders, rigidbodies): plain holders of the values the plug-in sets; and
+// the physics queries, with trigger spheres touched by the colliders that come within reach.
 using System;
 using System.Collections.Generic;
 using System.Linq;
