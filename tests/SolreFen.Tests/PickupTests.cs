@@ -69,7 +69,7 @@ namespace SolreFen.Tests
                 "damage p e 10", "damage p e 10", "objects", "move p 0 0 5", "step 0.1", "show p", "objects"));
 
             Assert.Contains("buffs: bdSlow60 x1", After(output, "show p"));
-            Assert.Single(Regex.Matches(After(output, "objects"), @"RobApple\(Clone\) at \(0\.00, 1\.00, 5\.00\)"));
+            Assert.Single(Regex.Matches(After(output, "objects"), @"^  RobApple\(Clone\) at \(0\.00, 1\.00, 5\.00\)", RegexOptions.Multiline));
             var eat = After(output, "step 0.1");
             // 2 apples: 16 + 6% of 110.
             Assert.Contains("p heals 22.6: health 72.6/110", eat);
