@@ -23,6 +23,7 @@ namespace Game
         {
             ["Commando"] = "RoR2/Base/Commando/CommandoBody.prefab",
             ["Beetle"] = "RoR2/Base/Beetle/BeetleBody.prefab",
+            ["AncientWisp"] = "RoR2/Junk/AncientWisp/AncientWispBody.prefab",
         };
         static readonly Dictionary<string, CharacterBody> bodies = new(StringComparer.OrdinalIgnoreCase);
         static BaseUnityPlugin plugin;
@@ -183,8 +184,10 @@ namespace Game
                     break;
                 case "fly":
                     Body(a[1]).characterMotor.isGrounded = false;
+                    Body(a[1]).characterMotor.isFlying = true;
                     break;
                 case "land":
+                    Body(a[1]).characterMotor.isFlying = false;
                     Body(a[1]).characterMotor.isGrounded = true;
                     break;
                 case "footstep":
@@ -243,7 +246,12 @@ namespace Game
                     Show(Body(a[1]));
                     break;
                 case "objects":
-                    foreach (var g in World.Roots) Console.WriteLine($"  {g.name} at {g.transform.position}{(g.activeSelf ? "" : " (inactive)")}");
+                    foreach (var g in World.Roots)
+                    {
+                        Console.WriteLine($"  {g.name} at {g.transform.position}{(g.activeSelf ? "" : " (inactive)")}");
+                        foreach (var t in g.GetComponentsInChildren<Transform>(true).Skip(1).Where(t => t.name.EndsWith("(Clone)")))
+                            Console.WriteLine($"    {t.name} in {g.name} at {t.position}");
+                    }
                     break;
                 default:
                     throw new ArgumentException($"unknown command {a[0]}");
@@ -257,7 +265,8 @@ namespace Game
             var esm = EntityStateMachine.FindByCustomName(b.gameObject, "Body");
             if (esm) Console.WriteLine($"  state {esm.state}");
             Console.WriteLine("  buffs: " + string.Join(", ", b.ActiveBuffs().Select(x => $"{BuffCatalog.GetBuffDef(x).name} x{b.GetBuffCount(x)}")));
-            Console.WriteLine("  items: " + (b.inventory ? string.Join(", ", b.inventory.Items().Select(x => $"{Language.GetString(x.def.nameToken)} x{x.count}")) : ""));
+            // Counts as the game reads them, through the inventory's hookable GetItemCount.
+            Console.WriteLine("  items: " + (b.inventory ? string.Join(", ", ItemCatalog.allItemDefs.Select(d => (d, count: b.inventory.GetItemCount(d))).Where(x => x.count > 0).Select(x => $"{Language.GetString(x.d.nameToken)} x{x.count}")) : ""));
             Console.WriteLine("  behaviours: " + string.Join(", ", b.GetComponents<MonoBehaviour>().Where(m => m.GetType().Namespace?.StartsWith("SolreFen") == true).Select(m => m.GetType().Name)));
             var model = b.modelLocator ? b.modelLocator.modelTransform : null;
             if (!model) return;
@@ -266,7 +275,7 @@ namespace Game
         }
 
         const string Help = @"commands:
-  spawn NAME Commando|Beetle TEAM [X Y Z]   a body on a team (Player bodies are player-controlled)
+  spawn NAME Commando|Beetle|AncientWisp TEAM [X Y Z]   a body on a team (Player bodies are player-controlled)
   move NAME X Y Z                          put a body somewhere
   give NAME ITEM [COUNT] / remove NAME ITEM [COUNT]
   damage FROM TO AMOUNT [CRIT] [PROC] [TYPE,TYPE|-] [SOURCE]   e.g. damage p e 100 false 1 - Primary
@@ -275,13 +284,13 @@ namespace Game
   step SECONDS                             run the world
   stage                                    start a stage
   primary NAME                             activate the primary skill
-  fly NAME / land NAME / footstep NAME
+  fly NAME / land NAME / footstep NAME     take off and fly / land on the ground / a footstep
   charge PERCENT                           the teleporter's charge
   dotzone OWNER TARGET                     a damage-over-time zone owned by OWNER at TARGET
   roll TERMINALNAME TIER N                 roll a shop terminal (a Duplicator when its name says so)
   recipes / options / expansion / items
   seed N                                   the random seed
-  show NAME / objects                      a body (a summoned ally by its name, e.g. Chip) / the world's objects
+  show NAME / objects                      a body (a summoned ally by its name, e.g. Chip) / the objects in the world (copies placed inside one under it)
   quit";
     }
 }

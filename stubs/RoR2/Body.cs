@@ -154,6 +154,7 @@ namespace RoR2
                 var ssoh = GetComponent<SetStateOnHurt>();
                 if (ssoh) ssoh.SetStun(1f);
             }
+            if ((damageInfo.damageType.damageType & DamageType.SlowOnHit) != 0) body.AddTimedBuff(RoR2Content.Buffs.Slow60, 1f);
             var report = new DamageReport(damageInfo, this, damage, before);
             UpdateLastHitTime(damage, damageInfo.position, (damageInfo.damageType.damageType & DamageType.Silent) != 0, damageInfo.attacker, false, false);
             GlobalEventManager.instance.OnHitEnemy(damageInfo, gameObject);
@@ -162,6 +163,7 @@ namespace RoR2
                 killed = true;
                 World.log($"{body.name} dies");
                 GlobalEventManager.instance.OnCharacterDeath(report);
+                if (GetComponent<DeathRewards>()) GetComponent<DeathRewards>().OnKilledServer(report);
                 body.OnDeath();
             }
         }
@@ -627,6 +629,14 @@ namespace RoR2
     {
         public PickupDropTable bossDropTable;
         public Transform bossPickupDisplayTransform;
+
+        /// <summary>A boss body drops a pickup from its boss drop table when it is killed.</summary>
+        public void OnKilledServer(DamageReport report)
+        {
+            if (!bossDropTable) return;
+            var drop = bossDropTable.GenerateDrop(RoR2Application.rng);
+            if (drop.isValid) World.log($"{name} drops {Language.GetString(drop.pickupDef.nameToken)} (boss drop)");
+        }
     }
 }
 
