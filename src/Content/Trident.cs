@@ -549,9 +549,9 @@ namespace SolreFen.Content
         private void Fire()
         {
             Ray aim = GetAimRay();
-            // Damage is the body's damage times 4 plus 4 per extra stack: with 3 stacks and 12 base
-            // damage, 12 * (4 + 4 * 2) = 144. The crit roll happens once here at throw time.
-            ProjectileManager.instance.FireProjectile(Trident.tridentProjectile, aim.origin, Util.QuaternionSafeLookRotation(aim.direction), gameObject, body.damage * (damageCoefficientBase + damageCoefficientPerStack * (stack - 1)), 0f, Util.CheckRoll(body.crit, body.master), DamageColorIndex.Item);
+            // Damage is the body's damage times 4 plus 4 per stack: with 3 stacks and 12 base
+            // damage, 12 * (4 + 4 * 3) = 192. The crit roll happens once here at throw time.
+            ProjectileManager.instance.FireProjectile(Trident.tridentProjectile, aim.origin, Util.QuaternionSafeLookRotation(aim.direction), gameObject, body.damage * (damageCoefficientBase + damageCoefficientPerStack * stack), 0f, Util.CheckRoll(body.crit, body.master), DamageColorIndex.Item);
         }
 
         /// <summary>

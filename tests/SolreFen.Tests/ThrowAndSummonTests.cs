@@ -18,7 +18,7 @@ namespace SolreFen.Tests
         public void TridentIsThrownWhileReadyAndFliesBack()
         {
             var output = HostConsole.Run(HostConsole.NewConfigDir(),
-                "seed 1\nspawn p Commando Player\nspawn e Beetle Monster 0 0 10\ngive p Trident 2\nstep 0.1\nshow p\nprimary p\nprimary p\nstep 0.5\nshow p\nstep 1\nshow p");
+                "seed 1\nspawn p Commando Player\nspawn e Beetle Monster 0 0 10\ngive p Trident\nstep 0.1\nshow p\nprimary p\nprimary p\nstep 0.5\nshow p\nstep 1\nshow p");
 
             var shows = Segments(output).Where(s => s.StartsWith("show p")).ToArray();
             Assert.Contains("buffRobTridentReady x1", shows[0]);
