@@ -93,11 +93,8 @@ namespace BepInEx.Logging
     {
         readonly string source;
         public ManualLogSource(string source) => this.source = source;
-        public void LogInfo(object data) => World.log($"[Info   :{source}] {data}");
-        public void LogMessage(object data) => World.log($"[Message:{source}] {data}");
         public void LogWarning(object data) => World.log($"[Warning:{source}] {data}");
         public void LogError(object data) => World.log($"[Error  :{source}] {data}");
-        public void LogDebug(object data) { }
     }
 }
 
@@ -178,7 +175,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public IEnumerable<ConfigDefinition> Keys => entries.Select(e => e.Definition);
-        public IEnumerable<ConfigEntryBase> Entries => entries;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)

@@ -32,7 +32,6 @@ namespace EntityStates
         protected Animator GetModelAnimator() { var m = GetModelTransform(); return m ? m.GetComponent<Animator>() : null; }
         protected ChildLocator GetModelChildLocator() { var m = GetModelTransform(); return m ? m.GetComponent<ChildLocator>() : null; }
         protected Transform FindModelChild(string childName) { var c = GetModelChildLocator(); return c ? c.FindChild(childName) : null; }
-        protected void PlayAnimation(string layer, string state) => GetModelAnimator()?.Play(state);
         protected void PlayCrossfade(string layer, string state, string playbackRateParam, float duration, float crossfadeDuration) => GetModelAnimator()?.Play(state);
         protected void PlayCrossfade(string layer, string state, float crossfadeDuration) => GetModelAnimator()?.Play(state);
         protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
@@ -47,7 +46,6 @@ namespace EntityStates
             var b = characterBody;
             if (b) { attackSpeedStat = b.attackSpeed; damageStat = b.damage; critStat = b.crit; moveSpeedStat = b.moveSpeed; }
         }
-        protected bool RollCrit() => Util.CheckRoll(critStat);
         protected Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
     }
 
@@ -66,8 +64,6 @@ namespace EntityStates
         }
         void BaseFixedUpdate() { base.FixedUpdate(); wasGrounded = isGrounded; }
     }
-
-    public class Idle : EntityState { }
 
     public class StunState : BaseState
     {
@@ -130,6 +126,5 @@ namespace RoR2
             SetNextState(newState);
             return true;
         }
-        public bool CanInterruptState(EntityStates.InterruptPriority priority) => state == null || state.GetMinimumInterruptPriority() <= priority;
     }
 }

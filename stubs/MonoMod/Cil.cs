@@ -26,7 +26,6 @@ namespace MonoMod.Cil
         public ILContext Context { get; }
         public int Index { get; set; }
         public Instruction Next => Index < Context.Instrs.Count ? Context.Instrs[Index] : null;
-        public Instruction Prev => Index > 0 ? Context.Instrs[Index - 1] : null;
         public ILCursor(ILContext context) => Context = context;
 
         public bool TryGotoNext(params Func<Instruction, bool>[] predicates) => TryGotoNext(MoveType.Before, predicates);
@@ -90,7 +89,6 @@ namespace MonoMod.Cil
     {
         static readonly List<Delegate> delegates = new();
         public static int Add(Delegate d) { delegates.Add(d); return delegates.Count - 1; }
-        public static void Call0(int id) => ((Action)delegates[id])();
         public static void Call1<T1>(T1 a, int id) => ((Action<T1>)delegates[id])(a);
         public static void Call2<T1, T2>(T1 a, T2 b, int id) => ((Action<T1, T2>)delegates[id])(a, b);
     }

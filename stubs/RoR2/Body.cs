@@ -30,8 +30,6 @@ namespace RoR2
     {
         public uint mask;
         public void AddProc(ProcType p) => mask |= 1u << (int)p;
-        public bool HasProc(ProcType p) => (mask & (1u << (int)p)) != 0;
-        public void RemoveProc(ProcType p) => mask &= ~(1u << (int)p);
     }
     public enum ProcType { Behemoth, Missile, ChainLightning, Rings, HealNova, BounceNearby, Meatball, LightningStrikeOnHit, FireballsOnHit, Count }
 
@@ -73,7 +71,6 @@ namespace RoR2
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-        public bool canRejectForce = true;
     }
 
     public class DamageReport
@@ -85,8 +82,6 @@ namespace RoR2
         public readonly GameObject attacker;
         public readonly TeamIndex victimTeamIndex, attackerTeamIndex;
         public readonly float damageDealt;
-        public readonly bool victimIsBoss;
-        public CharacterBody.BodyFlags victimBodyFlags;
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
             this.damageInfo = damageInfo; this.victim = victim; this.damageDealt = damageDealt;
@@ -102,7 +97,6 @@ namespace RoR2
 
     public class HealthComponent : MonoBehaviour
     {
-        public struct HealMessage { }
         public CharacterBody body;
         public float health = -1f, shield, barrier;
         public bool godMode;
@@ -110,12 +104,8 @@ namespace RoR2
         public GameObject lastHitAttacker;
         public float fullHealth => body ? body.maxHealth : 100f;
         public float combinedHealth => health + shield + barrier;
-        public float fullCombinedHealth => fullHealth;
-        public float combinedHealthFraction => combinedHealth / fullCombinedHealth;
         public bool alive => health > 0f;
         public bool isHealthLow => health / fullHealth < 0.25f;
-        public bool isInFrozenState { get; set; }
-        public float missingCombinedHealth => fullCombinedHealth - combinedHealth;
 
         void Awake() { body = GetComponent<CharacterBody>(); }
 
@@ -203,16 +193,13 @@ namespace RoR2
 
     public class CharacterBody : MonoBehaviour
     {
-        [Flags] public enum BodyFlags { None = 0, IgnoreFallDamage = 1, Mechanical = 2, ImmuneToExecutes = 4 }
         public enum PickupClass { None, Minor, Major, HealthSmall, HealingItem }
 
         public string baseNameToken;
         public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = 0.2f, baseArmor, levelArmor;
         public float baseDamage = 12f, levelDamage = 2.4f, baseCrit = 1f, levelCrit, baseMoveSpeed = 7f, baseAttackSpeed = 1f;
         public float level = 1f;
-        public BodyFlags bodyFlags;
         public Texture portraitIcon;
-        public bool isChampion;
         public float maxHealth { get; private set; }
         public float regen { get; set; }
         public float armor { get; set; }
@@ -229,18 +216,13 @@ namespace RoR2
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
         public bool hasCharacterMotor => characterMotor;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool hasAuthority => true;
-        public bool isSprinting { get; set; }
         public bool isFlying => characterMotor && !characterMotor.isGrounded && characterMotor.isFlying;
         public Vector3 corePosition => transform.position + Vector3.up;
-        public Vector3 footPosition => transform.position;
         public Vector3 aimOrigin => corePosition;
-        public Transform coreTransform => transform;
         public HurtBox mainHurtBox => GetComponentInChildren<HurtBox>();
-        public bool outOfDanger => Time.fixedTime - (healthComponent ? healthComponent.lastHitTime : 0f) > 7f;
         public event Action<GenericSkill> onSkillActivatedServer;
 
         int[] buffs = new int[0];
@@ -248,7 +230,6 @@ namespace RoR2
         float regenAccumulator;
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetUserName() => GetDisplayName();
 
         void Awake() { RecalculateStats(); if (healthComponent) healthComponent.health = maxHealth; }
 
@@ -401,7 +382,6 @@ namespace RoR2
         int[] permanent = new int[0], temporary = new int[0];
         public event Action onInventoryChanged;
         public static event Action<Inventory> onInventoryChangedGlobal;
-        public EquipmentIndex currentEquipmentIndex = EquipmentIndex.None;
 
         void Ensure() { if (permanent.Length < ItemCatalog.itemCount) { Array.Resize(ref permanent, ItemCatalog.itemCount); Array.Resize(ref temporary, ItemCatalog.itemCount); } }
         void Changed()
@@ -431,7 +411,6 @@ namespace RoR2
             permanent[(int)i] = Math.Max(0, had - count);
             if (had != permanent[(int)i]) Changed();
         }
-        public void ResetItem(ItemIndex i) { Ensure(); if (permanent[(int)i] == 0) return; permanent[(int)i] = 0; Changed(); }
 
         public int GetItemCount(ItemDef d)
         {
@@ -456,8 +435,6 @@ namespace RoR2
         public Inventory inventory => GetComponent<Inventory>();
         public GameObject bodyInstanceObject => bodyInstance;
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
-        public bool hasBody => bodyInstance;
 
         void Awake() { if (inventory) inventory.onInventoryChanged += () => { var b = GetBody(); if (b) b.OnInventoryChanged(); }; }
 
@@ -528,7 +505,6 @@ namespace RoR2
             foreach (Transform c in t) { if (c.name == n) return c; var r = FindDeep(c, n); if (r) return r; }
             return null;
         }
-        public GameObject FindChildGameObject(string childName) => FindChild(childName)?.gameObject;
     }
 
     public class CharacterModel : MonoBehaviour
@@ -539,12 +515,10 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
+            public bool ignoreOverlays;
         }
-        public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
-        public int invisibilityCount;
         Dictionary<ItemIndex, List<GameObject>> itemDisplays = new();
         void Awake() => itemDisplays = new();
 
@@ -597,9 +571,6 @@ namespace RoR2
         public bool isGrounded = true, isFlying;
         public float mass = 100f;
         public KinematicCharacterController.KinematicCharacterMotor Motor => GetComponent<KinematicCharacterController.KinematicCharacterMotor>() ?? gameObject.AddComponent<KinematicCharacterController.KinematicCharacterMotor>();
-        public event Action<HitGroundInfo> onHitGroundServer;
-        public struct HitGroundInfo { public Vector3 velocity, position; public bool isValidForEffect; }
-        internal void RaiseHitGround(HitGroundInfo info) => onHitGroundServer?.Invoke(info);
     }
 
     public class InputBankTest : MonoBehaviour
@@ -609,11 +580,9 @@ namespace RoR2
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }
 
-    public class EquipmentSlot : MonoBehaviour { }
-
     public class SetStateOnHurt : MonoBehaviour
     {
-        public bool canBeStunned = true, canBeFrozen = true, canBeHitStunned = true;
+        public bool canBeStunned = true;
         public EntityStateMachine targetStateMachine;
         public void SetStun(float duration)
         {
@@ -628,7 +597,6 @@ namespace RoR2
     public class DeathRewards : MonoBehaviour
     {
         public PickupDropTable bossDropTable;
-        public Transform bossPickupDisplayTransform;
 
         /// <summary>A boss body drops a pickup from its boss drop table when it is killed.</summary>
         public void OnKilledServer(DamageReport report)

@@ -29,7 +29,6 @@ namespace RoR2
         public ItemTag[] tags = Array.Empty<ItemTag>();
         public UnlockableDef unlockableDef;
         public ExpansionDef requiredExpansion;
-        public bool ContainsTag(ItemTag tag) => tags.Contains(tag);
         public struct Pair { public ItemDef itemDef1, itemDef2; }
     }
 
@@ -52,7 +51,6 @@ namespace RoR2
     public class EliteDef : ScriptableObject { public EquipmentDef eliteEquipmentDef; }
     public class UnlockableDef : ScriptableObject { }
     public class NetworkSoundEventDef : ScriptableObject { public string eventName; }
-    public class SkillDef : ScriptableObject { }
 
     public class EffectDef
     {
@@ -90,7 +88,6 @@ namespace RoR2
     {
         public static readonly Dictionary<string, string> english = new();
         public static string GetString(string token) => token != null && english.TryGetValue(token, out var s) ? s : token;
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
     }
 
     public static class ItemCatalog
@@ -106,7 +103,6 @@ namespace RoR2
     public static class EquipmentCatalog
     {
         internal static EquipmentDef[] defs = Array.Empty<EquipmentDef>();
-        public static EquipmentDef GetEquipmentDef(EquipmentIndex i) => i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
     }
 
     public static class BuffCatalog
@@ -114,13 +110,11 @@ namespace RoR2
         internal static BuffDef[] buffDefs = Array.Empty<BuffDef>();
         public static int buffCount => buffDefs.Length;
         public static BuffDef GetBuffDef(BuffIndex i) => i >= 0 && (int)i < buffDefs.Length ? buffDefs[(int)i] : null;
-        public static BuffIndex FindBuffIndex(string name) => buffDefs.FirstOrDefault(d => d.name == name)?.buffIndex ?? BuffIndex.None;
     }
 
     public static class EffectCatalog
     {
         internal static EffectDef[] effectDefs = Array.Empty<EffectDef>();
-        public static EffectDef FindEffectDef(GameObject prefab) => effectDefs.FirstOrDefault(d => d.prefab == prefab);
     }
 
     public static class BodyCatalog
@@ -133,7 +127,6 @@ namespace RoR2
     public static class MasterCatalog
     {
         internal static GameObject[] masterPrefabs = Array.Empty<GameObject>();
-        public static GameObject FindMasterPrefab(string name) => masterPrefabs.FirstOrDefault(b => b.name == name);
     }
 
     public struct PickupIndex : IEquatable<PickupIndex>

@@ -39,7 +39,6 @@ namespace RoR2
             }
             World.log($"{body.name} is cleansed");
         }
-        public static string GetBestBodyName(GameObject g) => g ? g.name : "";
     }
 
     public static class AkSoundEngine
@@ -59,30 +58,23 @@ namespace RoR2
         public Vector3 origin, start;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f, genericFloat;
-        public uint genericUInt;
         public Color32 color = new(255, 255, 255, 255);
-        public GameObject rootObject;
         public HurtBox hurtBoxReference;
         public void SetHurtBoxReference(HurtBox h) => hurtBoxReference = h;
         public void SetHurtBoxReference(GameObject g) => hurtBoxReference = g ? g.GetComponentInChildren<HurtBox>() : null;
-        public void SetNetworkedObjectReference(GameObject g) => rootObject = g;
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
 
     public class EffectComponent : MonoBehaviour
     {
         public EffectData effectData;
-        public bool applyScale, parentToReferencedTransform, positionAtReferencedTransform;
+        public bool applyScale;
         public string soundName;
         void Start() { if (!string.IsNullOrEmpty(soundName)) Util.PlaySound(soundName, gameObject); }
     }
 
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
-        public VFXPriority vfxPriority;
-        public VFXIntensity vfxIntensity;
     }
 
     public static class EffectManager
@@ -104,11 +96,9 @@ namespace RoR2
     {
         public static GlobalEventManager instance { get; private set; }
         public static event Action<DamageReport> onCharacterDeathGlobal;
-        public static event Action<DamageReport> onServerDamageDealt;
         public static class CommonAssets { public static GameObject missilePrefab => Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Common/MissileProjectile.prefab").WaitForCompletion(); }
         public static event Action<DamageReport> onCharacterDeathServer;
         void Awake() => instance = this;
-        public static void EnsureInstance() { if (!instance) new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>(); }
 
         public void OnCharacterDeath(DamageReport damageReport)
         {
@@ -197,7 +187,6 @@ namespace RoR2
         public AnimationCurve alphaCurve;
         public GameObject gameObject;
         public void Destroy() { TemporaryOverlayManager.overlays.Remove(this); World.log($"overlay {originalMaterial?.name} off {gameObject?.name}"); }
-        public void AddToCharacterModel(CharacterModel m) => inspectorCharacterModel = m;
     }
 
     public static class TemporaryOverlayManager
@@ -217,8 +206,6 @@ namespace RoR2
         public enum TransformationType { Default, ContagiousVoid, CloverVoid, Suppressed, LunarSun, RegeneratingScrapRegen, SaleStarRegen }
         public static void SendTransformNotification(CharacterMaster master, ItemIndex from, ItemIndex to, TransformationType type) =>
             World.log($"notification to {master.name}: {Language.GetString(ItemCatalog.GetItemDef(from)?.nameToken)} -> {Language.GetString(ItemCatalog.GetItemDef(to)?.nameToken)} ({type})");
-        public static void PushItemNotification(CharacterMaster master, ItemIndex item) =>
-            World.log($"notification to {master.name}: {Language.GetString(ItemCatalog.GetItemDef(item)?.nameToken)}");
     }
 
     public class GenericSkill : MonoBehaviour
@@ -231,7 +218,7 @@ namespace RoR2
 
     public class SkillLocator : MonoBehaviour
     {
-        public GenericSkill primary, secondary, utility, special;
+        public GenericSkill primary;
     }
 
     public class FootstepHandler : MonoBehaviour
@@ -341,8 +328,6 @@ namespace RoR2
         readonly System.Random r;
         public Xoroshiro128Plus(ulong seed) => r = new System.Random((int)seed);
         public float nextNormalizedFloat => (float)r.NextDouble();
-        public int RangeInt(int min, int max) => r.Next(min, max);
-        public float RangeFloat(float min, float max) => min + (max - min) * nextNormalizedFloat;
     }
 
     public static class RoR2Application

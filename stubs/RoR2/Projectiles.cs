@@ -12,7 +12,6 @@ namespace RoR2
     public class TeamFilter : MonoBehaviour
     {
         public TeamIndex teamIndex = TeamIndex.None;
-        public TeamIndex teamIndexInternal { get => teamIndex; set => teamIndex = value; }
     }
 
     public static class MissileUtils
@@ -127,7 +126,6 @@ namespace RoR2.Projectile
     public class ProjectileSimple : MonoBehaviour
     {
         public float desiredForwardSpeed = 20f, lifetime = 5f;
-        public bool updateAfterFiring;
         float age;
         void FixedUpdate()
         {

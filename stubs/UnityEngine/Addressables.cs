@@ -28,9 +28,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         readonly T result;
         public AsyncOperationHandle(T result) { this.result = result; }
         public T Result => result;
-        public bool IsDone => true;
         public T WaitForCompletion() => result;
         /// <summary>The load is already done, so a handler runs at once.</summary>
-        public event Action<AsyncOperationHandle<T>> Completed { add => value(this); remove { } }
     }
 }

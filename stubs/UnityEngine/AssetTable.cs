@@ -153,6 +153,5 @@ namespace UnityEngine
             return asset as T;
         }
         public Object LoadAsset(string name) => table.Load(name);
-        public string[] GetAllAssetNames() => table.Keys.ToArray();
     }
 }

@@ -13,12 +13,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
-    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; }
     public class CapsuleCollider : Collider { public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; }
-    public class MeshCollider : Collider { }
 }
 
 namespace UnityEngine
@@ -26,23 +23,16 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocity += mode == ForceMode.VelocityChange || mode == ForceMode.Impulse ? force / (mode == ForceMode.Impulse ? mass : 1f) : force * Time.fixedDeltaTime / mass;
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
     }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
 
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -53,21 +43,12 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; values = new Dictionary<string, object>(source.values); name = source.name; }
         internal Material() { }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void SetColor(string n, Color c) => values[n] = c;
         public Color GetColor(string n) => values.TryGetValue(n, out var v) ? (Color)v : Color.white;
         public void SetFloat(string n, float f) => values[n] = f;
         public void SetFloat(int id, float f) => values[id.ToString()] = f;
         public float GetFloat(string n) => values.TryGetValue(n, out var v) ? (float)v : 0f;
-        public void SetInt(string n, int i) => values[n] = i;
         public void SetTexture(string n, Texture t) => values[n] = t;
-        public Texture GetTexture(string n) => values.TryGetValue(n, out var v) ? (Texture)v : null;
-        public void SetVector(string n, Vector4 v) => values[n] = v;
-        public bool HasProperty(string n) => true;
-        public void EnableKeyword(string k) => values["kw:" + k] = true;
-        public void DisableKeyword(string k) => values.Remove("kw:" + k);
-        public void CopyPropertiesFromMaterial(Material m) { foreach (var kv in m.values) values[kv.Key] = kv.Value; }
-        public Texture mainTextureScale => null;
     }
 
     public class Texture : Object { public int width => 1; public int height => 1; }
@@ -83,7 +64,6 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
     public class Mesh : Object { }
-    public class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get => mesh; set => mesh = value; } }
 
     public class Renderer : Component
     {
@@ -93,30 +73,21 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => mats; set => mats = value ?? new Material[0]; }
         public Material[] materials { get => mats; set => mats = value ?? new Material[0]; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
     public class TrailRenderer : Renderer
     {
         public float time { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public bool emitting { get; set; } = true;
         public void Clear() { }
     }
-    public class LineRenderer : Renderer { public Color startColor { get; set; } public Color endColor { get; set; } }
     public class ParticleSystemRenderer : Renderer
     {
         public Material trailMaterial { get; set; }
-        public ParticleSystemRenderMode renderMode { get; set; }
         public Mesh mesh { get; set; }
     }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
 
     public class ParticleSystem : Component
     {
@@ -124,19 +95,12 @@ namespace UnityEngine
         public MainModule main => _main;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
         public void Clear() { }
         public class MainModule
         {
             public MinMaxGradient startColor { get; set; } = new MinMaxGradient(Color.white);
-            public MinMaxCurve startSize { get; set; } = new MinMaxCurve(1f);
-            public MinMaxCurve startLifetime { get; set; } = new MinMaxCurve(1f);
-            public MinMaxCurve startSpeed { get; set; } = new MinMaxCurve(1f);
-            public float startSizeMultiplier { get; set; } = 1f;
             public float duration { get; set; } = 1f;
             public bool loop { get; set; }
-            public float simulationSpeed { get; set; } = 1f;
-            public ParticleSystemScalingMode scalingMode { get; set; }
         }
         public struct MinMaxGradient
         {
@@ -154,7 +118,6 @@ namespace UnityEngine
     }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum Space { World, Self }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
 
     public class Light : Behaviour
     {
@@ -166,46 +129,27 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly Dictionary<string, object> parameters = new();
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
-        public void SetBool(string n, bool v) => parameters[n] = v;
-        public bool GetBool(string n) => parameters.TryGetValue(n, out var v) && (bool)v;
         public void SetFloat(string n, float v) => parameters[n] = v;
         public float GetFloat(string n) => parameters.TryGetValue(n, out var v) ? (float)v : 0f;
-        public void SetTrigger(string n) => parameters[n] = true;
-        public void SetInteger(string n, int v) => parameters[n] = v;
         public void Play(string state, int layer = -1, float time = 0f) => parameters["state"] = state;
         public void PlayInFixedTime(string state, int layer = -1, float time = 0f) => parameters["state"] = state;
-        public void CrossFadeInFixedTime(string state, float duration) => parameters["state"] = state;
         public int GetLayerIndex(string n) => 0;
-        public void SetLayerWeight(int layer, float w) { }
     }
-    public class RuntimeAnimatorController : Object { }
     public class AnimationEvent
     {
-        public string functionName { get; set; }
         public string stringParameter { get; set; }
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
-        public Object objectReferenceParameter { get; set; }
     }
 
     public class Camera : Behaviour
     {
         public static Camera main => Object.FindObjectOfType<Camera>();
-        public float fieldOfView { get; set; } = 60f;
     }
     public class Canvas : Behaviour { }
 
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        /// <summary>Colliders whose object lies within the radius; the world has no shapes.</summary>
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var all = Object.FindObjectsOfType<Collider>();
-            return Array.FindAll(all, c => c.enabled && Vector3.Distance(c.transform.position, position) <= radius);
-        }
         /// <summary>Rays hit the ground plane y = 0 and nothing else.</summary>
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
@@ -220,9 +164,6 @@ namespace UnityEngine
             => Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = ~0)
             => Raycast(new Ray(origin, direction), out _, maxDistance, layerMask);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray, out hit, maxDistance, layerMask, q);
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         /// <summary>Once a fixed step: each trigger sphere tells the behaviours on its object of
         /// every solid collider of another object that overlaps it (OnTriggerStay).</summary>
@@ -252,12 +193,6 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.All)] public class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.All)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.All)] public class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.All)] public class HeaderAttribute : Attribute { public HeaderAttribute(string h) { } }
-    [AttributeUsage(AttributeTargets.All)] public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public class RequireComponent : Attribute { public RequireComponent(Type t) { } }
-    [AttributeUsage(AttributeTargets.Class)] public class DisallowMultipleComponent : Attribute { }
 }
 
 namespace UnityEngine.Rendering

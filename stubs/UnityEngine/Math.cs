@@ -42,14 +42,11 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 Normalize(Vector3 v) => v.normalized;
-        public static Vector3 Project(Vector3 v, Vector3 n) { float d = Dot(n, n); return d < 1e-10f ? zero : n * (Dot(v, n) / d); }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
         public static Vector3 MoveTowards(Vector3 a, Vector3 b, float maxDelta)
         {
             var d = b - a; float m = d.magnitude;
             return m <= maxDelta || m == 0 ? b : a + d / m * maxDelta;
         }
-        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.magnitude > max ? v.normalized * max : v;
         public static float Angle(Vector3 a, Vector3 b)
         {
             float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
@@ -70,12 +67,6 @@ namespace UnityEngine
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public override string ToString() => $"({x:0.00}, {y:0.00})";
-    }
-
-    public struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
     public struct Quaternion
@@ -159,16 +150,12 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1);
-        public static Color black => new(0, 0, 0);
         public static Color red => new(1, 0, 0);
         public static Color green => new(0, 1, 0);
         public static Color blue => new(0, 0, 1);
         public static Color yellow => new(1, 0.92f, 0.016f);
-        public static Color cyan => new(0, 1, 1);
-        public static Color magenta => new(1, 0, 1);
         public static Color gray => new(0.5f, 0.5f, 0.5f);
         public static Color grey => gray;
-        public static Color clear => new(0, 0, 0, 0);
         public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
         public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
@@ -181,29 +168,11 @@ namespace UnityEngine
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     }
 
-    public static class ColorUtility
-    {
-        public static bool TryParseHtmlString(string html, out Color color)
-        {
-            color = Color.white;
-            var h = html.TrimStart('#');
-            if (h.Length != 6 && h.Length != 8) return false;
-            try
-            {
-                byte P(int i) => Convert.ToByte(h.Substring(i, 2), 16);
-                color = new Color32(P(0), P(2), P(4), h.Length == 8 ? P(6) : (byte)255);
-                return true;
-            }
-            catch (FormatException) { return false; }
-        }
-    }
-
     public static class Mathf
     {
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float Epsilon = float.Epsilon;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
@@ -221,19 +190,12 @@ namespace UnityEngine
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sign(float v) => v >= 0 ? 1f : -1f;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float v) => a == b ? 0 : Clamp01((v - a) / (b - a));
         public static float MoveTowards(float c, float t, float d) => MathF.Abs(t - c) <= d ? t : c + MathF.Sign(t - c) * d;
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2); return length - MathF.Abs(t - length); }
-        public static float SmoothStep(float a, float b, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return b * t + a * (1f - t); }
         public static float Floor(float v) => MathF.Floor(v);
-        public static float Ceil(float v) => MathF.Ceiling(v);
         public static float Round(float v) => MathF.Round(v);
-        public static int FloorToInt(float v) => (int)MathF.Floor(v);
-        public static int CeilToInt(float v) => (int)MathF.Ceiling(v);
         public static int RoundToInt(float v) => (int)MathF.Round(v);
-        public static bool Approximately(float a, float b) => MathF.Abs(a - b) < 1e-6f;
     }
 
     /// <summary>One seeded generator for the whole world; the host console sets the seed.</summary>
@@ -249,7 +211,6 @@ namespace UnityEngine
             get { while (true) { var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); if (v.sqrMagnitude <= 1) return v; } }
         }
         public static Vector3 onUnitSphere => insideUnitSphere.normalized;
-        public static Vector2 insideUnitCircle { get { var v = insideUnitSphere; return new Vector2(v.x, v.y); } }
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
@@ -275,7 +236,6 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; }
-        public Vector3 extents => size / 2f;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
     }
 
@@ -284,8 +244,6 @@ namespace UnityEngine
         public int value { get; set; }
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int NameToLayer(string name) => 0;
-        public static int GetMask(params string[] names) => ~0;
     }
 
     public class AnimationCurve
@@ -294,7 +252,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new(new Keyframe(t0, v0), new Keyframe(t1, v1));
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => Linear(t0, v0, t1, v1);
-        public static AnimationCurve Constant(float t0, float t1, float v) => Linear(t0, v, t1, v);
         public float Evaluate(float t)
         {
             if (keys.Length == 0) return 0;

@@ -11,7 +11,6 @@ namespace UnityEngine.Networking
         public uint Value { get; }
         public NetworkInstanceId(uint value) => Value = value;
         public static NetworkInstanceId Invalid => new(uint.MaxValue);
-        public bool IsEmpty() => Value == 0;
         public bool Equals(NetworkInstanceId o) => Value == o.Value;
         public override bool Equals(object o) => o is NetworkInstanceId n && Equals(n);
         public override int GetHashCode() => (int)Value;
@@ -26,24 +25,10 @@ namespace UnityEngine.Networking
         uint id;
         /// <summary>Every identity gets its id the first time it is asked in the world.</summary>
         public NetworkInstanceId netId => new(gameObject.inWorld ? (id == 0 ? id = next++ : id) : 0);
-        public bool isServer => NetworkServer.active;
         public bool hasAuthority => true;
-        public bool isLocalPlayer => false;
-        public bool localPlayerAuthority { get; set; }
-        public bool serverOnly { get; set; }
 
         internal static GameObject Find(NetworkInstanceId netId) => netId.Value == 0 ? null :
             World.Objects.Select(g => g.GetComponent<NetworkIdentity>()).FirstOrDefault(n => n && n.id == netId.Value)?.gameObject;
-    }
-
-    public class NetworkBehaviour : MonoBehaviour
-    {
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => true;
-        public bool isLocalPlayer => false;
-        public NetworkInstanceId netId => GetComponent<NetworkIdentity>()?.netId ?? default;
-        public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>();
     }
 
     public static class NetworkServer
@@ -53,7 +38,6 @@ namespace UnityEngine.Networking
         public static void Destroy(GameObject obj) => Object.Destroy(obj);
     }
 
-    public static class NetworkClient { public static bool active => true; }
 
     public class NetworkWriter
     {
@@ -81,8 +65,6 @@ namespace UnityEngine.Networking
         public float ReadSingle() => r.ReadSingle();
         public bool ReadBoolean() => r.ReadBoolean();
         public string ReadString() => r.ReadString();
-        public Vector3 ReadVector3() => new(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-        public Quaternion ReadQuaternion() => new(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new(r.ReadUInt32());
         public GameObject ReadGameObject() => NetworkIdentity.Find(new NetworkInstanceId(r.ReadUInt32()));
     }

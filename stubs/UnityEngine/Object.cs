@@ -14,9 +14,7 @@ namespace UnityEngine
         internal bool destroyed;
         readonly int id = nextId++;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => id;
         public override string ToString() => name;
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
@@ -39,14 +37,12 @@ namespace UnityEngine
         public static void Destroy(Object obj) => World.Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) => World.Destroy(obj, t);
         public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             World.Objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
     }
 
-    [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class ScriptableObject : Object
     {
@@ -76,7 +72,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
-        public bool CompareTag(string t) => owner.tag == t;
         public void SendMessage(string methodName, object value = null) => owner.SendMessage(methodName, value);
     }
 
@@ -94,7 +89,6 @@ namespace UnityEngine
                     World.Call(mb, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => enabled && owner && owner.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -104,10 +98,8 @@ namespace UnityEngine
         internal readonly List<(IEnumerator routine, float wakeAt)> routines = new();
 
         public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.fixedTime + time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.fixedTime + time, repeatRate));
         public void CancelInvoke() => invokes.Clear();
         public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking(string methodName) => invokes.Any(i => i.method == methodName);
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -115,7 +107,6 @@ namespace UnityEngine
             World.RunRoutines(this);
             return new Coroutine();
         }
-        public void StopAllCoroutines() => routines.Clear();
         public static void print(object message) => Debug.Log(message);
     }
 
@@ -126,8 +117,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
-    public class WaitForFixedUpdate : YieldInstruction { }
-    public class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class GameObject : Object
     {

@@ -315,9 +315,6 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount => (int)(fixedTime / fixedDeltaTime);
     }
 
     public static class Debug
@@ -325,8 +322,5 @@ namespace UnityEngine
         public static void Log(object message) => World.log("[Info] " + message);
         public static void LogWarning(object message) => World.log("[Warning] " + message);
         public static void LogError(object message) => World.log("[Error] " + message);
-        public static void LogException(Exception e) => World.log("[Error] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float d = 0) { }
     }
 }
