@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static SolreFen.Tests.HostConsole;
 
 namespace SolreFen.Tests
 {
@@ -11,15 +12,6 @@ namespace SolreFen.Tests
         const string Hurt = Spawn + "damage e p 100\n";
 
         static string Play(string commands) => HostConsole.Run(HostConsole.NewConfigDir(), commands);
-
-        /// <summary>What the console printed for the given command line, up to the next one.</summary>
-        static string Printed(string output, string command)
-        {
-            int start = output.IndexOf("> " + command + "\n");
-            Assert.True(start >= 0, $"'{command}' was not run:\n{output}");
-            int end = output.IndexOf("\n> ", start + 2);
-            return end < 0 ? output[start..] : output[start..end];
-        }
 
         static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 

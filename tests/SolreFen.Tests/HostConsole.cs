@@ -26,6 +26,17 @@ namespace SolreFen.Tests
             return output;
         }
 
+        /// <summary>What the console printed for the n-th time (from 1) the command line was given,
+        /// up to the next command.</summary>
+        public static string Printed(string output, string command, int n = 1)
+        {
+            int at = -1;
+            for (int i = 0; i < n; i++) at = output.IndexOf("> " + command + "\n", at + 1, StringComparison.Ordinal);
+            if (at < 0) throw new ArgumentException($"'{command}' was not given {n} times:\n{output}");
+            int start = at + command.Length + 3, end = output.IndexOf("\n> ", start - 1, StringComparison.Ordinal);
+            return end < 0 ? output[start..] : output[start..(end + 1)];
+        }
+
         public static string NewConfigDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "solrefen-" + Guid.NewGuid().ToString("N"));

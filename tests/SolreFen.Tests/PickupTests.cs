@@ -4,18 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static SolreFen.Tests.HostConsole;
 
 namespace SolreFen.Tests
 {
     public class PickupTests
     {
-        /// <summary>What the console printed for the n-th (from 1) command that starts with the given text.</summary>
-        static string After(string output, string command, int n = 1)
-        {
-            var parts = output.Split("\n> ").Where(p => p.StartsWith(command)).ToArray();
-            return parts[n - 1];
-        }
-
         static string Lines(params string[] commands) => string.Join("\n", commands);
 
         [Fact]
@@ -26,17 +20,17 @@ namespace SolreFen.Tests
                 "move p 0 0 3", "step 0.1", "show p", "objects",
                 "spawn e2 Beetle Monster 0 0 9", "damage p e2 10 false 1 - Primary", "damage p e2 10 false 1 - Secondary", "damage p e2 10", "show p"));
 
-            Assert.Contains("RobMeat(Clone) at (0.00, 1.00, 3.00)", After(output, "objects"));
-            var eat = After(output, "step 0.1");
+            Assert.Contains("RobMeat(Clone) at (0.00, 1.00, 3.00)", Printed(output, "objects"));
+            var eat = Printed(output, "step 0.1");
             Assert.Contains("p picks up (HealthSmall)", eat);
             Assert.Contains("message received: SyncMeatEffect", eat);
             Assert.Contains("overlay on mdlCommandoDualies", eat);
-            Assert.Contains("buffs: buffRobMeat x3", After(output, "show p"));
-            Assert.DoesNotContain("RobMeat(Clone)", After(output, "objects", 2));
-            Assert.Contains("e2 takes 20 damage (crit)", After(output, "damage p e2 10 false 1 - Primary"));
-            Assert.Contains("e2 takes 20 damage (crit)", After(output, "damage p e2 10 false 1 - Secondary"));
-            Assert.Contains("e2 takes 10 damage:", After(output, "damage p e2 10\n"));
-            Assert.Contains("buffs: buffRobMeat x1", After(output, "show p", 2));
+            Assert.Contains("buffs: buffRobMeat x3", Printed(output, "show p"));
+            Assert.DoesNotContain("RobMeat(Clone)", Printed(output, "objects", 2));
+            Assert.Contains("e2 takes 20 damage (crit)", Printed(output, "damage p e2 10 false 1 - Primary"));
+            Assert.Contains("e2 takes 20 damage (crit)", Printed(output, "damage p e2 10 false 1 - Secondary"));
+            Assert.Contains("e2 takes 10 damage:", Printed(output, "damage p e2 10"));
+            Assert.Contains("buffs: buffRobMeat x1", Printed(output, "show p", 2));
         }
 
         [Theory]
@@ -52,13 +46,13 @@ namespace SolreFen.Tests
                 "give p FreshMeat", "step 0.1", "show p",
                 "spawn e3 Beetle Monster 0 0 30", "kill e3 p", "move p 0 0 30", "step 0.1", "show p", "objects"));
 
-            Assert.Contains("buffs: buffRobMeat x3", After(output, "show p"));
-            Assert.Equal(lingering, After(output, "objects").Contains("RobMeat(Clone) at (0.00, 1.00, 20.00)"));
+            Assert.Contains("buffs: buffRobMeat x3", Printed(output, "show p"));
+            Assert.Equal(lingering, Printed(output, "objects").Contains("RobMeat(Clone) at (0.00, 1.00, 20.00)"));
             // The lingering steak is eaten once a second steak raises the cap to 6.
-            Assert.Contains(lingering ? "buffs: buffRobMeat x6" : "buffs: buffRobMeat x3", After(output, "show p", 2));
-            Assert.Contains("buffs: buffRobMeat x6", After(output, "show p", 3));
-            Assert.Equal(lingering, After(output, "objects", 2).Contains("RobMeat(Clone) at (0.00, 1.00, 30.00)"));
-            Assert.DoesNotContain("RobMeat(Clone) at (0.00, 1.00, 20.00)", After(output, "objects", 2));
+            Assert.Contains(lingering ? "buffs: buffRobMeat x6" : "buffs: buffRobMeat x3", Printed(output, "show p", 2));
+            Assert.Contains("buffs: buffRobMeat x6", Printed(output, "show p", 3));
+            Assert.Equal(lingering, Printed(output, "objects", 2).Contains("RobMeat(Clone) at (0.00, 1.00, 30.00)"));
+            Assert.DoesNotContain("RobMeat(Clone) at (0.00, 1.00, 20.00)", Printed(output, "objects", 2));
         }
 
         [Fact]
@@ -68,15 +62,15 @@ namespace SolreFen.Tests
                 "spawn p Commando Player", "spawn e Beetle Monster 0 0 5", "give p PerfectApple 2", "damage e p 60 false 1 SlowOnHit", "show p",
                 "damage p e 10", "damage p e 10", "objects", "move p 0 0 5", "step 0.1", "show p", "objects"));
 
-            Assert.Contains("buffs: bdSlow60 x1", After(output, "show p"));
-            Assert.Single(Regex.Matches(After(output, "objects"), @"^  RobApple\(Clone\) at \(0\.00, 1\.00, 5\.00\)", RegexOptions.Multiline));
-            var eat = After(output, "step 0.1");
+            Assert.Contains("buffs: bdSlow60 x1", Printed(output, "show p"));
+            Assert.Single(Regex.Matches(Printed(output, "objects"), @"^  RobApple\(Clone\) at \(0\.00, 1\.00, 5\.00\)", RegexOptions.Multiline));
+            var eat = Printed(output, "step 0.1");
             // 2 apples: 16 + 6% of 110.
             Assert.Contains("p heals 22.6: health 72.6/110", eat);
             Assert.Contains("p is cleansed", eat);
             Assert.Contains("message received: SyncAppleHealEffect", eat);
-            Assert.Matches(new Regex(@"buffs: *$", RegexOptions.Multiline), After(output, "show p", 2));
-            Assert.DoesNotContain("RobApple(Clone)", After(output, "objects", 2));
+            Assert.Matches(new Regex(@"buffs: *$", RegexOptions.Multiline), Printed(output, "show p", 2));
+            Assert.DoesNotContain("RobApple(Clone)", Printed(output, "objects", 2));
         }
 
         [Fact]
@@ -89,17 +83,17 @@ namespace SolreFen.Tests
                 "damage p e 10", "objects", "step 13.8", "step 0.2",
                 "spawn q Commando Player 40 0 40", "give q ChorusFruit", "step 0.04"));
 
-            var first = After(output, "step 0.1");
+            var first = Printed(output, "step 0.1");
             // 8 + 3% of 110, and the woodsprite effect instead of the apple sound.
             Assert.Contains("p heals 11.3: health 61.3/110", first);
             Assert.Contains("p is cleansed", first);
             Assert.Contains("effect WoodSpriteHeal", first);
             Assert.DoesNotContain("sound sfx_rob_apple at p", first);
-            Assert.DoesNotContain("RobApple(Clone)", After(output, "objects"));
+            Assert.DoesNotContain("RobApple(Clone)", Printed(output, "objects"));
             // 20 s shortened by 30% for the second apple.
-            Assert.DoesNotContain("p heals", After(output, "step 13.8"));
-            Assert.Contains("p heals 11.3", After(output, "step 0.2"));
-            var chorus = After(output, "step 0.04");
+            Assert.DoesNotContain("p heals", Printed(output, "step 13.8"));
+            Assert.Contains("p heals 11.3", Printed(output, "step 0.2"));
+            var chorus = Printed(output, "step 0.04");
             Assert.Contains("sound sfx_rob_chorus_blink at q", chorus);
             Assert.DoesNotContain("crunch", chorus);
         }
@@ -111,14 +105,14 @@ namespace SolreFen.Tests
                 "spawn p Commando Player", "spawn m Commando Monster 30 0 30", "damage m p 60", "give p ChorusFruit 2", "give m ChorusFruit 2",
                 "step 0.1", "objects", "step 19.8", "step 0.2", "remove p ChorusFruit 2", "show p", "step 20"));
 
-            var first = After(output, "step 0.1");
+            var first = Printed(output, "step 0.1");
             // 2 fruits: 20 + 10% of 110.
             Assert.Contains("p heals 31: health 81/110", first);
             Assert.Contains("sound sfx_rob_apple_crunch at p", first);
             Assert.Contains("sound sfx_rob_chorus_blink at p", first);
             Assert.DoesNotMatch(new Regex(@" at m$|m heals", RegexOptions.Multiline), first);
 
-            var objects = After(output, "objects");
+            var objects = Printed(output, "objects");
             var at = Regex.Match(objects, @"  p at \((\S+), (\S+), (\S+)\)");
             float x = float.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture), z = float.Parse(at.Groups[3].Value, CultureInfo.InvariantCulture);
             Assert.InRange(MathF.Sqrt(x * x + z * z), 12f, 24f);
@@ -127,10 +121,10 @@ namespace SolreFen.Tests
             Assert.Contains($"RobChorusWarpEffect(Clone) at ({at.Groups[1].Value}, 1.00, {at.Groups[3].Value})", objects);
             Assert.Contains("m at (30.00, 0.00, 30.00)", objects);
 
-            Assert.DoesNotContain("sfx_rob_chorus_blink", After(output, "step 19.8"));
-            Assert.Contains("sound sfx_rob_chorus_blink at p", After(output, "step 0.2"));
-            Assert.Matches(new Regex(@"behaviours: *$", RegexOptions.Multiline), After(output, "show p"));
-            Assert.DoesNotContain("sfx_rob_chorus_blink", After(output, "step 20"));
+            Assert.DoesNotContain("sfx_rob_chorus_blink", Printed(output, "step 19.8"));
+            Assert.Contains("sound sfx_rob_chorus_blink at p", Printed(output, "step 0.2"));
+            Assert.Matches(new Regex(@"behaviours: *$", RegexOptions.Multiline), Printed(output, "show p"));
+            Assert.DoesNotContain("sfx_rob_chorus_blink", Printed(output, "step 20"));
         }
     }
 }

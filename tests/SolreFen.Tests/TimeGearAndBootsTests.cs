@@ -1,21 +1,12 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
+using static SolreFen.Tests.HostConsole;
 
 namespace SolreFen.Tests
 {
     public class TimeGearAndBootsTests
     {
-        /// <summary>What the console printed for the n-th time the command was given.</summary>
-        static string Printed(string output, string command, int occurrence = 0)
-        {
-            int at = -1;
-            for (int i = 0; i <= occurrence; i++) at = output.IndexOf("\n> " + command + "\n", at + 1);
-            Assert.True(at >= 0, $"no command '{command}' in\n{output}");
-            int start = at + command.Length + 4, end = output.IndexOf("\n> ", start);
-            return end < 0 ? output[start..] : output[start..end];
-        }
-
         [Fact]
         public void TimeGearFreezesNearEnemiesAtLowHealthThenStunsDrainsAndIsRestoredNextStage()
         {
@@ -46,10 +37,10 @@ namespace SolreFen.Tests
             Assert.DoesNotContain("StunState", countdownEnd);
             Assert.Contains("e: Body state StunState", Printed(output, "step 0.2"));
             Assert.Contains("e: Body state GenericCharacterMain", Printed(output, "step 0.5"));
-            Assert.Contains("items: Time Gear (Drained) x1", Printed(output, "show p", 1));
+            Assert.Contains("items: Time Gear (Drained) x1", Printed(output, "show p", 2));
 
             Assert.Contains("notification to pMaster: Time Gear (Drained) -> Time Gear", Printed(output, "stage"));
-            Assert.Contains("items: Time Gear x1", Printed(output, "show p", 2));
+            Assert.Contains("items: Time Gear x1", Printed(output, "show p", 3));
         }
 
         [Fact]
@@ -90,10 +81,10 @@ namespace SolreFen.Tests
             Assert.Contains("e takes 0 damage: health 80/80", landing);
             Assert.Contains("e is stunned for 1 s", landing);
             Assert.DoesNotContain("f is stunned", landing);
-            Assert.Contains("sound sfx_rob_heavyboot_step", Printed(output, "footstep p", 1));
+            Assert.Contains("sound sfx_rob_heavyboot_step", Printed(output, "footstep p", 2));
             Assert.Contains("p: damage rejected", Printed(output, "damage e p 30 false 1 FallDamage"));
 
-            var zone = Printed(output, "step 0.1", 1);
+            var zone = Printed(output, "step 0.1", 2);
             Assert.DoesNotContain("p takes", zone);
             Assert.Contains("e is stunned for 1 s", zone);
             Assert.Equal(2, Regex.Matches(zone, @"p heals 11\.1:").Count);
@@ -113,7 +104,7 @@ namespace SolreFen.Tests
             var landing = Printed(output, "step 0.2");
             Assert.Contains("e is stunned for 1 s", landing);
             Assert.DoesNotContain("f is stunned", landing);
-            Assert.Single(Regex.Matches(Printed(output, "step 0.1", 1), @"p heals 11\.1:"));
+            Assert.Single(Regex.Matches(Printed(output, "step 0.1", 2), @"p heals 11\.1:"));
             Assert.DoesNotContain("sfx_rob_heavyboot", output);
         }
     }
