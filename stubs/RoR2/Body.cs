@@ -365,7 +365,6 @@ namespace RoR2
 
         internal void OnDeath()
         {
-            var esm = EntityStateMachine.FindByCustomName(gameObject, "Body");
             if (master && master.destroyOnBodyDeath) Destroy(master.gameObject);
             Destroy(gameObject);
         }

@@ -168,11 +168,6 @@ namespace RoR2
             pickupDefs = list.ToArray();
         }
     }
-
-    public static class EntityStateCatalog
-    {
-        internal static Type[] stateTypes = Array.Empty<Type>();
-    }
 }
 
 namespace RoR2.ExpansionManagement
@@ -304,7 +299,6 @@ namespace RoR2.ContentManagement
             EffectCatalog.effectDefs = packs.SelectMany(p => p.effectDefs).ToArray();
             BodyCatalog.bodyPrefabs = packs.SelectMany(p => p.bodyPrefabs).Distinct().ToArray();
             MasterCatalog.masterPrefabs = packs.SelectMany(p => p.masterPrefabs).Distinct().ToArray();
-            EntityStateCatalog.stateTypes = packs.SelectMany(p => p.entityStateTypes).Distinct().ToArray();
             PickupCatalog.Build();
             onContentPacksAssigned?.Invoke(allLoadedContentPacks);
             Items.ContagiousItemManager.Init();

@@ -12,7 +12,6 @@ namespace UnityEngine
         public float contactOffset { get; set; } = 0.01f;
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.one);
     }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
     public class CapsuleCollider : Collider { public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; }
@@ -81,7 +80,6 @@ namespace UnityEngine
         public float time { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
-        public void Clear() { }
     }
     public class ParticleSystemRenderer : Renderer
     {
@@ -93,9 +91,6 @@ namespace UnityEngine
     {
         readonly MainModule _main = new MainModule();
         public MainModule main => _main;
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Clear() { }
         public class MainModule
         {
             public MinMaxGradient startColor { get; set; } = new MinMaxGradient(Color.white);
@@ -150,21 +145,6 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        /// <summary>Rays hit the ground plane y = 0 and nothing else.</summary>
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            hit = default;
-            if (ray.direction.y >= 0 || ray.origin.y < 0) return false;
-            float d = ray.origin.y / -ray.direction.y;
-            if (d > maxDistance) return false;
-            hit = new RaycastHit { point = ray.GetPoint(d), normal = Vector3.up, distance = d };
-            return true;
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask, q);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = ~0)
-            => Raycast(new Ray(origin, direction), out _, maxDistance, layerMask);
-
         /// <summary>Once a fixed step: each trigger sphere tells the behaviours on its object of
         /// every solid collider of another object that overlaps it (OnTriggerStay).</summary>
         internal static void Triggers()
@@ -185,7 +165,6 @@ namespace UnityEngine
             }
         }
     }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public static class Resources
     {

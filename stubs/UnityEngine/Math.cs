@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's value types and math helpers (Vector2/3, Quaternion, Color, Mathf,
-// Random, Ray, Bounds, LayerMask), with the plain formulas.
+// Random, Ray), with the plain formulas.
 using System;
 
 namespace UnityEngine
@@ -221,29 +221,6 @@ namespace UnityEngine
         public Vector3 direction { get => _direction; set => _direction = value.normalized; }
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
         public Vector3 GetPoint(float d) => origin + direction * d;
-    }
-
-    public struct RaycastHit
-    {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Collider collider { get; set; }
-        public Transform transform => collider ? collider.transform : null;
-    }
-
-    public struct Bounds
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; }
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-    }
-
-    public struct LayerMask
-    {
-        public int value { get; set; }
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
 
     public class AnimationCurve

@@ -168,7 +168,6 @@ namespace UnityEngine
         static bool Fits(Component c, Type t) => c && t.IsInstanceOfType(c);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => Fits(c, type));
-        public Component GetComponent(string type) => components.FirstOrDefault(c => c && c.GetType().Name == type);
         public T[] GetComponents<T>() => components.Where(c => Fits(c, typeof(T))).Cast<T>().ToArray();
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 

@@ -27,14 +27,6 @@ namespace UnityEngine
 
         internal static void Add(GameObject g) { if (!roots.Contains(g)) roots.Add(g); }
 
-        /// <summary>Empties the scene and resets the clock, for a fresh start.</summary>
-        public static void Reset()
-        {
-            foreach (var g in roots.ToArray()) DestroyNow(g);
-            roots.Clear(); pendingDestroy.Clear();
-            Time.time = Time.fixedTime = 0f;
-        }
-
         internal static MethodInfo Find(Type type, string name)
         {
             if (methods.TryGetValue((type, name), out var m)) return m;
