@@ -588,8 +588,8 @@ namespace RoR2
             if (!canBeStunned) return;
             var esm = targetStateMachine ? targetStateMachine : EntityStateMachine.FindByCustomName(gameObject, "Body");
             if (!esm) return;
-            esm.SetInterruptState(new EntityStates.StunState { duration = duration }, EntityStates.InterruptPriority.Pain);
-            World.log($"{name} is stunned for {duration:0.##} s");
+            if (esm.SetInterruptState(new EntityStates.StunState { duration = duration }, EntityStates.InterruptPriority.Pain))
+                World.log($"{name} is stunned for {duration:0.##} s");
         }
     }
 

@@ -232,9 +232,8 @@ namespace UnityEngine
             foreach (var c in original.components.Skip(1))
             {
                 if (!c) continue;
-                var cc = (Component)CloneMember.Invoke(c, null);
+                var cc = CopyComponent(c);
                 cc.owner = copy;
-                if (cc is MonoBehaviour mb) ResetBehaviour(mb);
                 copy.components.Add(cc);
                 map[c] = cc;
             }
@@ -250,13 +249,16 @@ namespace UnityEngine
             return copy;
         }
 
-        static void ResetBehaviour(MonoBehaviour mb)
+        /// <summary>A component's copy as the engine makes it: the engine's own state and a script's
+        /// public fields are copied; the rest starts as the class's field initializers make it.</summary>
+        static Component CopyComponent(Component c)
         {
-            mb.awoken = mb.started = false;
-            var f = BindingFlags.Instance | BindingFlags.NonPublic;
-            typeof(MonoBehaviour).GetField("<invokes>k__BackingField", f)?.SetValue(mb, null);
-            typeof(MonoBehaviour).GetField("invokes", f).SetValue(mb, new List<(string, float, float)>());
-            typeof(MonoBehaviour).GetField("routines", f).SetValue(mb, new List<(IEnumerator, float)>());
+            var cc = (Component)Activator.CreateInstance(c.GetType(), true);
+            for (var type = c.GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (type.Namespace == "UnityEngine" ? type != typeof(MonoBehaviour) : f.IsPublic && !f.IsInitOnly && !f.IsNotSerialized)
+                        f.SetValue(cc, f.GetValue(c));
+            return cc;
         }
 
         static void Remap(Component c, Dictionary<Object, Object> map)
@@ -276,13 +278,13 @@ namespace UnityEngine
             if (v == null || depth > 4) return v;
             if (v is Object o) return map.TryGetValue(o, out var m) ? m : v;
             var type = v.GetType();
-            if (v is Array arr && !type.GetElementType().IsPrimitive)
+            if (v is Array arr)
             {
                 var copy = (Array)arr.Clone();
                 for (int i = 0; i < copy.Length; i++) copy.SetValue(RemapValue(copy.GetValue(i), map, depth + 1), i);
                 return copy;
             }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && typeof(Object).IsAssignableFrom(type.GetGenericArguments()[0]))
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var list = (IList)Activator.CreateInstance(type);
                 foreach (var x in (IList)v) list.Add(RemapValue(x, map, depth + 1));

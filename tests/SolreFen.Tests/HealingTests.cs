@@ -97,7 +97,7 @@ namespace SolreFen.Tests
         public void GoldenAppleSavesFromALethalHitOncePerStage()
         {
             var output = Play(Spawn + "spawn q Commando Player 3 0 0\n" +
-                "give p GoldenApple\ndamage e p 500\nshow p\nobjects\ndamage e p 500\nstep 1.1\ndamage e p 1\nstep 7\nshow p\nstage\nshow p\ndamage e q 500");
+                "give p GoldenApple\ndamage e p 500\nshow p\nobjects\nstep 0.9\ndamage e p 500\nstep 0.2\ndamage e p 1\nstep 7\nshow p\nstage\nshow p\ndamage e q 500");
             var save = Printed(output, "damage e p 500");
             Assert.DoesNotContain("p dies", output);
             Assert.Contains("notification to pMaster: Golden Apple -> Golden Apple (Consumed) (Default)", save);
@@ -109,7 +109,8 @@ namespace SolreFen.Tests
             Assert.Contains("buffs: bdHiddenInvincibility x1, buffRobGoldenAppleArmor x1", saved);
             Assert.Contains("items: Golden Apple (Consumed) x1\n", saved);
             Assert.Contains("RobGoldenAppleProcEffect(Clone)", Printed(output, "objects"));
-            Assert.Contains("p: damage rejected (invincible)", output);
+            // Each Commando ticks its own timed buffs: the invincibility lasts its 1 s with two in the world.
+            Assert.Contains("p: damage rejected (invincible)", Printed(output, "damage e p 500", 2));
             Assert.Contains("p takes 0.17 damage", Printed(output, "damage e p 1"));
             var shows = Regex.Matches(output, @"> show p\n.*\n(?:  .*\n)*").Select(m => m.Value).ToList();
             Assert.Contains(", armor 0, regen 1,", shows[1]);
