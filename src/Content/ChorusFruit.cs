@@ -498,9 +498,9 @@ namespace SolreFen.Content
         {
             currentCooldown = baseCooldown;
             var itemCount = body.inventory.GetItemCount(GetItemDef());
-            // The crunch is skipped when the apple item's alternateSFX setting is on; the blink
-            // always plays.
-            if (!PerfectApple.alternateSFX.Value) Util.PlaySound("sfx_rob_apple_crunch", gameObject);
+            // The crunch is skipped when the apple item's alternateSFX setting is on; that setting
+            // is bound only while the apple is enabled. The blink always plays.
+            if (PerfectApple.alternateSFX == null || !PerfectApple.alternateSFX.Value) Util.PlaySound("sfx_rob_apple_crunch", gameObject);
             Util.PlaySound("sfx_rob_chorus_blink", gameObject);
 
             // Healing is applied only where the network server is active. The amount is 20 +

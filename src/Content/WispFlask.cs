@@ -98,13 +98,13 @@ namespace SolreFen.Content
 
         /// <summary>
         /// This looks the body up through BodyCatalog, so it has to run after the catalog is
-        /// filled. The main menu hook exists for that. If the body or its DeathRewards is missing,
-        /// the drop table stays as it was.
+        /// filled. The main menu hook exists for that. If the compat setting is off, or the body or
+        /// its DeathRewards is missing, the drop table stays as it was.
         /// </summary>
         private void ValidateAncientWispCompat()
         {
             GameObject body = BodyCatalog.FindBodyPrefab("ExampleAncientWispBody");
-            if (body)
+            if (body && Config.enableAncientWispCompat.Value)
             {
                 DeathRewards comp = body.GetComponent<DeathRewards>();
                 if (comp)

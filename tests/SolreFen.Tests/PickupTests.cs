@@ -18,7 +18,8 @@ namespace SolreFen.Tests
             var output = HostConsole.Run(HostConsole.NewConfigDir(), Lines(
                 "spawn p Commando Player", "spawn e Beetle Monster 0 0 3", "give p FreshMeat", "kill e p", "objects",
                 "move p 0 0 3", "step 0.1", "show p", "objects",
-                "spawn e2 Beetle Monster 0 0 9", "damage p e2 10 false 1 - Primary", "damage p e2 10 false 1 - Secondary", "damage p e2 10", "show p"));
+                "spawn e2 Beetle Monster 0 0 9", "damage p e2 10 false 1 - Primary", "damage p e2 10 false 1 - Secondary", "damage p e2 10", "show p",
+                "remove p FreshMeat", "show p"));
 
             Assert.Contains("RobMeat(Clone) at (0.00, 1.00, 3.00)", Printed(output, "objects"));
             var eat = Printed(output, "step 0.1");
@@ -26,11 +27,15 @@ namespace SolreFen.Tests
             Assert.Contains("message received: SyncMeatEffect", eat);
             Assert.Contains("overlay on mdlCommandoDualies", eat);
             Assert.Contains("buffs: buffRobMeat x3", Printed(output, "show p"));
+            Assert.Contains("behaviours: FreshMeatBodyBehavior\n", Printed(output, "show p"));
             Assert.DoesNotContain("RobMeat(Clone)", Printed(output, "objects", 2));
             Assert.Contains("e2 takes 20 damage (crit)", Printed(output, "damage p e2 10 false 1 - Primary"));
             Assert.Contains("e2 takes 20 damage (crit)", Printed(output, "damage p e2 10 false 1 - Secondary"));
             Assert.Contains("e2 takes 10 damage:", Printed(output, "damage p e2 10"));
             Assert.Contains("buffs: buffRobMeat x1", Printed(output, "show p", 2));
+            // The holder's glow goes with its behaviour once the steak is gone.
+            Assert.Contains("overlay matFullCrit(Clone) off mdlCommandoDualies", Printed(output, "remove p FreshMeat"));
+            Assert.Matches(new Regex(@"behaviours: *$", RegexOptions.Multiline), Printed(output, "show p", 3));
         }
 
         [Theory]
@@ -125,6 +130,15 @@ namespace SolreFen.Tests
             Assert.Contains("sound sfx_rob_chorus_blink at p", Printed(output, "step 0.2"));
             Assert.Matches(new Regex(@"behaviours: *$", RegexOptions.Multiline), Printed(output, "show p"));
             Assert.DoesNotContain("sfx_rob_chorus_blink", Printed(output, "step 20"));
+
+            // With the Perfect Apple switched off, its sound setting is never bound: the crunch plays as by default.
+            var dir = HostConsole.NewConfigDir();
+            File.WriteAllText(Path.Combine(dir, "com.rob.SolreFen.cfg"), "[Item: PerfectApple]\nEnabled = false\n");
+            output = HostConsole.Run(dir, Lines("spawn p Commando Player", "damage p p 60", "give p ChorusFruit", "step 0.1", "objects"));
+            var alone = Printed(output, "step 0.1");
+            Assert.Contains("sound sfx_rob_apple_crunch at p", alone);
+            Assert.Contains("p heals 25.5: health 75.5/110", alone);
+            Assert.Equal(2, Regex.Matches(Printed(output, "objects"), "RobChorusWarpEffect").Count);
         }
     }
 }

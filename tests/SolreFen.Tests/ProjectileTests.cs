@@ -88,6 +88,12 @@ namespace SolreFen.Tests
             output = HostConsole.Run(HostConsole.NewConfigDir(), kill, "--with", "com.Moffein.AncientWisp");
             Assert.Contains("Legendary Spark [WispFlask] tier Boss", output);
             Assert.Contains("w drops Legendary Spark (boss drop)", output);
+
+            var dir = HostConsole.NewConfigDir();
+            File.WriteAllText(Path.Combine(dir, "com.rob.SolreFen.cfg"), "[01 - General]\nEnable Ancient Wisp Compat = false\n");
+            output = HostConsole.Run(dir, kill, "--with", "com.Moffein.AncientWisp");
+            Assert.Contains("Legendary Spark [WispFlask] tier Tier3", output);
+            Assert.DoesNotContain("boss drop", output);
         }
 
         [Fact]

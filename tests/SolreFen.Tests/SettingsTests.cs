@@ -14,12 +14,12 @@ namespace SolreFen.Tests
             "--with", "com.rune580.riskofoptions"));
 
         static string ChangedConfigDir;
-        // Golden Apple off, Green Herb blacklisted from AI and printers, Freeze Tome red.
+        // Golden Apple off, Green Herb blacklisted from AI and printers, Steak blacklisted from AI, Freeze Tome red.
         static readonly Lazy<string> Changed = new(() =>
         {
             ChangedConfigDir = HostConsole.NewConfigDir();
             File.WriteAllText(Path.Combine(ChangedConfigDir, "com.rob.SolreFen.cfg"),
-                "[Item: GoldenApple]\nEnabled = false\n[Item: GreenHerb]\nBlacklist Item from AI Use? = true\nBlacklist Item from Printers? = true\n[Item: FreezeTome]\nRed Tier = true\n");
+                "[Item: GoldenApple]\nEnabled = false\n[Item: GreenHerb]\nBlacklist Item from AI Use? = true\nBlacklist Item from Printers? = true\n[Item: FreshMeat]\nBlacklist Item from AI Use? = true\n[Item: FreezeTome]\nRed Tier = true\n");
             return HostConsole.Run(ChangedConfigDir, "seed 3\nroll Duplicator Tier1 300\nroll MultiShopTerminal Tier1 300\nrecipes\noptions");
         });
 
@@ -39,6 +39,9 @@ namespace SolreFen.Tests
         {
             Assert.Contains("  Green Herb [GreenHerb] tier Tier1 tags AIBlacklist\n", Changed.Value);
             Assert.Contains("  Green Herb [GreenHerb] tier Tier1\n", Default.Value);
+            // An item with tags of its own keeps them beside the blacklist.
+            Assert.Contains("  Well-Done Steak [FreshMeat] tier Tier2 tags Damage,AIBlacklist\n", Changed.Value);
+            Assert.Contains("  Well-Done Steak [FreshMeat] tier Tier2 tags Damage\n", Default.Value);
         }
 
         [Fact]
