@@ -180,12 +180,15 @@ namespace SolreFen.Content
                             // coefficient gives a 4% roll and a 0 coefficient can never proc.
                             // Passing the master lets the roll apply that master's luck. Hits of
                             // zero or less damage are skipped, so no zero-damage pillars are
-                            // spawned.
-                            if (damageInfo.damage > 0f && Util.CheckRoll(8f * damageInfo.procCoefficient, attackerBody.master))
+                            // spawned, and so are hits in a chain that a pillar already started.
+                            if (damageInfo.damage > 0f && !damageInfo.procChainMask.HasProc(ProcType.Rings) && Util.CheckRoll(8f * damageInfo.procCoefficient, attackerBody.master))
                             {
                                 // Pillar damage is the triggering hit's damage times (2.5 + 2.5 ×
                                 // copies held), so one copy gives 5× and three copies give 10×. A
-                                // crit hit passes its crit flag on, so the pillar is a crit too.
+                                // crit hit passes its crit flag on, so the pillar is a crit too. It
+                                // carries the hit's proc chain, marked with the rings' proc.
+                                ProcChainMask procChainMask = damageInfo.procChainMask;
+                                procChainMask.AddProc(ProcType.Rings);
                                 ProjectileManager.instance.FireProjectileServer(new FireProjectileInfo
                                 {
                                     crit = damageInfo.crit,
@@ -194,7 +197,7 @@ namespace SolreFen.Content
                                     force = 0f,
                                     owner = attackerBody.gameObject,
                                     position = damageInfo.position,
-                                    procChainMask = default(ProcChainMask),
+                                    procChainMask = procChainMask,
                                     projectilePrefab = fireProjectile,
                                     rotation = Util.QuaternionSafeLookRotation(attackerBody.inputBank.aimDirection),
                                     speedOverride = 0f,

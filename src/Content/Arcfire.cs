@@ -467,8 +467,9 @@ namespace SolreFen.Content
                         if (itemCount > 0)
                         {
                             // Hits with zero damage are skipped. The pillar's damage is a multiple
-                            // of the hit's damage, so it would deal 0 × multiplier = 0.
-                            if(damageInfo.damage > 0f)
+                            // of the hit's damage, so it would deal 0 × multiplier = 0. Hits in a
+                            // chain that a pillar already started are skipped too.
+                            if(damageInfo.damage > 0f && !damageInfo.procChainMask.HasProc(ProcType.Rings))
                             {
                                 // The chance is 8 percent times the hit's proc coefficient. A hit
                                 // with coefficient 1.0 rolls at 8%, a hit with 0.5 rolls at 4%,
@@ -481,7 +482,10 @@ namespace SolreFen.Content
                                     // 1000. The pillar spawns at the hit position, copies the
                                     // hit's crit flag and faces the attacker's aim direction.
                                     // Because useSpeedOverride is true with a speed of 0, it stays
-                                    // where it spawned instead of travelling.
+                                    // where it spawned instead of travelling. It carries the hit's
+                                    // proc chain, marked with the rings' proc the pillar comes from.
+                                    ProcChainMask procChainMask = damageInfo.procChainMask;
+                                    procChainMask.AddProc(ProcType.Rings);
                                     ProjectileManager.instance.FireProjectileServer(new FireProjectileInfo
                                     {
                                         crit = damageInfo.crit,
@@ -490,7 +494,7 @@ namespace SolreFen.Content
                                         force = 0f,
                                         owner = attackerBody.gameObject,
                                         position = damageInfo.position,
-                                        procChainMask = default(ProcChainMask),
+                                        procChainMask = procChainMask,
                                         projectilePrefab = fireProjectile,
                                         rotation = Util.QuaternionSafeLookRotation(attackerBody.inputBank.aimDirection),
                                         speedOverride = 0f,

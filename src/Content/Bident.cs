@@ -112,7 +112,7 @@ namespace SolreFen.Content
 
         private void CreateBuffs()
         {
-            bidentReadyBuff = Modules.Buffs.AddNewBuff("buffRobBidentReady", null, Color.red, isCooldown: false, canStack: false, isDebuff: true);
+            bidentReadyBuff = Modules.Buffs.AddNewBuff("buffRobBidentReady", null, Color.red, isCooldown: false, canStack: false, isDebuff: false);
         }
 
         private void CreateProjectile()

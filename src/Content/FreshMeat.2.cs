@@ -527,6 +527,7 @@ namespace SolreFen.Content
                             // The global pickup event fires with PickupIndex.none, so on-pickup
                             // listeners run without a real item behind it.
                             GlobalEventManager.OnCharacterPickupItem(characterBody, PickupIndex.none, 1);
+                            alive = false;
                             // Destroying baseObject removes the whole steak, not just this trigger
                             // component.
                             UnityEngine.Object.Destroy(baseObject);
@@ -565,6 +566,7 @@ namespace SolreFen.Content
                             new SyncMeatEffect(networkIdentity.netId, characterBody.gameObject).Send(R2API.Networking.NetworkDestination.Clients);
 
                         GlobalEventManager.OnCharacterPickupItem(characterBody, PickupIndex.none, 1);
+                        alive = false;
                         UnityEngine.Object.Destroy(baseObject);
                     }
                 }

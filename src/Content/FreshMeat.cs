@@ -654,6 +654,7 @@ namespace SolreFen.Content
                                 // This fires the game's pickup event with no pickup index and then
                                 // destroys the whole steak through baseObject.
                                 GlobalEventManager.OnCharacterPickupItem(characterBody, PickupIndex.none, 1);
+                                alive = false;
                                 UnityEngine.Object.Destroy(baseObject);
                             }
                         }
@@ -683,6 +684,7 @@ namespace SolreFen.Content
                             if (networkIdentity)
                                 new SyncMeatEffect(networkIdentity.netId, characterBody.gameObject).Send(NetworkDestination.Clients);
                             GlobalEventManager.OnCharacterPickupItem(characterBody, PickupIndex.none, 1);
+                            alive = false;
                             UnityEngine.Object.Destroy(baseObject);
                         }
                     }

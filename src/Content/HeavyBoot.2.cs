@@ -579,9 +579,9 @@ namespace SolreFen.Content
                         int count = self.characterBody.inventory.GetItemCountEffective(instance.ItemDef);
                         if (count > 0)
                         {
-                            // One extra meter per stack on an 8m base: 1 stack gives 9m, 3 stacks
-                            // give 11m.
-                            float radius = 8 + count;
+                            // One extra meter per extra stack on an 8m base: 1 stack gives 8m, 3
+                            // stacks give 10m.
+                            float radius = 8 + (count - 1);
                             if (enableSFX.Value) Util.PlaySound("sfx_rob_heavyboot_land", self.gameObject);
                             // The effect is spawned locally on every machine that runs this state,
                             // without network transmission, so each client shows its own impact.

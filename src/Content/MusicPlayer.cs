@@ -1,8 +1,8 @@
 /*
  * Plays a sound event on this object while it is active and can also silence the game's own music.
- * With disableBGM set, OnEnable adds a top-priority MusicTrackOverride using an empty track, and
- * Start then plays bgmString; otherwise OnEnable plays it directly. Disabling or destroying the
- * object stops the playing ID and removes the override.
+ * With disableBGM set, OnEnable first adds a top-priority MusicTrackOverride using an empty track;
+ * then it plays bgmString. Disabling or destroying the object stops the playing ID and removes the
+ * override, so enabling it again starts both anew.
  */
 using RoR2;
 using UnityEngine;
@@ -26,13 +26,10 @@ namespace SolreFen.Content
                 musicTrackOverride.track = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<MusicTrackDef>("RoR2/Base/Common/MusicTrackDefs/muNone.asset").WaitForCompletion();
                 musicTrackOverride.priority = 999000;
             }
-            else
-            {
-                // playID 0 means nothing has been played yet. OnEnable runs before Start, so this
-                // guard, together with the one in Start, keeps the event from starting twice.
-                if (playID == 0)
-                    playID = Util.PlaySound(bgmString, gameObject);
-            }
+            // playID 0 means nothing is playing. OnEnable runs before Start, so this guard,
+            // together with the one in Start, keeps the event from starting twice.
+            if (playID == 0)
+                playID = Util.PlaySound(bgmString, gameObject);
         }
 
         private void Start()
@@ -52,6 +49,7 @@ namespace SolreFen.Content
         void OnDisable()
         {
             AkSoundEngine.StopPlayingID(playID);
+            playID = 0;
             if (musicTrackOverride)
                 Destroy(musicTrackOverride);
         }

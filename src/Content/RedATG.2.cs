@@ -412,8 +412,9 @@ namespace SolreFen.Content
                         {
                             // A zero-damage hit never procs. The chance scales with proc
                             // coefficient: at 0.5 it becomes 3.5%, and at 0 the roll can never
-                            // pass. Passing the master lets luck affect the roll.
-                            if (damageInfo.damage > 0f && Util.CheckRoll(7f * damageInfo.procCoefficient, component.master))
+                            // pass. Passing the master lets luck affect the roll. A missile's own
+                            // hit carries the missile proc and never rolls.
+                            if (damageInfo.damage > 0f && !damageInfo.procChainMask.HasProc(ProcType.Missile) && Util.CheckRoll(7f * damageInfo.procCoefficient, component.master))
                             {
                                 FuckMe = true;
 

@@ -440,8 +440,9 @@ namespace SolreFen.Content
                         {
                             // The chance is 7 percent times the proc coefficient. A coefficient of
                             // 1 gives 7%, 0.5 gives 3.5%, and 0 never procs. Hits dealing no
-                            // damage are skipped before any roll is made.
-                            if (damageInfo.damage > 0 && Util.CheckRoll(7 * damageInfo.procCoefficient, attackerBody.master))
+                            // damage, and the missiles' own hits, are skipped before any roll is
+                            // made.
+                            if (damageInfo.damage > 0 && !damageInfo.procChainMask.HasProc(ProcType.Missile) && Util.CheckRoll(7 * damageInfo.procCoefficient, attackerBody.master))
                             {
                                 // Raised just before the missile call, so any MoreMissile count
                                 // lookup made inside FireMissile sees at least one copy.

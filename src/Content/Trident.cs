@@ -140,7 +140,7 @@ namespace SolreFen.Content
                 tridentProjectileImpactEffect.GetComponent<ShakeEmitter>().wave.amplitude *= 0.1f;
                 tridentProjectileImpactEffect.transform.Find("Sphere").GetComponent<ParticleSystemRenderer>().material = Addressables.LoadAssetAsync<Material>("RoR2/DLC2/matHalcyoniteShrineSphereLightning.mat").WaitForCompletion();
                 tridentProjectileImpactEffect.transform.Find("Ring").gameObject.SetActive(false);
-                tridentProjectileImpactEffect.GetComponent<EffectComponent>().soundName = "sfx_rob_trident_impact";
+                tridentProjectileImpactEffect.GetComponent<EffectComponent>().soundName = impactSoundString.Value;
                 tridentProjectileImpactEffect.AddComponent<PlaySoundOnAwake>().soundString = "Play_env_meridian_lunarStorm_bolt_strike";
                 // The configured sound string is passed when registering the effect; the
                 // description says a blank value plays no impact sound.
@@ -549,9 +549,9 @@ namespace SolreFen.Content
         private void Fire()
         {
             Ray aim = GetAimRay();
-            // Damage is the body's damage times 4 plus 4 per stack: with 3 stacks and 12 base
-            // damage, 12 * (4 + 4 * 3) = 192. The crit roll happens once here at throw time.
-            ProjectileManager.instance.FireProjectile(Trident.tridentProjectile, aim.origin, Util.QuaternionSafeLookRotation(aim.direction), gameObject, body.damage * (damageCoefficientBase + damageCoefficientPerStack * stack), 0f, Util.CheckRoll(body.crit, body.master), DamageColorIndex.Item);
+            // Damage is the body's damage times 4 plus 4 per extra stack: with 3 stacks and 12
+            // base damage, 12 * (4 + 4 * 2) = 144. The crit roll happens once here at throw time.
+            ProjectileManager.instance.FireProjectile(Trident.tridentProjectile, aim.origin, Util.QuaternionSafeLookRotation(aim.direction), gameObject, body.damage * (damageCoefficientBase + damageCoefficientPerStack * (stack - 1)), 0f, Util.CheckRoll(body.crit, body.master), DamageColorIndex.Item);
         }
 
         /// <summary>

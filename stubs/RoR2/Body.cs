@@ -30,6 +30,7 @@ namespace RoR2
     {
         public uint mask;
         public void AddProc(ProcType p) => mask |= 1u << (int)p;
+        public bool HasProc(ProcType p) => (mask & (1u << (int)p)) != 0;
     }
     public enum ProcType { Behemoth, Missile, ChainLightning, Rings, HealNova, BounceNearby, Meatball, LightningStrikeOnHit, FireballsOnHit, Count }
 

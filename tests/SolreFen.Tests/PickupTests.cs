@@ -17,13 +17,14 @@ namespace SolreFen.Tests
         {
             var output = HostConsole.Run(HostConsole.NewConfigDir(), Lines(
                 "spawn p Commando Player", "spawn e Beetle Monster 0 0 3", "give p FreshMeat", "kill e p", "objects",
-                "move p 0 0 3", "step 0.1", "show p", "objects",
+                "spawn q Commando Player 0 0 3", "move p 0 0 3", "step 0.1", "show p", "objects",
                 "spawn e2 Beetle Monster 0 0 9", "damage p e2 10 false 1 - Primary", "damage p e2 10 false 1 - Secondary", "damage p e2 10", "show p",
                 "remove p FreshMeat", "show p"));
 
             Assert.Contains("RobMeat(Clone) at (0.00, 1.00, 3.00)", Printed(output, "objects"));
             var eat = Printed(output, "step 0.1");
-            Assert.Contains("p picks up (HealthSmall)", eat);
+            // One steak is eaten once, though p and q touch it in the same step.
+            Assert.Single(Regex.Matches(eat, @"picks up \(HealthSmall\)"));
             Assert.Contains("message received: SyncMeatEffect", eat);
             Assert.Contains("overlay on mdlCommandoDualies", eat);
             Assert.Contains("buffs: buffRobMeat x3", Printed(output, "show p"));
@@ -64,7 +65,7 @@ namespace SolreFen.Tests
         public void AppleDropsOnceFromAVictimAndHealsAndCleansesWhoTouchesIt()
         {
             var output = HostConsole.Run(HostConsole.NewConfigDir(), Lines(
-                "spawn p Commando Player", "spawn e Beetle Monster 0 0 5", "give p PerfectApple 2", "damage e p 60 false 1 SlowOnHit", "show p",
+                "spawn p Commando Player", "spawn e Beetle Monster 0 0 5", "give p PerfectApple 2", "give p Bident", "damage e p 60 false 1 SlowOnHit", "show p",
                 "damage p e 10", "damage p e 10", "objects", "move p 0 0 5", "step 0.1", "show p", "objects"));
 
             Assert.Contains("buffs: bdSlow60 x1", Printed(output, "show p"));
@@ -74,7 +75,8 @@ namespace SolreFen.Tests
             Assert.Contains("p heals 22.6: health 72.6/110", eat);
             Assert.Contains("p is cleansed", eat);
             Assert.Contains("message received: SyncAppleHealEffect", eat);
-            Assert.Matches(new Regex(@"buffs: *$", RegexOptions.Multiline), Printed(output, "show p", 2));
+            // The cleanse takes the slow but leaves the Bident ready.
+            Assert.Matches(new Regex(@"buffs: buffRobBidentReady x1$", RegexOptions.Multiline), Printed(output, "show p", 2));
             Assert.DoesNotContain("RobApple(Clone)", Printed(output, "objects", 2));
         }
 

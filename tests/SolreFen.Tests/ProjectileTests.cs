@@ -38,6 +38,11 @@ namespace SolreFen.Tests
 
             Assert.Contains("projectile RobArcfireProjectile fired by p at (0.00, 1.00, 3.00): damage 100\n", output);
             Assert.Contains("e takes 25 damage", After(output, "step 1"));
+
+            // A pillar's own hits do not roll for another pillar.
+            output = HostConsole.Run(HostConsole.NewConfigDir(), Start + "give p Arcfire 3\n" + Hits(200, "10\nstep 0.1"));
+            Assert.True(Count(output, @"^e takes 25 damage") > 20);
+            Assert.Equal(Count(output, @"^projectile RobArcfireProjectile .*: damage 100$"), Count(output, "^projectile "));
         }
 
         [Fact]
@@ -51,6 +56,11 @@ namespace SolreFen.Tests
             Assert.Equal(3 * volleys, Count(output, "^projectile "));
             Assert.Contains("e takes 300 damage", After(output, "step 1"));
             Assert.Matches(@"  items: AtG Missile Mk\. 2 x1\n", After(output, "show p"));
+
+            // A missile's own hits do not roll for more missiles.
+            output = HostConsole.Run(HostConsole.NewConfigDir(), Start + "give p RedATG 1\n" + Hits(200, "10\nstep 0.5"));
+            Assert.True(Count(output, @"^e takes 30 damage") > 20);
+            Assert.Equal(Count(output, @"^projectile MissileProjectile .*: damage 30$"), Count(output, "^projectile "));
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace SolreFen.Tests
             var shows = Segments(output).Where(s => s.StartsWith("show p")).ToArray();
             Assert.Contains("buffRobTridentReady x1", shows[0]);
             Assert.Contains("DisplayTrident(Clone) [Model shown]", shows[0]);
-            Assert.Single(Regex.Matches(output, "projectile RobTridentProjectile fired by p at \\(0.00, 1.00, 0.00\\): damage 96\n"));
+            Assert.Single(Regex.Matches(output, "projectile RobTridentProjectile fired by p at \\(0.00, 1.00, 0.00\\): damage 48\n"));
             Assert.Equal(1, Regex.Matches(output, "projectile RobTridentProjectile").Count);
             var flight = Printed(output, "step 0.5");
             Assert.Matches("e takes [0-9.]+ damage", flight);
