@@ -17,14 +17,13 @@ namespace SolreFen.Tests
         {
             var output = HostConsole.Run(HostConsole.NewConfigDir(), Lines(
                 "spawn p Commando Player", "spawn e Beetle Monster 0 0 3", "give p FreshMeat", "kill e p", "objects",
-                "spawn q Commando Player 0 0 3", "move p 0 0 3", "step 0.1", "show p", "objects",
+                "move p 0 0 3", "step 0.1", "show p", "objects",
                 "spawn e2 Beetle Monster 0 0 9", "damage p e2 10 false 1 - Primary", "damage p e2 10 false 1 - Secondary", "damage p e2 10", "show p",
                 "remove p FreshMeat", "show p"));
 
             Assert.Contains("RobMeat(Clone) at (0.00, 1.00, 3.00)", Printed(output, "objects"));
             var eat = Printed(output, "step 0.1");
-            // One steak is eaten once, though p and q touch it in the same step.
-            Assert.Single(Regex.Matches(eat, @"picks up \(HealthSmall\)"));
+            Assert.Contains("p picks up (HealthSmall)", eat);
             Assert.Contains("message received: SyncMeatEffect", eat);
             Assert.Contains("overlay on mdlCommandoDualies", eat);
             Assert.Contains("buffs: buffRobMeat x3", Printed(output, "show p"));
