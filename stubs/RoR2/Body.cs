@@ -520,7 +520,6 @@ namespace RoR2
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         Dictionary<ItemIndex, List<GameObject>> itemDisplays = new();
-        void Awake() => itemDisplays = new();
 
         /// <summary>Puts on the model, by its rule set, the displays of the items the inventory
         /// holds (each parented prefab under its named child) and takes off those it no longer holds.</summary>
