@@ -111,15 +111,15 @@ namespace SolreFen.Modules
             // so use BindAndOptionsSlider for other ranges. Types not listed get no menu entry.
             if (entry is ConfigEntry<float>)
             {
-                var temp = entry as ConfigEntry<float>;
-                var tempConfig = new SliderConfig()
+                var floatEntry = entry as ConfigEntry<float>;
+                var sliderConfig = new SliderConfig()
                 {
                     min = 0f,
                     max = 20f,
                     formatString = "{0:0.00}",
                     restartRequired = restartRequired
                 };
-                ModSettingsManager.AddOption(new SliderOption(temp, tempConfig));
+                ModSettingsManager.AddOption(new SliderOption(floatEntry, sliderConfig));
             }
             if (entry is ConfigEntry<int>)
             {
@@ -141,26 +141,26 @@ namespace SolreFen.Modules
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         private static void TryRegisterOptionSlider(ConfigEntry<int> entry, int min, int max, bool restartRequired)
         {
-            var tempConfig = new IntSliderConfig()
+            var sliderConfig = new IntSliderConfig()
             {
                 min = min,
                 max = max,
                 formatString = "{0:0.00}",
                 restartRequired = restartRequired
             };
-            ModSettingsManager.AddOption(new IntSliderOption(entry, tempConfig));
+            ModSettingsManager.AddOption(new IntSliderOption(entry, sliderConfig));
         }
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         private static void TryRegisterOptionSlider(ConfigEntry<float> entry, float min, float max, bool restartRequired)
         {
-            var tempConfig = new SliderConfig()
+            var sliderConfig = new SliderConfig()
             {
                 min = min,
                 max = max,
                 formatString = "{0:0.00}",
                 restartRequired = restartRequired
             };
-            ModSettingsManager.AddOption(new SliderOption(entry, tempConfig));
+            ModSettingsManager.AddOption(new SliderOption(entry, sliderConfig));
         }
         /// <summary>
         /// This entry defaults to true and needs a restart, because Awake reads it once to decide

@@ -32,14 +32,14 @@ namespace SolreFen.Modules
         /// </summary>
         internal static void ConvertAllRenderersToHopooShader(GameObject objectToConvert, float emission = 1f)
         {
-            Shader hotpoo = Addressables.LoadAssetAsync<Shader>("RoR2/Base/Shaders/HGStandard.shader").WaitForCompletion();
+            Shader standardShader = Addressables.LoadAssetAsync<Shader>("RoR2/Base/Shaders/HGStandard.shader").WaitForCompletion();
             foreach (Renderer renderer in objectToConvert.GetComponentsInChildren<Renderer>(true))
             {
                 foreach (Material material in renderer.sharedMaterials)
                 {
                     if (material)
                     {
-                        material.shader = hotpoo;
+                        material.shader = standardShader;
                         material.SetFloat("_EmPower", emission);
                     }
                 }
