@@ -681,12 +681,12 @@ namespace SolreFen.Content
                         {
 
                             // Uses the effective item count, the same call the footstep hook uses.
-                            int itemcount6 = self.characterBody.inventory.GetItemCountEffective(ItemDef);
-                            if (itemcount6 > 0)
+                            int count = self.characterBody.inventory.GetItemCountEffective(ItemDef);
+                            if (count > 0)
                             {
                                 // Radius grows by 4 per copy from a base of 8: 1 copy gives 12, 2
                                 // give 16, 5 give 28.
-                                float radius = 8 + 4 * itemcount6;
+                                float radius = 8 + 4 * count;
 
                                 // The sound and the visual run on every machine that simulates
                                 // this state. The blast below is limited to the authority.
