@@ -486,13 +486,13 @@ namespace SolreFen.Content
                             // as done, so later hits on it are rejected by the check above.
                             self.body.AddBuff(appleProccedBuff);
                             var pos = self.body.corePosition;
-                            GameObject gameObject = UnityEngine.Object.Instantiate(applePrefab, pos, UnityEngine.Random.rotation);
-                            TeamFilter component = gameObject.GetComponent<TeamFilter>();
-                            if (component)
+                            GameObject apple = UnityEngine.Object.Instantiate(applePrefab, pos, UnityEngine.Random.rotation);
+                            TeamFilter teamFilter = apple.GetComponent<TeamFilter>();
+                            if (teamFilter)
                             {
                                 // The apple takes the attacker's team, so only that team's members
                                 // pass ApplePickup's team check.
-                                component.teamIndex = attackerBody.teamComponent.teamIndex;
+                                teamFilter.teamIndex = attackerBody.teamComponent.teamIndex;
                             }
 
                             // Apple size grows linearly with stacks: 1 stack gives scale 1, 50
@@ -500,9 +500,9 @@ namespace SolreFen.Content
                             // extrapolate past 5.
                             float stackScale = Util.Remap(attackerBody.inventory.GetItemCountEffective(instance.ItemDef), 1, 99, 1, 5);
 
-                            gameObject.transform.localScale = Vector3.one * stackScale;
+                            apple.transform.localScale = Vector3.one * stackScale;
 
-                            ApplePickup pickup = gameObject.GetComponentInChildren<ApplePickup>();
+                            ApplePickup pickup = apple.GetComponentInChildren<ApplePickup>();
 
                             // The stack count is captured at drop time. Later inventory changes of
                             // the attacker don't alter an apple already on the ground.
@@ -511,7 +511,7 @@ namespace SolreFen.Content
 
                             // The object is spawned on the network only after team, scale and
                             // stack count are set.
-                            NetworkServer.Spawn(gameObject);
+                            NetworkServer.Spawn(apple);
                         }
                     }
                 }
@@ -549,12 +549,12 @@ namespace SolreFen.Content
 
         private void OnEnable()
         {
-            Rigidbody component = GetComponent<Rigidbody>();
-            if ((bool)component)
+            Rigidbody rigidbody = GetComponent<Rigidbody>();
+            if ((bool)rigidbody)
             {
-                float num = Random.Range(6f, 22f);
+                float magnitude = Random.Range(6f, 22f);
                 Vector3 vector = Random.insideUnitSphere;
-                component.velocity = vector * num;
+                rigidbody.velocity = vector * magnitude;
             }
         }
 
@@ -685,10 +685,10 @@ namespace SolreFen.Content
                     // The cleanse runs even when the body has no HealthComponent.
                     Util.CleanseBody(component, true, false, true, true, true, true);
 
-                    NetworkIdentity component2 = component.GetComponent<NetworkIdentity>();
+                    NetworkIdentity networkIdentity = component.GetComponent<NetworkIdentity>();
                     // The heal overlay is sent to clients only when the target has a
                     // NetworkIdentity. Without one, only the heal and cleanse happen.
-                    if (component2) new SyncAppleHealEffect(component2.netId, component.gameObject).Send(NetworkDestination.Clients);
+                    if (networkIdentity) new SyncAppleHealEffect(networkIdentity.netId, component.gameObject).Send(NetworkDestination.Clients);
 
                     GlobalEventManager.OnCharacterPickupItem(component, PickupIndex.none, 1);
                     // Destroy is deferred to the end of the frame. Clearing alive stops a second
@@ -739,9 +739,9 @@ namespace SolreFen.Content
         /// </summary>
         public void OnReceived()
         {
-            GameObject gameObject = Util.FindNetworkObject(netId);
-            if (!gameObject) return;
-            ModelLocator modelLocator = gameObject.GetComponent<ModelLocator>();
+            GameObject body = Util.FindNetworkObject(netId);
+            if (!body) return;
+            ModelLocator modelLocator = body.GetComponent<ModelLocator>();
             if (modelLocator && modelLocator.modelTransform)
             {
                 TemporaryOverlayInstance temporaryOverlay = TemporaryOverlayManager.AddOverlay(modelLocator.modelTransform.gameObject);

@@ -576,9 +576,9 @@ namespace SolreFen.Content
 
                                     // The apple takes the attacker's team, which is the only team
                                     // ApplePickup lets pick it up.
-                                    TeamFilter component2 = apple.GetComponent<TeamFilter>();
-                                    if (component2)
-                                        component2.teamIndex = attackerBody.teamComponent.teamIndex;
+                                    TeamFilter teamFilter = apple.GetComponent<TeamFilter>();
+                                    if (teamFilter)
+                                        teamFilter.teamIndex = attackerBody.teamComponent.teamIndex;
 
                                     // Maps stack count linearly from 1..99 onto a scale of 1..5:
                                     // one stack gives scale 1, 50 stacks give 3, 99 give 5.
