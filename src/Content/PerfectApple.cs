@@ -655,8 +655,7 @@ namespace SolreFen.Content
             if (rigidbody)
             {
                 var magnitude = UnityEngine.Random.Range(6f, 22f);
-                var onUnitSphere = UnityEngine.Random.insideUnitSphere; ;
-                rigidbody.velocity = onUnitSphere * magnitude;
+                rigidbody.velocity = UnityEngine.Random.insideUnitSphere * magnitude;
             }
         }
         /// <summary>
@@ -666,11 +665,7 @@ namespace SolreFen.Content
         /// </summary>
         private void OnDisable()
         {
-            var handler = onDisabled;
-            if (handler != null)
-            {
-                handler(this);
-            }
+            onDisabled?.Invoke(this);
             onDisabled = null;
         }
 
