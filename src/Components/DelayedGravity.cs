@@ -10,11 +10,11 @@ namespace SolreFen.Components
         private void Awake()
         {
             GetComponent<Rigidbody>().useGravity = false;
-            // The string passed to Invoke has to match the method name Wahoo.
-            Invoke("Wahoo", 0.25f);
+            // The string passed to Invoke has to match the method name EnableGravity.
+            Invoke(nameof(EnableGravity), 0.25f);
         }
 
-        private void Wahoo()
+        private void EnableGravity()
         {
             GetComponent<Rigidbody>().useGravity = true;
             Destroy(this);
