@@ -15,10 +15,10 @@ namespace SolreFen.Components
 
         void Start()
         {
-            CharacterModel inParent = GetComponentInParent<CharacterModel>();
+            CharacterModel characterModel = GetComponentInParent<CharacterModel>();
             // Without a CharacterModel parent, characterBody stays null and the model is never
             // toggled.
-            if (inParent) characterBody = GetComponentInParent<CharacterModel>().body;
+            if (characterModel) characterBody = GetComponentInParent<CharacterModel>().body;
         }
 
         void FixedUpdate()
