@@ -576,9 +576,9 @@ namespace SolreFen.Content
 
                                     // The apple takes the attacker's team, which is the only team
                                     // ApplePickup lets pick it up.
-                                    TeamFilter component2 = apple.GetComponent<TeamFilter>();
-                                    if (component2)
-                                        component2.teamIndex = attackerBody.teamComponent.teamIndex;
+                                    TeamFilter teamFilter = apple.GetComponent<TeamFilter>();
+                                    if (teamFilter)
+                                        teamFilter.teamIndex = attackerBody.teamComponent.teamIndex;
 
                                     // Maps stack count linearly from 1..99 onto a scale of 1..5:
                                     // one stack gives scale 1, 50 stacks give 3, 99 give 5.
@@ -655,8 +655,7 @@ namespace SolreFen.Content
             if (rigidbody)
             {
                 var magnitude = UnityEngine.Random.Range(6f, 22f);
-                var onUnitSphere = UnityEngine.Random.insideUnitSphere; ;
-                rigidbody.velocity = onUnitSphere * magnitude;
+                rigidbody.velocity = UnityEngine.Random.insideUnitSphere * magnitude;
             }
         }
         /// <summary>
@@ -666,11 +665,7 @@ namespace SolreFen.Content
         /// </summary>
         private void OnDisable()
         {
-            var handler = onDisabled;
-            if (handler != null)
-            {
-                handler(this);
-            }
+            onDisabled?.Invoke(this);
             onDisabled = null;
         }
 
