@@ -34,14 +34,14 @@ namespace SolreFen.Content
 
         public override string CorruptsItem => "";
 
-        public override GameObject ItemModel => Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("mdlTimeGear");
+        public override GameObject ItemModel => Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("mdlTimeGear");
 
-        public override Sprite ItemIcon => Modules.ZalriTec.mainAssetBundle.LoadAsset<Sprite>("texTimeGearIcon");
+        public override Sprite ItemIcon => Modules.RobAssets.mainAssetBundle.LoadAsset<Sprite>("texTimeGearIcon");
 
         public override void Init(ConfigFile config)
         {
-            activationEffect = Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("TimeGearActivation");
-            ZalriTec.ConvertAllRenderersToHopooShader(activationEffect);
+            activationEffect = Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("TimeGearActivation");
+            RobAssets.ConvertAllRenderersToHopooShader(activationEffect);
             activationEffect.AddComponent<TimeGearEffect>();
 
             Material mat = UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/Firework/matFireworkSparkle2.mat").WaitForCompletion());
@@ -68,7 +68,7 @@ namespace SolreFen.Content
             UnityEngine.Object.DestroyImmediate(scaleCurve);
             child.transform.localScale = Vector3.one * 1.25f;
 
-            radiusEffect = Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("TimeGearRadius");
+            radiusEffect = Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("TimeGearRadius");
 
             mat = UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/RadarTower/matRadarTowerAreaIndicator.mat").WaitForCompletion());
             mat.SetColor("_TintColor", new Color(0, 36 / 255f, 65 / 255f, 255 / 255f));
@@ -127,7 +127,7 @@ namespace SolreFen.Content
 
         public override ItemDisplayRuleDict CreateItemDisplayRules()
         {
-			ItemBodyModelPrefab = Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("DisplayTimeGear");
+			ItemBodyModelPrefab = Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayTimeGear");
 
 			ItemDisplay itemDisplay = ItemBodyModelPrefab.AddComponent<ItemDisplay>();
 
