@@ -581,26 +581,26 @@ namespace SolreFen.Content
             {
                 if ((teamMembers[i].transform.position - transform.position).sqrMagnitude <= radiusSquared)
                 {
-                    HealthComponent component = teamMembers[i].GetComponent<HealthComponent>();
-                    if (component && component.body && component.alive)
+                    HealthComponent healthComponent = teamMembers[i].GetComponent<HealthComponent>();
+                    if (healthComponent && healthComponent.body && healthComponent.alive)
                     {
                         // Only the machine named "Body" gets the frozen or stun state; every other
                         // machine, such as weapon machines, is reset to its main state so no skill
                         // keeps running during the freeze.
-                        var flags = component.GetComponents<EntityStateMachine>();
-                        foreach (var flag in flags)
-                        if (flag)
+                        var entityStateMachines = healthComponent.GetComponents<EntityStateMachine>();
+                        foreach (var entityStateMachine in entityStateMachines)
+                        if (entityStateMachine)
                             {
                                 if (unfreeze)
                                 {
                                     // On release, targets get a half second stun rather than
                                     // returning straight to their main state.
-                                    if(flag.customName=="Body") flag.SetNextState(new StunState() { duration = 0.5f });
-                                    else flag.SetNextStateToMain();
+                                    if(entityStateMachine.customName=="Body") entityStateMachine.SetNextState(new StunState() { duration = 0.5f });
+                                    else entityStateMachine.SetNextStateToMain();
                                 } else
                                 {
-                                    if(flag.customName == "Body") flag.SetNextState(new TimeGearFrozenState() { duration = 1f });
-                                    else flag.SetNextStateToMain();
+                                    if(entityStateMachine.customName == "Body") entityStateMachine.SetNextState(new TimeGearFrozenState() { duration = 1f });
+                                    else entityStateMachine.SetNextStateToMain();
                                 }
                             }
                     }

@@ -70,22 +70,22 @@ namespace SolreFen.Content
             activationEffect.transform.Find("Model/meshTimeGear/Ring").gameObject.SetActive(false);
 
             //Shockwave
-            GameObject e = UnityEngine.GameObject.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/BearProc"));
+            GameObject shockwave = UnityEngine.GameObject.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/BearProc"));
             // Removing EffectComponent stops the copied shockwave from behaving as a standalone
             // spawned effect. It becomes a plain child of the activation effect.
-            GameObject.Destroy(e.GetComponent<EffectComponent>());
+            GameObject.Destroy(shockwave.GetComponent<EffectComponent>());
 
-            e.transform.parent = activationEffect.transform;
-            e.transform.localPosition = new Vector3(0f, 10.5f, 0f);
-            e.transform.localRotation = Quaternion.identity;
-            e.transform.localScale = Vector3.one * 5f;
+            shockwave.transform.parent = activationEffect.transform;
+            shockwave.transform.localPosition = new Vector3(0f, 10.5f, 0f);
+            shockwave.transform.localRotation = Quaternion.identity;
+            shockwave.transform.localScale = Vector3.one * 5f;
             // Lifetime now follows the parent effect instead of a timer of its own.
-            e.GetComponent<RoR2.DestroyOnTimer>().enabled = false;
-            var screenShockwaveController = e.GetComponentInChildren<ObjectScaleCurve>();
-            var ringTransform = screenShockwaveController.transform;
+            shockwave.GetComponent<RoR2.DestroyOnTimer>().enabled = false;
+            var scaleCurve = shockwave.GetComponentInChildren<ObjectScaleCurve>();
+            var ringTransform = scaleCurve.transform;
             // DestroyImmediate removes the scale curve at once, so it cannot override the fixed
             // 1.25 ring scale set next.
-            GameObject.DestroyImmediate(screenShockwaveController);
+            GameObject.DestroyImmediate(scaleCurve);
             ringTransform.transform.localScale = Vector3.one * 1.25f;
 
 
@@ -117,23 +117,23 @@ namespace SolreFen.Content
             ppVolume.weight = 10f;
             ppVolume.isGlobal = false;
 
-            PostProcessDuration ppd = pp.AddComponent<PostProcessDuration>();
-            ppd.ppVolume = ppVolume;
-            PostProcessDuration ppd_shadowClone = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/ImpBoss/ImpBossBlink.prefab").WaitForCompletion().GetComponentInChildren<PostProcessDuration>();
+            PostProcessDuration ppDuration = pp.AddComponent<PostProcessDuration>();
+            ppDuration.ppVolume = ppVolume;
+            PostProcessDuration impBossBlinkPPDuration = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/ImpBoss/ImpBossBlink.prefab").WaitForCompletion().GetComponentInChildren<PostProcessDuration>();
             // Borrows the fade-in and fade-out weight curve from an existing game effect instead
             // of building one.
-            ppd.ppWeightCurve = ppd_shadowClone.ppWeightCurve;
+            ppDuration.ppWeightCurve = impBossBlinkPPDuration.ppWeightCurve;
             // 13 s equals the single-stack ward duration. This value is fixed and does not grow
             // with stacks.
-            ppd.maxDuration = 13f;
-            ppd.destroyOnEnd = true;
+            ppDuration.maxDuration = 13f;
+            ppDuration.destroyOnEnd = true;
 
             // The trigger sphere sets where the local volume applies. The blend distance of 80
             // fades it in outside that 100 m sphere.
-            SphereCollider col = pp.AddComponent<SphereCollider>();
-            col.contactOffset = 0.01f;
-            col.isTrigger = true;
-            col.radius = 100f;
+            SphereCollider ppCollider = pp.AddComponent<SphereCollider>();
+            ppCollider.contactOffset = 0.01f;
+            ppCollider.isTrigger = true;
+            ppCollider.radius = 100f;
 
             pp.gameObject.SetActive(false);
 
@@ -145,7 +145,7 @@ namespace SolreFen.Content
 
             // Registers the frozen state with the entity-state catalog so it can be set and synced
             // like built-in states.
-            var s = R2API.ContentAddition.AddEntityState<TimeGearFrozenState>(out _);
+            R2API.ContentAddition.AddEntityState<TimeGearFrozenState>(out _);
         }
         /// <summary>
         /// Two recipes, each combining two existing items into one Time Gear.
@@ -440,13 +440,9 @@ namespace SolreFen.Content
 
         private void OnDisable()
         {
-            // Copies the delegate before invoking, then clears every subscriber, so handlers are
-            // called once per disable and are not carried into a later enable.
-            var action = onDisabled;
-            if (action != null)
-            {
-                action(this);
-            }
+            // Invokes and then clears every subscriber, so handlers are called once per disable
+            // and are not carried into a later enable.
+            onDisabled?.Invoke(this);
             onDisabled = null;
         }
 
@@ -486,15 +482,15 @@ namespace SolreFen.Content
             // Uses the effective count and does nothing at zero or below.
             if (stack <= 0) return;
 
-            GameObject TimeGearEffect = GameObject.Instantiate(TimeGear.activationEffect);
+            GameObject gearEffect = GameObject.Instantiate(TimeGear.activationEffect);
             // Parents to the body first so the 0.15 scale and core position are taken relative to
             // the body. Reparenting then keeps that world position and scale while following the
             // model base.
-            TimeGearEffect.transform.parent = body.transform;
-            TimeGearEffect.transform.position = body.corePosition;
-            TimeGearEffect.transform.localScale = Vector3.one * 0.15f;
-            TimeGearEffect.transform.parent = body.modelLocator.modelBaseTransform;
-            TimeGearEffect.transform.localRotation = Quaternion.identity;
+            gearEffect.transform.parent = body.transform;
+            gearEffect.transform.position = body.corePosition;
+            gearEffect.transform.localScale = Vector3.one * 0.15f;
+            gearEffect.transform.parent = body.modelLocator.modelBaseTransform;
+            gearEffect.transform.localRotation = Quaternion.identity;
 
             var ringEffect = TimeGear.radiusEffect;
 
@@ -517,7 +513,7 @@ namespace SolreFen.Content
             radius.transform.localRotation = Quaternion.identity;
             radius.transform.localScale = Vector3.one * 128f;
 
-            if (TimeGear.bgm.Value) TimeGearEffect.AddComponent<MusicPlayer>();
+            if (TimeGear.bgm.Value) gearEffect.AddComponent<MusicPlayer>();
 
             // The ward sits on the body's own object and measures distance from it. Its radius
             // field is not set here, so it keeps its default of 64.
@@ -525,7 +521,7 @@ namespace SolreFen.Content
             timeGearWard.teamIndex = body.teamComponent.teamIndex;
             timeGearWard.duration = duration;
 
-            var effectComponent = TimeGearEffect.GetComponent<TimeGearEffect>();
+            var effectComponent = gearEffect.GetComponent<TimeGearEffect>();
             // The visible countdown is 4 s shorter than the ward, rounded. 13 s shows 9, and 23 s
             // shows 19.
             effectComponent.GetComponentInChildren<LanguageTextMeshController>().token = Mathf.RoundToInt(duration - 4f).ToString();
