@@ -630,13 +630,13 @@ namespace SolreFen.Content
         public CharacterBody body;
 
         private Animator animator;
-        private RoR2.UI.LanguageTextMeshController text;
+        private RoR2.UI.LanguageTextMeshController countdownText;
         private float tickStopwatch;
 
         private void Awake()
         {
             animator = GetComponent<Animator>();
-            text = GetComponentInChildren<RoR2.UI.LanguageTextMeshController>();
+            countdownText = GetComponentInChildren<RoR2.UI.LanguageTextMeshController>();
             // The first tick waits 3 seconds, then ticks repeat every second.
             tickStopwatch = 3;
         }
@@ -661,12 +661,12 @@ namespace SolreFen.Content
                 // destroyed one second later.
                 tickStopwatch = 99;
                 BOOM();
-                text.token = "";
+                countdownText.token = "";
             }
             else
             {
-                text.token = (count + 1).ToString(); 
-                text.textMeshPro.text = (count + 1).ToString();
+                countdownText.token = (count + 1).ToString(); 
+                countdownText.textMeshPro.text = (count + 1).ToString();
             }
         }
 
@@ -678,7 +678,7 @@ namespace SolreFen.Content
                 return;
 
             Util.PlaySound("sfx_rob_timegear_end", gameObject);
-            text.token = "";
+            countdownText.token = "";
             animator.PlayInFixedTime("Death", animator.GetLayerIndex("Body"));
             if (body && body.inventory)
             {

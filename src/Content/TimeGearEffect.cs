@@ -22,13 +22,13 @@ namespace SolreFen.Content
         public CharacterBody body;
         private bool isBroken = false;
         private Animator animator;
-        private LanguageTextMeshController text;
+        private LanguageTextMeshController countdownText;
         private float tickStopwatch;
 
         private void Awake()
         {
             animator = GetComponent<Animator>();
-            text = GetComponentInChildren<LanguageTextMeshController>();
+            countdownText = GetComponentInChildren<LanguageTextMeshController>();
             // The first tick comes 3 seconds after spawn; each later tick resets the stopwatch to
             // 1 second.
             tickStopwatch = 3f;
@@ -53,8 +53,8 @@ namespace SolreFen.Content
             // and the third tick reaches 0 and breaks the gear.
             if (count > 0)
             {
-                text.token = (count + 1).ToString();
-                text.textMeshPro.text = (count + 1).ToString();
+                countdownText.token = (count + 1).ToString();
+                countdownText.textMeshPro.text = (count + 1).ToString();
             }
             else
             {
@@ -62,7 +62,7 @@ namespace SolreFen.Content
                 // ticks again.
                 tickStopwatch = 99f;
                 BOOM();
-                text.token = "";
+                countdownText.token = "";
             }
         }
 
@@ -72,16 +72,16 @@ namespace SolreFen.Content
             if (isBroken) return;
 
             Util.PlaySound("sfx_rob_timegear_end", gameObject);
-            text.token = "";
+            countdownText.token = "";
             animator.PlayInFixedTime("Death", animator.GetLayerIndex("Body"));
 
             if (body && body.inventory)
             {
                 // Every time gear the body holds is drained at once; for example, 2 gears become 2
                 // drained gears.
-                int amt = body.inventory.GetItemCountEffective(TimeGear.instance.ItemDef);
-                body.inventory.RemoveItemPermanent(TimeGear.instance.ItemDef, amt);
-                body.inventory.GiveItemPermanent(TimeGearConsumed.instance.ItemDef, amt);
+                int gearCount = body.inventory.GetItemCountEffective(TimeGear.instance.ItemDef);
+                body.inventory.RemoveItemPermanent(TimeGear.instance.ItemDef, gearCount);
+                body.inventory.GiveItemPermanent(TimeGearConsumed.instance.ItemDef, gearCount);
 
                 if (body.master)
                 {
