@@ -28,11 +28,11 @@ namespace SolreFen.Content
             base.OnEnter();
             animator = GetModelAnimator();
             storedPosition = transform.position;
-            ModelLocator component = GetComponent<ModelLocator>();
+            ModelLocator modelLocator = GetComponent<ModelLocator>();
 
-            if (component)
+            if (modelLocator)
             {
-                Transform modelTransform = component.modelTransform;
+                Transform modelTransform = modelLocator.modelTransform;
                 if (modelTransform)
                 {
                     overlay = TemporaryOverlayManager.AddOverlay(modelTransform.gameObject);
@@ -74,9 +74,7 @@ namespace SolreFen.Content
                 // pinning the body until the change reaches them.
                 if (isAuthority)
                 {
-                    var nextState = new StunState();
-                    nextState.duration = 0.5f;
-                    outer.SetNextState(nextState);
+                    outer.SetNextState(new StunState { duration = 0.5f });
                 }
             }
         }
