@@ -166,7 +166,7 @@ namespace SolreFen.Content
             bidentProjectile.AddComponent<DelayedGravity>();
             bidentProjectile.AddComponent<BidentReturn>();
 
-            ProjectileController ghostController = bidentProjectile.GetComponent<ProjectileController>();
+            ProjectileController projectileController = bidentProjectile.GetComponent<ProjectileController>();
             ProjectileDamage damageComponent = bidentProjectile.GetComponent<ProjectileDamage>();
             ProjectileImpactExplosion impactExplosion = bidentProjectile.GetComponent<ProjectileImpactExplosion>();
 
@@ -177,7 +177,7 @@ namespace SolreFen.Content
             ghost.AddComponent<PlaySoundOnAwake>().soundString = "sfx_rob_trident_throw";
 
             Modules.RobAssets.ConvertAllRenderersToHopooShader(ghost);
-            Modules.Helpers.SetGhostPrefab(ghostController, ghost);
+            Modules.Helpers.SetGhostPrefab(projectileController, ghost);
 
             var trailMaterial = Addressables.LoadAssetAsync<Material>("RoR2/Base/MagmaWorm/matMagmaWormFireballTrail.mat").WaitForCompletion();
 
@@ -214,8 +214,8 @@ namespace SolreFen.Content
             impactExplosion.childrenDamageCoefficient = 1f;
             impactExplosion.impactEffect = bidentProjectileImpactEffect;
 
-            ghostController.startSound = "";
-            ghostController.procCoefficient = 1f;
+            projectileController.startSound = "";
+            projectileController.procCoefficient = 1f;
 
             damageComponent.crit = false;
             // These prefab values are defaults only; FireProjectile in BidentBehavior overrides
@@ -637,7 +637,7 @@ namespace SolreFen.Content
 
                     crit = isCrit
                 };
-                var _ = blastAttack.Fire();
+                blastAttack.Fire();
             }
 
             // The impact effect is spawned locally on every peer, not networked, because Fire
@@ -667,16 +667,16 @@ namespace SolreFen.Content
             {
                 if (projectileController && projectileController.owner)
                 {
-                    CharacterBody component = projectileController.owner.GetComponent<CharacterBody>();
-                    if (component)
+                    CharacterBody ownerBody = projectileController.owner.GetComponent<CharacterBody>();
+                    if (ownerBody)
                     {
-                        if (component.healthComponent && component.healthComponent.alive)
+                        if (ownerBody.healthComponent && ownerBody.healthComponent.alive)
                         {
                             BidentOrb bidentOrb = new BidentOrb();
                             bidentOrb.origin = transform.position;
                             // The orb homes on the owner's main hurtbox, so a body with none gets
                             // an orb with a null target.
-                            bidentOrb.target = Util.FindBodyMainHurtBox(component);
+                            bidentOrb.target = Util.FindBodyMainHurtBox(ownerBody);
                             OrbManager.instance.AddOrb(bidentOrb);
                         }
                     }
