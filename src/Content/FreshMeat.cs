@@ -508,10 +508,10 @@ namespace SolreFen.Content
                         // whoever touches it.
                         if (teamFilter)
                             teamFilter.teamIndex = damageReport.attackerTeamIndex;
-                        MeatPickup healthPickup = gameObject.GetComponentInChildren<MeatPickup>();
+                        MeatPickup meatPickup = gameObject.GetComponentInChildren<MeatPickup>();
                         // meatCount records the killer's copy count on the pickup.
-                        if (healthPickup)
-                            healthPickup.meatCount = count;
+                        if (meatPickup)
+                            meatPickup.meatCount = count;
                         // Scale maps the killer's copy count linearly from 1..99 onto 1..5: one
                         // copy gives 1, and fifty give 1 + 49/98 × 4 = 3.
                         float scaleMult = Util.Remap(count, 1, 99, 1, 5);
@@ -734,14 +734,14 @@ namespace SolreFen.Content
             if (!gameObject)
                 return;
 
-            ModelLocator targetModel = gameObject.GetComponent<ModelLocator>();
-            if (targetModel && targetModel.modelTransform)
+            ModelLocator modelLocator = gameObject.GetComponent<ModelLocator>();
+            if (modelLocator && modelLocator.modelTransform)
             {
-                TemporaryOverlayInstance overlay = TemporaryOverlayManager.AddOverlay(targetModel.modelTransform.gameObject);
+                TemporaryOverlayInstance overlay = TemporaryOverlayManager.AddOverlay(modelLocator.modelTransform.gameObject);
                 overlay.duration = 2f;
                 overlay.destroyComponentOnEnd = true;
                 overlay.originalMaterial = FreshMeat.meatOverlay;
-                overlay.inspectorCharacterModel = targetModel.modelTransform.GetComponent<CharacterModel>();
+                overlay.inspectorCharacterModel = modelLocator.modelTransform.GetComponent<CharacterModel>();
                 overlay.alphaCurve = AnimationCurve.EaseInOut(0f, 1f, 1f, 0f);
                 overlay.animateShaderAlpha = true;
             }
