@@ -34,14 +34,14 @@ namespace SolreFen.Content
 
         public override string CorruptsItem => "";
 
-        public override GameObject ItemModel => Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("mdlTimeGear");
+        public override GameObject ItemModel => Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("mdlTimeGear");
 
-        public override Sprite ItemIcon => Modules.ZalriTec.mainAssetBundle.LoadAsset<Sprite>("texTimeGearIcon");
+        public override Sprite ItemIcon => Modules.RobAssets.mainAssetBundle.LoadAsset<Sprite>("texTimeGearIcon");
 
         public override void Init(ConfigFile config)
         {
-            activationEffect = Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("TimeGearActivation");
-            ZalriTec.ConvertAllRenderersToHopooShader(activationEffect);
+            activationEffect = Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("TimeGearActivation");
+            RobAssets.ConvertAllRenderersToHopooShader(activationEffect);
             activationEffect.AddComponent<TimeGearEffect>();
 
             Material mat = UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/Firework/matFireworkSparkle2.mat").WaitForCompletion());
@@ -68,7 +68,7 @@ namespace SolreFen.Content
             UnityEngine.Object.DestroyImmediate(scaleCurve);
             child.transform.localScale = Vector3.one * 1.25f;
 
-            radiusEffect = Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("TimeGearRadius");
+            radiusEffect = Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("TimeGearRadius");
 
             mat = UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/RadarTower/matRadarTowerAreaIndicator.mat").WaitForCompletion());
             mat.SetColor("_TintColor", new Color(0, 36 / 255f, 65 / 255f, 255 / 255f));
@@ -127,7 +127,7 @@ namespace SolreFen.Content
 
         public override ItemDisplayRuleDict CreateItemDisplayRules()
         {
-			ItemBodyModelPrefab = Modules.ZalriTec.mainAssetBundle.LoadAsset<GameObject>("DisplayTimeGear");
+			ItemBodyModelPrefab = Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayTimeGear");
 
 			ItemDisplay itemDisplay = ItemBodyModelPrefab.AddComponent<ItemDisplay>();
 
@@ -581,26 +581,26 @@ namespace SolreFen.Content
             {
                 if ((teamMembers[i].transform.position - transform.position).sqrMagnitude <= radiusSquared)
                 {
-                    HealthComponent component = teamMembers[i].GetComponent<HealthComponent>();
-                    if (component && component.body && component.alive)
+                    HealthComponent healthComponent = teamMembers[i].GetComponent<HealthComponent>();
+                    if (healthComponent && healthComponent.body && healthComponent.alive)
                     {
                         // Only the machine named "Body" gets the frozen or stun state; every other
                         // machine, such as weapon machines, is reset to its main state so no skill
                         // keeps running during the freeze.
-                        var flags = component.GetComponents<EntityStateMachine>();
-                        foreach (var flag in flags)
-                        if (flag)
+                        var entityStateMachines = healthComponent.GetComponents<EntityStateMachine>();
+                        foreach (var entityStateMachine in entityStateMachines)
+                        if (entityStateMachine)
                             {
                                 if (unfreeze)
                                 {
                                     // On release, targets get a half second stun rather than
                                     // returning straight to their main state.
-                                    if(flag.customName=="Body") flag.SetNextState(new StunState() { duration = 0.5f });
-                                    else flag.SetNextStateToMain();
+                                    if(entityStateMachine.customName=="Body") entityStateMachine.SetNextState(new StunState() { duration = 0.5f });
+                                    else entityStateMachine.SetNextStateToMain();
                                 } else
                                 {
-                                    if(flag.customName == "Body") flag.SetNextState(new TimeGearFrozenState() { duration = 1f });
-                                    else flag.SetNextStateToMain();
+                                    if(entityStateMachine.customName == "Body") entityStateMachine.SetNextState(new TimeGearFrozenState() { duration = 1f });
+                                    else entityStateMachine.SetNextStateToMain();
                                 }
                             }
                     }
@@ -630,13 +630,13 @@ namespace SolreFen.Content
         public CharacterBody body;
 
         private Animator animator;
-        private RoR2.UI.LanguageTextMeshController text;
+        private RoR2.UI.LanguageTextMeshController countdownText;
         private float tickStopwatch;
 
         private void Awake()
         {
             animator = GetComponent<Animator>();
-            text = GetComponentInChildren<RoR2.UI.LanguageTextMeshController>();
+            countdownText = GetComponentInChildren<RoR2.UI.LanguageTextMeshController>();
             // The first tick waits 3 seconds, then ticks repeat every second.
             tickStopwatch = 3;
         }
@@ -661,12 +661,12 @@ namespace SolreFen.Content
                 // destroyed one second later.
                 tickStopwatch = 99;
                 BOOM();
-                text.token = "";
+                countdownText.token = "";
             }
             else
             {
-                text.token = (count + 1).ToString(); 
-                text.textMeshPro.text = (count + 1).ToString();
+                countdownText.token = (count + 1).ToString(); 
+                countdownText.textMeshPro.text = (count + 1).ToString();
             }
         }
 
@@ -678,7 +678,7 @@ namespace SolreFen.Content
                 return;
 
             Util.PlaySound("sfx_rob_timegear_end", gameObject);
-            text.token = "";
+            countdownText.token = "";
             animator.PlayInFixedTime("Death", animator.GetLayerIndex("Body"));
             if (body && body.inventory)
             {
