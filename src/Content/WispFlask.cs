@@ -106,10 +106,10 @@ namespace SolreFen.Content
             GameObject body = BodyCatalog.FindBodyPrefab("ExampleAncientWispBody");
             if (body && Config.enableAncientWispCompat.Value)
             {
-                DeathRewards comp = body.GetComponent<DeathRewards>();
-                if (comp)
+                DeathRewards deathRewards = body.GetComponent<DeathRewards>();
+                if (deathRewards)
                 {
-                    comp.bossDropTable = ItemBase<WispFlask>.instance.NewDropTable(ItemBase<WispFlask>.instance.ItemDef);
+                    deathRewards.bossDropTable = ItemBase<WispFlask>.instance.NewDropTable(ItemBase<WispFlask>.instance.ItemDef);
                 }
             }
         }
@@ -176,7 +176,7 @@ namespace SolreFen.Content
             flameProjectile = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoGrenadeProjectile.prefab").WaitForCompletion(), "RobWispFlaskFlameProjectile", true);
 
             // Ghost
-            GameObject crispyGhost = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/FireballsOnHit/FireMeatBallGhost.prefab").WaitForCompletion(), "RobWispFlaskFlameGhost", true);
+            GameObject flameGhost = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/FireballsOnHit/FireMeatBallGhost.prefab").WaitForCompletion(), "RobWispFlaskFlameGhost", true);
             // Instantiated for the same reason as the pillar material, so the shared magma worm
             // trail material is left untouched.
             Material trailRendererMaterial = UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/MagmaWorm/matMagmaWormFireballTrail.mat").WaitForCompletion());
@@ -184,17 +184,17 @@ namespace SolreFen.Content
             trailRendererMaterial.SetFloat("_AlphaBoost", 3f);
 
             GameObject effectOrigin = UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/SprintWisp/WispOrbEffect.prefab").WaitForCompletion().transform.GetChild(1).gameObject);
-            effectOrigin.transform.parent = crispyGhost.transform;
+            effectOrigin.transform.parent = flameGhost.transform;
             effectOrigin.transform.localPosition = Vector3.zero;
             effectOrigin.transform.localRotation = Quaternion.identity;
             effectOrigin.transform.localScale = Vector3.one * 0.75f;
             effectOrigin.GetComponent<ParticleSystemRenderer>().material = Addressables.LoadAssetAsync<Material>("RoR2/Junk/AncientWisp/matAncientWispFire.mat").WaitForCompletion();
 
-            crispyGhost.GetComponentInChildren<TrailRenderer>().material = trailRendererMaterial;
+            flameGhost.GetComponentInChildren<TrailRenderer>().material = trailRendererMaterial;
             // Hides the fireball ghost's original mesh, leaving only the wisp fire particle and
             // the trail as the visible projectile.
-            crispyGhost.GetComponentInChildren<MeshRenderer>().gameObject.SetActive(false);
-            Rewired.ComponentControls.Effects.RotateAroundAxis rotateAroundAxis = crispyGhost.transform.GetChild(0).gameObject.AddComponent<Rewired.ComponentControls.Effects.RotateAroundAxis>();
+            flameGhost.GetComponentInChildren<MeshRenderer>().gameObject.SetActive(false);
+            Rewired.ComponentControls.Effects.RotateAroundAxis rotateAroundAxis = flameGhost.transform.GetChild(0).gameObject.AddComponent<Rewired.ComponentControls.Effects.RotateAroundAxis>();
             rotateAroundAxis.speed = Rewired.ComponentControls.Effects.RotateAroundAxis.Speed.Slow;
             rotateAroundAxis.slowRotationSpeed = 45;
             rotateAroundAxis.fastRotationSpeed = 20;
@@ -202,7 +202,7 @@ namespace SolreFen.Content
             rotateAroundAxis.relativeTo = Space.Self;
             rotateAroundAxis.reverse = false;
 
-            Helpers.SetGhostPrefab(flameProjectile, crispyGhost);
+            Helpers.SetGhostPrefab(flameProjectile, flameGhost);
 
             // explosion
             ProjectileImpactExplosion impactExplosion = flameProjectile.GetComponent<ProjectileImpactExplosion>();
@@ -595,11 +595,11 @@ namespace SolreFen.Content
                 if (itemCount > 0)
                 {
                     // Falls back to the damage hit position when the victim body is already gone.
-                    Vector3 direction = damageReport.damageInfo.position;
+                    Vector3 position = damageReport.damageInfo.position;
                     if (damageReport.victimBody)
-                        direction = damageReport.victimBody.corePosition;
+                        position = damageReport.victimBody.corePosition;
 
-                    direction += new Vector3(0, 0.75f, 0);
+                    position += new Vector3(0, 0.75f, 0);
 
                     // Three projectiles at one stack, plus one per extra stack. With stage-one
                     // compat it is one fewer, to match the description.
@@ -609,11 +609,11 @@ namespace SolreFen.Content
 
                     for (int i = 0; i < loops; i++)
                     {
-                        float duration = UnityEngine.Random.Range(12f, 22f);
-                        // Adding direction and then subtracting it cancels out. This leaves an aim
+                        float speed = UnityEngine.Random.Range(12f, 22f);
+                        // Adding position and then subtracting it cancels out. This leaves an aim
                         // of straight up 10 m, jittered by up to 7 m, so projectiles scatter in an
                         // upward cone.
-                        Vector3 vector = direction + (Vector3.up * 10f) + (7f * Random.insideUnitSphere) - direction;
+                        Vector3 aimDirection = position + (Vector3.up * 10f) + (7f * Random.insideUnitSphere) - position;
                         FireProjectileInfo fireProjectileInfo = default;
                         fireProjectileInfo.crit = Util.CheckRoll(damageReport.attackerBody.crit, 0f, null);
                         // Each projectile deals 300% base damage per stack. For example, 3 stacks
@@ -622,13 +622,13 @@ namespace SolreFen.Content
                         fireProjectileInfo.damageColorIndex = DamageColorIndex.Bleed;
                         fireProjectileInfo.force = 100f;
                         fireProjectileInfo.owner = damageReport.attacker;
-                        fireProjectileInfo.position = direction;
+                        fireProjectileInfo.position = position;
                         fireProjectileInfo.procChainMask = default;
                         fireProjectileInfo.projectilePrefab = flameProjectile;
-                        fireProjectileInfo.rotation = Util.QuaternionSafeLookRotation(vector);
+                        fireProjectileInfo.rotation = Util.QuaternionSafeLookRotation(aimDirection);
                         // A random 12–22 launch speed spreads out where the projectiles land.
-                        fireProjectileInfo.speedOverride = duration;
-                        fireProjectileInfo._speedOverride = duration;
+                        fireProjectileInfo.speedOverride = speed;
+                        fireProjectileInfo._speedOverride = speed;
                         fireProjectileInfo.useFuseOverride = false;
                         fireProjectileInfo.useSpeedOverride = true;
                         // Runs on the server only, since onCharacterDeathGlobal is raised by
