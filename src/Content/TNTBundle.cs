@@ -119,14 +119,14 @@ namespace SolreFen.Content
             // controller, damage, movement and impact-explosion components, which are fetched next
             // and retuned.
             tntProjectile = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoGrenadeProjectile.prefab").WaitForCompletion(), "RobTNTProjectile");
-            var p = tntProjectile.GetComponent<ProjectileController>();
-            var pd = tntProjectile.GetComponent<ProjectileDamage>();
-            var ps = tntProjectile.GetComponent<ProjectileSimple>();
-            var pie = tntProjectile.GetComponent<ProjectileImpactExplosion>();
+            var projectileController = tntProjectile.GetComponent<ProjectileController>();
+            var projectileDamage = tntProjectile.GetComponent<ProjectileDamage>();
+            var projectileSimple = tntProjectile.GetComponent<ProjectileSimple>();
+            var impactExplosion = tntProjectile.GetComponent<ProjectileImpactExplosion>();
 
             // Set before the effect is scaled below, because the sphere's size is derived from it:
             // 8 × 0.25 gives a local scale of 2.
-            pie.blastRadius = 8f;
+            impactExplosion.blastRadius = 8f;
 
             // The false argument keeps this clone out of network registration; it is added as an
             // effect through ContentAddition further down instead.
@@ -135,7 +135,7 @@ namespace SolreFen.Content
             // here, once.
             if (enableSFX.Value) tntProjectileImpactEffect.GetComponent<EffectComponent>().soundName = "sfx_rob_tnt_impact";
             else tntProjectileImpactEffect.GetComponent<EffectComponent>().soundName = "";
-            tntProjectileImpactEffect.transform.Find("Nova Sphere").transform.localScale = Vector3.one * pie.blastRadius * 0.25f;
+            tntProjectileImpactEffect.transform.Find("Nova Sphere").transform.localScale = Vector3.one * impactExplosion.blastRadius * 0.25f;
             // Only the first nova sphere is kept and resized; the second is switched off.
             tntProjectileImpactEffect.transform.Find("Nova Sphere (1)").gameObject.SetActive(false);
 
@@ -146,47 +146,47 @@ namespace SolreFen.Content
             ghost.transform.GetChild(0).localScale = Vector3.one * 0.25f;
             RobAssets.ConvertAllRenderersToHopooShader(ghost, 0f);
 
-            Helpers.SetGhostPrefab(p, ghost);
+            Helpers.SetGhostPrefab(projectileController, ghost);
 
             ContentAddition.AddEffect(tntProjectileImpactEffect);
 
-            pie.lifetimeExpiredSound = Addressables.LoadAssetAsync<NetworkSoundEventDef>("RoR2/Base/Commando/nseCommandoGrenadeBounce.asset").WaitForCompletion();
-            pie.offsetForLifetimeExpiredSound = 0.1f;
+            impactExplosion.lifetimeExpiredSound = Addressables.LoadAssetAsync<NetworkSoundEventDef>("RoR2/Base/Commando/nseCommandoGrenadeBounce.asset").WaitForCompletion();
+            impactExplosion.offsetForLifetimeExpiredSound = 0.1f;
             // With both destroy flags off, the stick bounces instead of exploding on contact.
             // timerAfterImpact starts a 0.75 s fuse at the first impact, and a stick that never
             // lands explodes when its 12 s lifetime ends.
-            pie.destroyOnEnemy = false;
-            pie.destroyOnWorld = false;
-            pie.timerAfterImpact = true;
-            pie.falloffModel = RoR2.BlastAttack.FalloffModel.Linear;
-            pie.lifetime = 12f;
-            pie.lifetimeAfterImpact = 0.75f;
-            pie.lifetimeRandomOffset = 0f;
+            impactExplosion.destroyOnEnemy = false;
+            impactExplosion.destroyOnWorld = false;
+            impactExplosion.timerAfterImpact = true;
+            impactExplosion.falloffModel = RoR2.BlastAttack.FalloffModel.Linear;
+            impactExplosion.lifetime = 12f;
+            impactExplosion.lifetimeAfterImpact = 0.75f;
+            impactExplosion.lifetimeRandomOffset = 0f;
             // The blast deals the projectile's full damage at the centre, and linear falloff
             // lowers it toward the 8-unit edge.
-            pie.blastDamageCoefficient = 1f;
+            impactExplosion.blastDamageCoefficient = 1f;
             // A zero blast proc coefficient means the hook's roll below is 100 × 0 = 0% for these
             // hits, so TNT damage never drops more TNT and cannot chain.
-            pie.blastProcCoefficient = 0f;
+            impactExplosion.blastProcCoefficient = 0f;
             // Clears the grenade's child-projectile settings, so a detonation spawns nothing
             // further.
-            pie.fireChildren = false;
-            pie.childrenCount = 0;
-            pie.childrenProjectilePrefab = null;
-            pie.childrenDamageCoefficient = 0;
+            impactExplosion.fireChildren = false;
+            impactExplosion.childrenCount = 0;
+            impactExplosion.childrenProjectilePrefab = null;
+            impactExplosion.childrenDamageCoefficient = 0;
             // Every detonation plays the effect clone built above, with or without sound depending
             // on enableSFX.
-            pie.impactEffect = tntProjectileImpactEffect;
+            impactExplosion.impactEffect = tntProjectileImpactEffect;
 
-            p.startSound = "";
-            p.procCoefficient = 1f;
+            projectileController.startSound = "";
+            projectileController.procCoefficient = 1f;
 
-            pd.crit = false;
+            projectileDamage.crit = false;
             // These prefab values are only defaults: the fire call in the hook supplies damage,
             // crit and a force of 2000 for each shot.
-            pd.damage = 0;
-            pd.damageColorIndex = DamageColorIndex.Default;
-            pd.force = 1500;
+            projectileDamage.damage = 0;
+            projectileDamage.damageColorIndex = DamageColorIndex.Default;
+            projectileDamage.force = 1500;
 
             // Registers the finished prefab with the content system so ProjectileManager can fire
             // it.
