@@ -99,13 +99,13 @@ namespace SolreFen.Content
             pieProjectile.AddComponent<DelayedGravity>();
             // These components come with the cloned grenade prefab, and the settings below
             // overwrite their values instead of adding new components.
-            ProjectileController pc = pieProjectile.GetComponent<ProjectileController>();
-            ProjectileDamage pd = pieProjectile.GetComponent<ProjectileDamage>();
-            ProjectileSimple ps = pieProjectile.GetComponent<ProjectileSimple>();
-            ProjectileImpactExplosion pie = pieProjectile.GetComponent<ProjectileImpactExplosion>();
+            ProjectileController projectileController = pieProjectile.GetComponent<ProjectileController>();
+            ProjectileDamage projectileDamage = pieProjectile.GetComponent<ProjectileDamage>();
+            ProjectileSimple projectileSimple = pieProjectile.GetComponent<ProjectileSimple>();
+            ProjectileImpactExplosion projectileImpactExplosion = pieProjectile.GetComponent<ProjectileImpactExplosion>();
             // A blast radius of 5 units; with the linear falloff set below, targets near the edge
             // take less damage than those at the centre.
-            pie.blastRadius = 5f;
+            projectileImpactExplosion.blastRadius = 5f;
 
 
             pieProjectileImpactEffect = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/Junk/Treebot/OmniExplosionVFXTreebotSeedPodMortar.prefab").WaitForCompletion(), "RobPieImpact", false);
@@ -171,7 +171,7 @@ namespace SolreFen.Content
 
             // Hands the ghost to the mod's helper together with the projectile's controller, which
             // is how the projectile gets its visual.
-            Helpers.SetGhostPrefab(pc, pieProjectileGhost);
+            Helpers.SetGhostPrefab(projectileController, pieProjectileGhost);
             // Registers the effect before the prefab is referenced as an impact effect, so it
             // exists in the effect catalog when a pie detonates.
             ContentAddition.AddEffect(pieProjectileImpactEffect);
@@ -179,48 +179,48 @@ namespace SolreFen.Content
             // The throw sound is attached as the lifetime-expired sound, played 0.1 seconds into
             // the explosion's timer. It is created as a network sound event so all clients hear
             // it.
-            pie.lifetimeExpiredSound = RobAssets.CreateNetworkSoundEventDef("sfx_rob_pie_throw");
-            pie.offsetForLifetimeExpiredSound = 0.1f;
+            projectileImpactExplosion.lifetimeExpiredSound = RobAssets.CreateNetworkSoundEventDef("sfx_rob_pie_throw");
+            projectileImpactExplosion.offsetForLifetimeExpiredSound = 0.1f;
             // The projectile is not destroyed outright on contact with an enemy or the world, so
             // the impact must go through the explosion timer.
-            pie.destroyOnEnemy = false;
-            pie.destroyOnWorld = false;
+            projectileImpactExplosion.destroyOnEnemy = false;
+            projectileImpactExplosion.destroyOnWorld = false;
             // With timerAfterImpact on and lifetimeAfterImpact at 0, the first impact starts a
             // zero-length timer, so the pie detonates right away; a pie that never hits anything
             // detonates when the 12-second lifetime ends.
-            pie.timerAfterImpact = true;
-            pie.falloffModel = BlastAttack.FalloffModel.Linear;
-            pie.lifetime = 12f;
-            pie.lifetimeAfterImpact = 0;
-            pie.lifetimeRandomOffset = 0;
+            projectileImpactExplosion.timerAfterImpact = true;
+            projectileImpactExplosion.falloffModel = BlastAttack.FalloffModel.Linear;
+            projectileImpactExplosion.lifetime = 12f;
+            projectileImpactExplosion.lifetimeAfterImpact = 0;
+            projectileImpactExplosion.lifetimeRandomOffset = 0;
             // A coefficient of 1 makes the blast deal the projectile's full damage, the value set
             // per throw in HealthComponent_TakeDamage, before linear falloff.
-            pie.blastDamageCoefficient = 1f;
+            projectileImpactExplosion.blastDamageCoefficient = 1f;
             // Together with the controller's procCoefficient of 0, pie blasts carry no proc
             // coefficient. The hook's roll then has a 0% chance on pie hits, so pies never throw
             // more pies.
-            pie.blastProcCoefficient = 0;
+            projectileImpactExplosion.blastProcCoefficient = 0;
             // Turns off the grenade's child projectiles, so one detonation produces one blast.
-            pie.fireChildren = false;
-            pie.childrenCount = 0;
-            pie.childrenProjectilePrefab = null;
-            pie.childrenDamageCoefficient = 0f;
+            projectileImpactExplosion.fireChildren = false;
+            projectileImpactExplosion.childrenCount = 0;
+            projectileImpactExplosion.childrenProjectilePrefab = null;
+            projectileImpactExplosion.childrenDamageCoefficient = 0f;
             // Points the explosion at the custom effect built above instead of the grenade's own
             // impact visual.
-            pie.impactEffect = pieProjectileImpactEffect;
+            projectileImpactExplosion.impactEffect = pieProjectileImpactEffect;
 
             // Empty start sound, so the grenade's launch sound is not played; the throw sound
             // comes from the lifetime-expired sound instead.
-            pc.startSound = "";
-            pc.procCoefficient = 0f;
+            projectileController.startSound = "";
+            projectileController.procCoefficient = 0f;
 
             // These prefab defaults are placeholders: when the pie is fired, the
             // FireProjectileInfo values for crit, damage, colour and force are applied in their
             // place.
-            pd.crit = false;
-            pd.damage = 0f;
-            pd.damageColorIndex = DamageColorIndex.Default;
-            pd.force = 0f;
+            projectileDamage.crit = false;
+            projectileDamage.damage = 0f;
+            projectileDamage.damageColorIndex = DamageColorIndex.Default;
+            projectileDamage.force = 0f;
 
             // Registers the prefab with the content system only after every component has been
             // configured, so the registered prefab carries all the settings above.
@@ -564,35 +564,35 @@ namespace SolreFen.Content
                                 // the shared manager instead of by instantiating the prefab
                                 // directly.
                                 var projectileManager = ProjectileManager.instance;
-                                FireProjectileInfo pie = new FireProjectileInfo();
-                                pie.crit = damageInfo.crit;
+                                FireProjectileInfo fireProjectileInfo = new FireProjectileInfo();
+                                fireProjectileInfo.crit = damageInfo.crit;
                                 // Damage is 300% of the triggering hit per stack: a 12-damage hit
                                 // with 2 stacks throws a pie dealing 12 × 3 × 2 = 72.
-                                pie.damage = damageInfo.damage * 3f * count;
-                                pie.damageColorIndex = DamageColorIndex.Default;
+                                fireProjectileInfo.damage = damageInfo.damage * 3f * count;
+                                fireProjectileInfo.damageColorIndex = DamageColorIndex.Default;
                                 // Force is set here rather than taken from the prefab, whose own
                                 // force was left at 0.
-                                pie.force = 20f;
-                                pie.owner = attackerCharacterBody.gameObject;
+                                fireProjectileInfo.force = 20f;
+                                fireProjectileInfo.owner = attackerCharacterBody.gameObject;
                                 // The pie starts at the attacker's aim origin, not at the victim.
-                                pie.position = attackerCharacterBody.aimOrigin;
+                                fireProjectileInfo.position = attackerCharacterBody.aimOrigin;
                                 // A fresh proc chain mask, so the triggering hit's chain is not
                                 // carried into the pie.
-                                pie.procChainMask = default(ProcChainMask);
-                                pie.projectilePrefab = pieProjectile;
+                                fireProjectileInfo.procChainMask = default(ProcChainMask);
+                                fireProjectileInfo.projectilePrefab = pieProjectile;
                                 // Aims along the attacker's input aim direction, so pies fly where
                                 // the holder is looking, whatever they just hit.
-                                pie.rotation = Util.QuaternionSafeLookRotation(attackerCharacterBody.inputBank.aimDirection);
+                                fireProjectileInfo.rotation = Util.QuaternionSafeLookRotation(attackerCharacterBody.inputBank.aimDirection);
                                 // The 60 units-per-second speed applies only because
                                 // useSpeedOverride is true; the fuse override is off, so the
                                 // prefab's timers are used.
-                                pie.speedOverride = 60f;
-                                pie.useFuseOverride = false;
-                                pie.useSpeedOverride = true;
+                                fireProjectileInfo.speedOverride = 60f;
+                                fireProjectileInfo.useFuseOverride = false;
+                                fireProjectileInfo.useSpeedOverride = true;
 
                                 // Fires with no client-authority owner, a prediction id of 0 and
                                 // no fast-forward time.
-                                projectileManager.FireProjectileServer(pie, null, 0, 0d);
+                                projectileManager.FireProjectileServer(fireProjectileInfo, null, 0, 0d);
                             }
                         }
                     }
