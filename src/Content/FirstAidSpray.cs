@@ -111,10 +111,9 @@ namespace SolreFen.Content
 
             // The spore material is also copied so that assigning it to the effect's particle
             // renderer leaves the source material unchanged.
-            Material sporemat = UnityEngine.Object.Instantiate<Material>(Addressables.LoadAssetAsync<Material>("RoR2/Base/Mushroom/matMushroomSpore.mat").WaitForCompletion());
+            Material sporeMaterial = UnityEngine.Object.Instantiate<Material>(Addressables.LoadAssetAsync<Material>("RoR2/Base/Mushroom/matMushroomSpore.mat").WaitForCompletion());
             sprayEffect = SolreFen.Modules.RobAssets.mainAssetBundle.LoadAsset<GameObject>("SprayEffect").InstantiateClone("RobFirstAidSprayEffect", false);
-            ParticleSystemRenderer componentInChildren = sprayEffect.GetComponentInChildren<ParticleSystemRenderer>();
-            componentInChildren.material = sporemat;
+            sprayEffect.GetComponentInChildren<ParticleSystemRenderer>().material = sporeMaterial;
             // Each spray effect destroys itself after one second, so spawning one per trigger does
             // not leave objects building up in the scene.
             sprayEffect.AddComponent<DestroyOnTimer>().duration = 1f;
@@ -492,15 +491,15 @@ namespace SolreFen.Content
             if (!networkObject)
                 return;
 
-            var component = networkObject.GetComponent<ModelLocator>();
-            if (component && component.modelTransform)
+            var modelLocator = networkObject.GetComponent<ModelLocator>();
+            if (modelLocator && modelLocator.modelTransform)
             {
-                var temporaryOverlayInstance = TemporaryOverlayManager.AddOverlay(component.modelTransform.gameObject);
+                var temporaryOverlayInstance = TemporaryOverlayManager.AddOverlay(modelLocator.modelTransform.gameObject);
                 // The overlay lasts 0.5 s and fades from full alpha to zero along the ease curve.
                 temporaryOverlayInstance.duration = 0.5f;
                 temporaryOverlayInstance.destroyComponentOnEnd = true;
                 temporaryOverlayInstance.originalMaterial = FirstAidSpray.preSprayOverlay;
-                temporaryOverlayInstance.inspectorCharacterModel = component.modelTransform.GetComponent<CharacterModel>();
+                temporaryOverlayInstance.inspectorCharacterModel = modelLocator.modelTransform.GetComponent<CharacterModel>();
                 temporaryOverlayInstance.alphaCurve = AnimationCurve.EaseInOut(0, 1, 1, 0);
                 temporaryOverlayInstance.animateShaderAlpha = true;
             }
@@ -550,14 +549,14 @@ namespace SolreFen.Content
             if(FirstAidSpray.enableSFX.Value == true)
                 Util.PlaySound("sfx_rob_herb_proc", networkObject.gameObject);
 
-            var component = networkObject.GetComponent<ModelLocator>();
-            if (component && component.modelTransform)
+            var modelLocator = networkObject.GetComponent<ModelLocator>();
+            if (modelLocator && modelLocator.modelTransform)
             {
-                var temporaryOverlayInstance = TemporaryOverlayManager.AddOverlay(component.modelTransform.gameObject);
+                var temporaryOverlayInstance = TemporaryOverlayManager.AddOverlay(modelLocator.modelTransform.gameObject);
                 temporaryOverlayInstance.duration = 1f;
                 temporaryOverlayInstance.destroyComponentOnEnd = true;
                 temporaryOverlayInstance.originalMaterial = FirstAidSpray.sprayOverlay;
-                temporaryOverlayInstance.inspectorCharacterModel = component.modelTransform.GetComponent<CharacterModel>();
+                temporaryOverlayInstance.inspectorCharacterModel = modelLocator.modelTransform.GetComponent<CharacterModel>();
                 // The alpha curve starts at 3 rather than 1, so the green overlay begins more
                 // intense than the pre-spray one before it fades to zero over its 1 s duration.
                 temporaryOverlayInstance.alphaCurve = AnimationCurve.EaseInOut(0, 3, 1, 0);
@@ -565,9 +564,9 @@ namespace SolreFen.Content
             }
             // The effect is parented to the body so it moves with it. Its position is then moved
             // to the body's core position instead of the transform origin.
-            GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(FirstAidSpray.sprayEffect, networkObject.transform);
+            GameObject sprayEffectInstance = UnityEngine.Object.Instantiate<GameObject>(FirstAidSpray.sprayEffect, networkObject.transform);
             // This line assumes the found object has a CharacterBody component.
-            gameObject.transform.position = networkObject.GetComponent<CharacterBody>().corePosition;
+            sprayEffectInstance.transform.position = networkObject.GetComponent<CharacterBody>().corePosition;
 
         }
 
