@@ -157,14 +157,14 @@ namespace SolreFen.Content
             // The card spawns the friend master on ground nodes that are not flagged as teleporter
             // spots. It costs no director credits and does not reserve its spawn node.
             friendSpawnCard.name = "cscBeetleFriend";
-            ((SpawnCard)friendSpawnCard).prefab = friendMasterPrefab;
-            ((SpawnCard)friendSpawnCard).sendOverNetwork = true;
-            ((SpawnCard)friendSpawnCard).hullSize = HullClassification.Human;
-            ((SpawnCard)friendSpawnCard).nodeGraphType = RoR2.Navigation.MapNodeGroup.GraphType.Ground;
-            ((SpawnCard)friendSpawnCard).requiredFlags = RoR2.Navigation.NodeFlags.None;
-            ((SpawnCard)friendSpawnCard).forbiddenFlags = RoR2.Navigation.NodeFlags.TeleporterOK;
-            ((SpawnCard)friendSpawnCard).directorCreditCost = 0;
-            ((SpawnCard)friendSpawnCard).occupyPosition = false;
+            friendSpawnCard.prefab = friendMasterPrefab;
+            friendSpawnCard.sendOverNetwork = true;
+            friendSpawnCard.hullSize = HullClassification.Human;
+            friendSpawnCard.nodeGraphType = RoR2.Navigation.MapNodeGroup.GraphType.Ground;
+            friendSpawnCard.requiredFlags = RoR2.Navigation.NodeFlags.None;
+            friendSpawnCard.forbiddenFlags = RoR2.Navigation.NodeFlags.TeleporterOK;
+            friendSpawnCard.directorCreditCost = 0;
+            friendSpawnCard.occupyPosition = false;
             // The stock beetle card's loadout is reused so the clone gets the same skill setup.
             friendSpawnCard.loadout = Addressables.LoadAssetAsync<CharacterSpawnCard>("RoR2/Base/Beetle/cscBeetle.asset").WaitForCompletion().loadout;
             // Elites are turned off so the friend never spawns with an elite affix.
@@ -182,9 +182,9 @@ namespace SolreFen.Content
             // model.
             itemDisplay.rendererInfos = Utils.ItemDisplaySetup(ItemBodyModelPrefab, false);
 
-            var beetleBody = RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayScarfBlue");
-            itemDisplay = beetleBody.AddComponent<ItemDisplay>();
-            itemDisplay.rendererInfos = Utils.ItemDisplaySetup(beetleBody, false);
+            var beetleScarfPrefab = RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayScarfBlue");
+            itemDisplay = beetleScarfPrefab.AddComponent<ItemDisplay>();
+            itemDisplay.rendererInfos = Utils.ItemDisplaySetup(beetleScarfPrefab, false);
 
             // Keys are model or body names. A character whose key is not listed simply shows no
             // scarf.
@@ -341,7 +341,7 @@ namespace SolreFen.Content
                 new ItemDisplayRule
                 {
                     ruleType = ItemDisplayRuleType.ParentedPrefab,
-                    followerPrefab = beetleBody,
+                    followerPrefab = beetleScarfPrefab,
                     childName = "Head",
                     localPos = new Vector3(0.00318F, -0.34953F, 0.30448F),
                     localAngles = new Vector3(0F, 219.0335F, 0F),
@@ -577,35 +577,35 @@ namespace SolreFen.Content
         private static void AttemptAddRiskyModAllyItems(Inventory inv)
         {
             #region risky mods support
-            ItemIndex riskyModIndex = ItemCatalog.FindItemIndex("RiskyModAllyMarkerItem");
-            if (riskyModIndex != ItemIndex.None)
+            ItemIndex allyMarkerIndex = ItemCatalog.FindItemIndex("RiskyModAllyMarkerItem");
+            if (allyMarkerIndex != ItemIndex.None)
             {
-                inv.GiveItem(riskyModIndex);
+                inv.GiveItem(allyMarkerIndex);
             }
 
-            ItemIndex riskyModIndex2 = ItemCatalog.FindItemIndex("RiskyModAllyScalingItem");
-            if (riskyModIndex2 != ItemIndex.None)
+            ItemIndex allyScalingIndex = ItemCatalog.FindItemIndex("RiskyModAllyScalingItem");
+            if (allyScalingIndex != ItemIndex.None)
             {
-                inv.GiveItem(riskyModIndex2);
+                inv.GiveItem(allyScalingIndex);
             }
 
-            ItemIndex riskyModIndex3 = ItemCatalog.FindItemIndex("RiskyModAllyRegenItem");
-            if (riskyModIndex3 != ItemIndex.None)
+            ItemIndex allyRegenIndex = ItemCatalog.FindItemIndex("RiskyModAllyRegenItem");
+            if (allyRegenIndex != ItemIndex.None)
             {
                 // This one is given as 40 stacks, while the other marker items get a single stack.
-                inv.GiveItem(riskyModIndex3, 40);
+                inv.GiveItem(allyRegenIndex, 40);
             }
 
-            ItemIndex riskyModIndex4 = ItemCatalog.FindItemIndex("RiskyModAllyAllowVoidDeathItem");
-            if (riskyModIndex4 != ItemIndex.None)
+            ItemIndex allowVoidDeathIndex = ItemCatalog.FindItemIndex("RiskyModAllyAllowVoidDeathItem");
+            if (allowVoidDeathIndex != ItemIndex.None)
             {
-                inv.GiveItem(riskyModIndex4);
+                inv.GiveItem(allowVoidDeathIndex);
             }
 
-            ItemIndex riskyModIndex5 = ItemCatalog.FindItemIndex("RiskyModAllyAllowOverheatDeathItem");
-            if (riskyModIndex5 != ItemIndex.None)
+            ItemIndex allowOverheatDeathIndex = ItemCatalog.FindItemIndex("RiskyModAllyAllowOverheatDeathItem");
+            if (allowOverheatDeathIndex != ItemIndex.None)
             {
-                inv.GiveItem(riskyModIndex5);
+                inv.GiveItem(allowOverheatDeathIndex);
             }
             #endregion
         }
