@@ -231,15 +231,15 @@ namespace SolreFen.Content
 
         public void OnReceived()
         {
-            GameObject obj = Util.FindNetworkObject(netId);
+            GameObject networkObject = Util.FindNetworkObject(netId);
             // The body may have despawned, or not yet be spawned on this client, by the time the
             // message arrives; it is then dropped.
-            if (!obj) return;
+            if (!networkObject) return;
 
             // Size bonus grows linearly with stacks, e.g. 3 scarves give 0.2 × 3 = 0.6.
             float size = 0.2f * stackCount;
 
-            FriendHandler handler = obj.GetComponent<FriendHandler>();
+            FriendHandler handler = networkObject.GetComponent<FriendHandler>();
             if (handler)
             {
                 handler.sizeBonus = size;

@@ -55,11 +55,7 @@ namespace SolreFen.Content
         {
             // The delegate is copied before it is invoked, so a handler that unsubscribes does not
             // disturb this call.
-            var obj = this.onDisabled;
-            if (obj != null)
-            {
-                obj(this);
-            }
+            this.onDisabled?.Invoke(this);
             this.onDisabled = null;
         }
 
@@ -202,15 +198,15 @@ namespace SolreFen.Content
 
         public void OnReceived()
         {
-            GameObject obj = Util.FindNetworkObject(netId);
+            GameObject networkObject = Util.FindNetworkObject(netId);
             // A receiver that does not have the companion's object drops the message.
-            if (!obj) return;
+            if (!networkObject) return;
             // Example: 3 scarves give a sizeBonus of 0.6.
-            float amt = 0.2f * stackCount;
-            FriendHandler handler = obj.GetComponent<FriendHandler>();
+            float sizeBonus = 0.2f * stackCount;
+            FriendHandler handler = networkObject.GetComponent<FriendHandler>();
             if (handler)
             {
-                handler.sizeBonus = amt;
+                handler.sizeBonus = sizeBonus;
                 if (NetworkServer.active)
                 {
                     if(handler.characterBody && handler.characterBody.inventory)
