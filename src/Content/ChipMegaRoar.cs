@@ -64,9 +64,9 @@ namespace SolreFen.Content
             // parented so that it follows the Head child, or the body's root if there is no Head
             // child.
             roarEffectInstance = GameObject.Instantiate(FriendScarf.roarEffectPrefab);
-            Transform modelTransform = base.gameObject.transform;
-            if (base.FindModelChild("Head")) modelTransform = base.FindModelChild("Head");
-            roarEffectInstance.transform.parent = modelTransform;
+            Transform effectParent = base.gameObject.transform;
+            if (base.FindModelChild("Head")) effectParent = base.FindModelChild("Head");
+            roarEffectInstance.transform.parent = effectParent;
             roarEffectInstance.transform.localPosition = Vector3.zero;
             roarEffectInstance.transform.localRotation = Quaternion.identity;
             if (base.characterBody && base.isAuthority)

@@ -324,11 +324,11 @@ namespace SolreFen.Content
 
             // Instantiated on every instance, so each client sees the effect locally.
             roarEffectInstance = UnityEngine.Object.Instantiate(FriendScarf.roarEffectPrefab);
-            Transform t = gameObject.transform;
+            Transform effectParent = gameObject.transform;
             // Falls back to the body root when the model has no "Head" child.
-            if (FindModelChild("Head")) t = FindModelChild("Head");
+            if (FindModelChild("Head")) effectParent = FindModelChild("Head");
 
-            roarEffectInstance.transform.parent = t;
+            roarEffectInstance.transform.parent = effectParent;
             roarEffectInstance.transform.localPosition = Vector3.zero;
             roarEffectInstance.transform.localRotation = Quaternion.identity;
 
