@@ -390,8 +390,8 @@ namespace SolreFen.Content
                 {
                     if (self.inventory.GetItemCount(instance.ItemDef) > 0)
                     {
-                        ChorusFruitBodyBehavior mluck = self.GetComponent<ChorusFruitBodyBehavior>();
-                        if (!mluck)
+                        ChorusFruitBodyBehavior behavior = self.GetComponent<ChorusFruitBodyBehavior>();
+                        if (!behavior)
                         {
                             self.gameObject.AddComponent<ChorusFruitBodyBehavior>();
                         }
@@ -416,8 +416,8 @@ namespace SolreFen.Content
                 {
                     if (characterMaster.bodyInstanceObject)
                     {
-                        ChorusFruitBodyBehavior mluck = characterMaster.bodyInstanceObject.GetComponent<ChorusFruitBodyBehavior>();
-                        if (!mluck)
+                        ChorusFruitBodyBehavior behavior = characterMaster.bodyInstanceObject.GetComponent<ChorusFruitBodyBehavior>();
+                        if (!behavior)
                         {
                             characterMaster.bodyInstanceObject.AddComponent<ChorusFruitBodyBehavior>();
                         }
@@ -431,10 +431,10 @@ namespace SolreFen.Content
                 {
                     if (characterMaster.bodyInstanceObject)
                     {
-                        ChorusFruitBodyBehavior mluck = characterMaster.bodyInstanceObject.GetComponent<ChorusFruitBodyBehavior>();
-                        if (mluck)
+                        ChorusFruitBodyBehavior behavior = characterMaster.bodyInstanceObject.GetComponent<ChorusFruitBodyBehavior>();
+                        if (behavior)
                         {
-                            UnityEngine.Object.Destroy(mluck);
+                            UnityEngine.Object.Destroy(behavior);
                         }
                     }
                 }
@@ -522,25 +522,22 @@ namespace SolreFen.Content
                 // Candidate ground nodes are those between 12 and 24 units from the current
                 // position that fit a human-sized hull. If there are none, the heal and effect
                 // have already happened but the body stays where it is.
-                List<NodeGraph.NodeIndex> list = nodeGraph.FindNodesInRange(transform.position, 12f, 24f, HullMask.Human);
-                if (list.Count == 0)
+                List<NodeGraph.NodeIndex> nodes = nodeGraph.FindNodesInRange(transform.position, 12f, 24f, HullMask.Human);
+                if (nodes.Count == 0)
                     return;
-                // Next(list.Count) returns 0 to Count-1, so each candidate is equally likely; with
+                // Next(nodes.Count) returns 0 to Count-1, so each candidate is equally likely; with
                 // 5 nodes, any index from 0 to 4 can be chosen.
-                NodeGraph.NodeIndex nodeIndex = list[rng.Next(list.Count)];
-                bool foundPosition = true;
-                Vector3 vector;
+                NodeGraph.NodeIndex nodeIndex = nodes[rng.Next(nodes.Count)];
                 // Stops without moving when the chosen node has no readable position.
-                foundPosition &= nodeGraph.GetNodePosition(nodeIndex, out vector);
-                if (!foundPosition)
+                if (!nodeGraph.GetNodePosition(nodeIndex, out Vector3 nodePosition))
                     return;
                 // Lifts the landing point 0.2 units above the node position so the body starts
                 // just above the ground.
-                body.characterMotor.Motor.SetPosition(vector + new Vector3(0, 0.2f, 0), true);
+                body.characterMotor.Motor.SetPosition(nodePosition + new Vector3(0, 0.2f, 0), true);
 
                 // The second effect marks the landing point one unit above the node and spawns
                 // only on the authority instance.
-                UnityEngine.Object.Instantiate(ChorusFruit.warpEffect, vector + Vector3.up, Quaternion.identity);
+                UnityEngine.Object.Instantiate(ChorusFruit.warpEffect, nodePosition + Vector3.up, Quaternion.identity);
             }
 
         }
