@@ -61,15 +61,15 @@ namespace SolreFen.Content
                 // Faint glow held at alpha 1 for the whole 5 second overlay.
                 procOverlay.alphaCurve = AnimationCurve.EaseInOut(0f, 1f, 1f, 1f);
                 procOverlay.animateShaderAlpha = true;
-                var gameObject2 = Object.Instantiate(GoldenApple.procEffect);
-                gameObject2.transform.rotation = Quaternion.identity;
-                gameObject2.transform.localScale = Vector3.one;
+                var effect = Object.Instantiate(GoldenApple.procEffect);
+                effect.transform.rotation = Quaternion.identity;
+                effect.transform.localScale = Vector3.one;
                 // Assumes the found object has a CharacterBody; the model locator check alone does
                 // not guarantee one.
-                gameObject2.transform.position = gameObject.GetComponent<CharacterBody>().corePosition;
+                effect.transform.position = gameObject.GetComponent<CharacterBody>().corePosition;
                 // Parented after positioning so the effect starts at the body core and then
                 // follows the model.
-                gameObject2.transform.SetParent(component.modelBaseTransform);
+                effect.transform.SetParent(component.modelBaseTransform);
             }
         }
 

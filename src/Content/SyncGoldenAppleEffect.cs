@@ -42,7 +42,7 @@ namespace SolreFen.Content {
             ModelLocator modelLocator = body.GetComponent<ModelLocator>();
             // The sound has already played, so a body without a model transform gets only the
             // sound and no overlays or effect.
-            if ((bool)modelLocator && (bool)modelLocator.modelTransform) {
+            if (modelLocator && modelLocator.modelTransform) {
                 TemporaryOverlayInstance overlay = TemporaryOverlayManager.AddOverlay(modelLocator.modelTransform.gameObject);
                 overlay.duration = 1f;
                 overlay.destroyComponentOnEnd = true;
@@ -53,15 +53,15 @@ namespace SolreFen.Content {
                 overlay.alphaCurve = AnimationCurve.EaseInOut(0f, 5f, 1f, 0f);
                 overlay.animateShaderAlpha = true;
 
-                TemporaryOverlayInstance overlay2 = TemporaryOverlayManager.AddOverlay(modelLocator.modelTransform.gameObject);
-                overlay2.duration = 5f;
-                overlay2.destroyComponentOnEnd = true;
-                overlay2.originalMaterial = GoldenApple.procOverlayMinor;
-                overlay2.inspectorCharacterModel = modelLocator.modelTransform.GetComponent<CharacterModel>();
+                TemporaryOverlayInstance minorOverlay = TemporaryOverlayManager.AddOverlay(modelLocator.modelTransform.gameObject);
+                minorOverlay.duration = 5f;
+                minorOverlay.destroyComponentOnEnd = true;
+                minorOverlay.originalMaterial = GoldenApple.procOverlayMinor;
+                minorOverlay.inspectorCharacterModel = modelLocator.modelTransform.GetComponent<CharacterModel>();
                 // Start and end alpha are both 1, so this weaker overlay stays steady for its full
                 // 5 seconds.
-                overlay2.alphaCurve = AnimationCurve.EaseInOut(0f, 1f, 1f, 1f);
-                overlay2.animateShaderAlpha = true;
+                minorOverlay.alphaCurve = AnimationCurve.EaseInOut(0f, 1f, 1f, 1f);
+                minorOverlay.animateShaderAlpha = true;
 
                 var effect = GameObject.Instantiate(GoldenApple.procEffect);
                 effect.transform.rotation = Quaternion.identity;
