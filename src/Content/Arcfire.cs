@@ -161,8 +161,8 @@ namespace SolreFen.Content
         {
             ItemBodyModelPrefab = RobAssets.mainAssetBundle.LoadAsset<GameObject>("DisplayArcfire");
 
-            var model = ItemBodyModelPrefab.AddComponent<ItemDisplay>();
-            model.rendererInfos = Utils.ItemDisplaySetup(ItemBodyModelPrefab);
+            var itemDisplay = ItemBodyModelPrefab.AddComponent<ItemDisplay>();
+            itemDisplay.rendererInfos = Utils.ItemDisplaySetup(ItemBodyModelPrefab);
 
             var rules = new R2API.ItemDisplayRuleDict();
             rules.Add("mdlCommandoDualies", new RoR2.ItemDisplayRule[]
