@@ -38,7 +38,7 @@ namespace SolreFen.Content
         /// hook can report at least one MoreMissile to that call; it must be cleared right after or
         /// every MoreMissile query would be inflated.
         /// </summary>
-        public static bool FuckMe = false;
+        public static bool forceMoreMissile = false;
 
         /// <summary>
         /// Lang and item creation run before Hooks, so ItemDef is set by the time either hook reads
@@ -365,27 +365,27 @@ namespace SolreFen.Content
         }
 
         /// <summary>
-        /// While FuckMe is set, any MoreMissile count of 0 or 1 is reported as 1 and higher counts
+        /// While forceMoreMissile is set, any MoreMissile count of 0 or 1 is reported as 1 and higher counts
         /// pass through. Outside that window the real count is returned unchanged.
         /// </summary>
         private int Inventory_GetItemCount_ItemDef(On.RoR2.Inventory.orig_GetItemCount_ItemDef orig, Inventory self, ItemDef itemDef)
         {
-            int num = orig(self, itemDef);
+            int itemCount = orig(self, itemDef);
 
-            if (FuckMe)
+            if (forceMoreMissile)
             {
                 if (itemDef && itemDef == DLC1Content.Items.MoreMissile)
                 {
                     // A real count of zero is raised to one here; counts above one are left as
                     // they are.
-                    if (num <= 1)
+                    if (itemCount <= 1)
                     {
-                        num = 1;
+                        itemCount = 1;
                     }
                 }
             }
 
-            return num;
+            return itemCount;
         }
 
         /// <summary>
@@ -402,36 +402,36 @@ namespace SolreFen.Content
             // inventory or master, never roll.
             if (attacker)
             {
-                CharacterBody component = attacker.GetComponent<CharacterBody>();
-                if (component)
+                CharacterBody attackerBody = attacker.GetComponent<CharacterBody>();
+                if (attackerBody)
                 {
-                    if (component.inventory && component.master)
+                    if (attackerBody.inventory && attackerBody.master)
                     {
-                        int i = component.inventory.GetItemCount(ItemDef);
-                        if (i > 0)
+                        int itemCount = attackerBody.inventory.GetItemCount(ItemDef);
+                        if (itemCount > 0)
                         {
                             // A zero-damage hit never procs. The chance scales with proc
                             // coefficient: at 0.5 it becomes 3.5%, and at 0 the roll can never
                             // pass. Passing the master lets luck affect the roll. A missile's own
                             // hit carries the missile proc and never rolls.
-                            if (damageInfo.damage > 0f && !damageInfo.procChainMask.HasProc(ProcType.Missile) && Util.CheckRoll(7f * damageInfo.procCoefficient, component.master))
+                            if (damageInfo.damage > 0f && !damageInfo.procChainMask.HasProc(ProcType.Missile) && Util.CheckRoll(7f * damageInfo.procCoefficient, attackerBody.master))
                             {
-                                FuckMe = true;
+                                forceMoreMissile = true;
 
                                 // The multiplier is 3 per stack. One stack gives 300% of the hit,
                                 // and three stacks give 900%.
-                                float missleDamage = 3f * (float)i;
+                                float damageCoefficient = 3f * (float)itemCount;
                                 // This turns the multiplier into a flat damage value from the
                                 // hit's damage and the attacker's base damage.
-                                var baseDamage = Util.OnHitProcDamage(damageInfo.damage, component.damage, missleDamage);
+                                var baseDamage = Util.OnHitProcDamage(damageInfo.damage, attackerBody.damage, damageCoefficient);
                                 // The missile is fired with the hit's own proc chain mask and
                                 // crit, and the flag is set around this call only. That window
                                 // lets the MoreMissile override turn the single missile into a
                                 // volley.
-                                MissileUtils.FireMissile(component.corePosition, component, damageInfo.procChainMask, self.gameObject, baseDamage, damageInfo.crit, GlobalEventManager.CommonAssets.missilePrefab, DamageColorIndex.Item, true);
+                                MissileUtils.FireMissile(attackerBody.corePosition, attackerBody, damageInfo.procChainMask, self.gameObject, baseDamage, damageInfo.crit, GlobalEventManager.CommonAssets.missilePrefab, DamageColorIndex.Item, true);
                                 // This is reset right after the call so later GetItemCount queries
                                 // for MoreMissile return the true count.
-                                FuckMe = false;
+                                forceMoreMissile = false;
 
                             }
                         }

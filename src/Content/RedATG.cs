@@ -397,23 +397,23 @@ namespace SolreFen.Content
         }
 
         /// <summary>
-        /// Asks the game for the real count first. The result is only changed while FuckMe is
+        /// Asks the game for the real count first. The result is only changed while forceMoreMissile is
         /// raised.
         /// </summary>
         private int Inventory_GetItemCount_ItemDef(On.RoR2.Inventory.orig_GetItemCount_ItemDef orig, Inventory self, ItemDef itemDef)
         {
-            int num = orig(self, itemDef);
+            int itemCount = orig(self, itemDef);
             // While the flag is raised, a MoreMissile count of 0 or 1 reads as 1 and higher counts
             // pass through unchanged. For example, a real count of 0 returns 1, and a real count
             // of 3 returns 3. The itemDef truth test keeps a null definition from being compared.
-            if (FuckMe && itemDef && itemDef == DLC1Content.Items.MoreMissile && num <= 1) num = 1;
-            return num;
+            if (forceMoreMissile && itemDef && itemDef == DLC1Content.Items.MoreMissile && itemCount <= 1) itemCount = 1;
+            return itemCount;
         }
         /// <summary>
         /// Static and shared by all inventories. It is raised only for the span of the FireMissile
         /// call in the damage hook.
         /// </summary>
-        public static bool FuckMe;
+        public static bool forceMoreMissile;
         /// <summary>
         /// Calls the original first, so the hit is fully applied before the item can proc. The
         /// missile is an extra effect on top of that hit.
@@ -446,19 +446,19 @@ namespace SolreFen.Content
                             {
                                 // Raised just before the missile call, so any MoreMissile count
                                 // lookup made inside FireMissile sees at least one copy.
-                                FuckMe = true;
+                                forceMoreMissile = true;
                                 // The coefficient grows by 3 per stack: one copy gives 3, two give
                                 // 6 and four give 12. It is applied to the triggering hit's damage
                                 // by Util.OnHitProcDamage.
-                                float num = 3 * itemCount;
-                                float dmg = Util.OnHitProcDamage(damageInfo.damage, attackerBody.damage, num);
+                                float damageCoefficient = 3 * itemCount;
+                                float missileDamage = Util.OnHitProcDamage(damageInfo.damage, attackerBody.damage, damageCoefficient);
                                 // Launches from the attacker's core position toward the body that
                                 // was just hit. It reuses the hit's proc chain mask and crit flag
                                 // and uses the common missile prefab with the item damage colour.
-                                MissileUtils.FireMissile(attackerBody.corePosition, attackerBody, damageInfo.procChainMask, self.gameObject, dmg, damageInfo.crit, GlobalEventManager.CommonAssets.missilePrefab, DamageColorIndex.Item, true);
+                                MissileUtils.FireMissile(attackerBody.corePosition, attackerBody, damageInfo.procChainMask, self.gameObject, missileDamage, damageInfo.crit, GlobalEventManager.CommonAssets.missilePrefab, DamageColorIndex.Item, true);
                                 // Lowered straight after the call, so GetItemCount reports real
                                 // MoreMissile counts again for every other lookup.
-                                FuckMe = false;
+                                forceMoreMissile = false;
                             }
                         }
                     }
