@@ -183,18 +183,18 @@ namespace SolreFen.Content
 		{
 			if(damageReport != null && damageReport.attackerBody)
             {
-				HealthComponent hc = damageReport.attackerBody.healthComponent;
-				if (hc)
+				HealthComponent attackerHealth = damageReport.attackerBody.healthComponent;
+				if (attackerHealth)
 				{
-					CharacterMaster cm = damageReport.attackerBody.master;
-					if (cm && cm.inventory)
+					CharacterMaster attackerMaster = damageReport.attackerBody.master;
+					if (attackerMaster && attackerMaster.inventory)
 					{
-						int itemCount = cm.inventory.GetItemCountEffective(ItemBase<DragonGem>.instance.ItemDef);
+						int itemCount = attackerMaster.inventory.GetItemCountEffective(ItemBase<DragonGem>.instance.ItemDef);
 						if(itemCount > 0)
                         {
 							// Heals 10 plus 1% of full health per stack. For example, with 3
 							// stacks and 500 full health: 10 + 3 * 5 = 25.
-							hc.Heal(10f + itemCount * (hc.fullHealth * 0.01f), default, true);
+							attackerHealth.Heal(10f + itemCount * (attackerHealth.fullHealth * 0.01f), default, true);
 							if(damageReport.attackerBody.mainHurtBox)
                             {
 								// genericFloat is the orb's travel time. The orb flies from the
@@ -211,7 +211,7 @@ namespace SolreFen.Content
 							// A 20% roll through the master, so the attacker's luck applies. The
 							// buff is checked first so a re-proc inside the cooldown cannot roll
 							// again.
-							if(!damageReport.attackerBody.HasBuff(cooldownBuff) && Util.CheckRoll(20f, cm))
+							if(!damageReport.attackerBody.HasBuff(cooldownBuff) && Util.CheckRoll(20f, attackerMaster))
                             {
 								// The buff is added before the re-run below. If the re-run reaches
 								// this handler again, it finds the buff and skips another roll
@@ -251,8 +251,8 @@ namespace SolreFen.Content
 									// The victim is null if its body is gone. The original damage
 									// is passed as damage dealt, and the health before damage is
 									// 0.
-									DamageReport victimCM = new DamageReport(damageInfo, damageReport.victimBody ? damageReport.victimBody.healthComponent : null, damageReport.damageInfo.damage, 0);
-									GlobalEventManager.instance.OnCharacterDeath(victimCM);
+									DamageReport reprocReport = new DamageReport(damageInfo, damageReport.victimBody ? damageReport.victimBody.healthComponent : null, damageReport.damageInfo.damage, 0);
+									GlobalEventManager.instance.OnCharacterDeath(reprocReport);
                                 }
                                 else
                                 {
@@ -274,8 +274,8 @@ namespace SolreFen.Content
 										// The same report shape as the single-stack branch: the
 										// original damage as damage dealt, and 0 health before
 										// damage.
-										DamageReport victimCM = new DamageReport(damageInfo, damageReport.victimBody ? damageReport.victimBody.healthComponent : null, damageReport.damageInfo.damage, 0);
-										GlobalEventManager.instance.OnCharacterDeath(victimCM);
+										DamageReport reprocReport = new DamageReport(damageInfo, damageReport.victimBody ? damageReport.victimBody.healthComponent : null, damageReport.damageInfo.damage, 0);
+										GlobalEventManager.instance.OnCharacterDeath(reprocReport);
 									}
 								}
 
