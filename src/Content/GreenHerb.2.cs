@@ -74,20 +74,20 @@ namespace SolreFen.Content
             orig(self, damageInfo);
             if ((bool)damageInfo.attacker)
             {
-                var component = damageInfo.attacker.GetComponent<CharacterBody>();
-                if ((bool)component)
+                var attackerBody = damageInfo.attacker.GetComponent<CharacterBody>();
+                if ((bool)attackerBody)
                 {
                     // Requires an inventory and a master, so bodies without a master never heal
                     // from this.
-                    if ((bool)component.inventory && (bool)component.master)
+                    if ((bool)attackerBody.inventory && (bool)attackerBody.master)
                     {
-                        int itemCount = component.inventory.GetItemCount(ItemDef);
+                        int itemCount = attackerBody.inventory.GetItemCount(ItemDef);
                         // Zero or negative damage gives no heal. Each stack heals 1% of damage, so
                         // 4 stacks on a 250 hit heal 0.04 × 250 = 10.
                         if (itemCount > 0 && damageInfo.damage > 0)
                         {
                             // With nonRegen set, this heal is not counted as regeneration.
-                            component.healthComponent.Heal(0.01f * (float)itemCount * damageInfo.damage, default(ProcChainMask), nonRegen: true);
+                            attackerBody.healthComponent.Heal(0.01f * (float)itemCount * damageInfo.damage, default(ProcChainMask), nonRegen: true);
                         }
                     }
                 }

@@ -46,13 +46,13 @@ namespace SolreFen.Content
         {
             // The material is instantiated so tinting it red does not recolor the shared mushroom
             // spore material.
-            var elBimbo = UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/Mushroom/matMushroomSpore.mat").WaitForCompletion());
-            elBimbo.SetColor("_TintColor", Color.red);
+            var mushroomSpore = UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<Material>("RoR2/Base/Mushroom/matMushroomSpore.mat").WaitForCompletion());
+            mushroomSpore.SetColor("_TintColor", Color.red);
 
             // The last argument false keeps the clone from registering as a network prefab, so
             // each client spawns the effect locally.
             procEffect = PrefabAPI.InstantiateClone(RobAssets.mainAssetBundle.LoadAsset<GameObject>("GreenHerbProcEffect"), "RobGreenHerbProcEffect", false);
-            procEffect.GetComponent<ParticleSystemRenderer>().material = elBimbo;
+            procEffect.GetComponent<ParticleSystemRenderer>().material = mushroomSpore;
 
             // The effect removes itself 8 seconds after spawning, so heals that happen often do
             // not pile up effect objects.
@@ -91,12 +91,12 @@ namespace SolreFen.Content
             {
                 if (self && self.body && self.body.inventory)
                 {
-                    int x = self.body.inventory.GetItemCount(ItemDef);
-                    if (x > 0)
+                    int itemCount = self.body.inventory.GetItemCount(ItemDef);
+                    if (itemCount > 0)
                     {
                         // The bonus is linear, not compounding. One stack gives 1.08x, five stacks
                         // give 1.4x, so a 100 heal becomes 140.
-                        amount *= 1f + (0.08f * x);
+                        amount *= 1f + (0.08f * itemCount);
 
                         // The effect is parented to the healed body so it follows it, then placed
                         // at the core position.
