@@ -13,13 +13,13 @@ namespace SolreFen.Content
 
             // The merge happens one second after the component is added. The sound plays now, at
             // the moment the combo is detected.
-            Invoke(nameof(BOOM), 1f);
+            Invoke(nameof(CombineHerbs), 1f);
 
             CharacterMaster master = inventory.GetComponent<CharacterMaster>();
             if (master && master.GetBody()) Util.PlaySound("sfx_rob_herb_combine", master.GetBodyObject());
         }
 
-        void BOOM()
+        void CombineHerbs()
         {
             // Removes one of each herb and gives one Mixed Herb. Extra herbs of either kind stay
             // in the inventory.
@@ -35,7 +35,7 @@ namespace SolreFen.Content
 
                 if (master.GetBody())
                 {
-                    GameObject go = GameObject.Instantiate(MixedHerb.procEffect, master.GetBody().corePosition, Quaternion.identity);
+                    GameObject.Instantiate(MixedHerb.procEffect, master.GetBody().corePosition, Quaternion.identity);
                 }
             }
 

@@ -122,19 +122,19 @@ namespace SolreFen.Content
 
             if (damageInfo.attacker)
             {
-                CharacterBody component = damageInfo.attacker.GetComponent<CharacterBody>();
-                if (component)
+                CharacterBody attackerBody = damageInfo.attacker.GetComponent<CharacterBody>();
+                if (attackerBody)
                 {
-                    if (component.inventory && component.master)
+                    if (attackerBody.inventory && attackerBody.master)
                     {
-                        int itemCount = component.inventory.GetItemCount(ItemBase<MixedHerb>.instance.ItemDef);
+                        int itemCount = attackerBody.inventory.GetItemCount(ItemBase<MixedHerb>.instance.ItemDef);
                         if (itemCount > 0)
                         {
                             if (damageInfo.damage > 0f)
                             {
                                 // This heal passes nonRegen: true, so HealthComponent_Heal boosts
                                 // it too. Example: 2 stacks and 100 damage gives 6, raised to 7.2.
-                                component.healthComponent.Heal((0.03f * itemCount) * damageInfo.damage, default, nonRegen: true);
+                                attackerBody.healthComponent.Heal((0.03f * itemCount) * damageInfo.damage, default, nonRegen: true);
                             }
                         }
                     }
